@@ -1,0 +1,6 @@
+/*
+ * Tells apart log entries from the client and from the worker.
+ */
+namespace NORRORIO.VPN;
+
+internal enum VpnLogChannel { Client, Worker }
