@@ -194,7 +194,7 @@ static class VpnAccount
             // the same limit when the length is missing or wrong.
             if (response.Content.Headers.ContentLength is > 65_536)
                 throw new InvalidDataException("account_response_too_large");
-            await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
             using var bytes = new MemoryStream();
             var buffer = new byte[4096];
             int read;
@@ -259,7 +259,7 @@ static class VpnAccount
             }
             // 202 and 429 both keep polling at the same 5-second pace, and any other status ends
             // the login.
-            if (response.Status is not (HttpStatusCode.Accepted or HttpStatusCode.TooManyRequests))
+            if (response.Status is not (HttpStatusCode.Accepted or (HttpStatusCode)429))
                 throw new InvalidOperationException("account_login_denied");
         }
         throw new TimeoutException("account_login_expired");
@@ -271,7 +271,7 @@ static class VpnAccount
     /// A non-200 reply becomes VpnAccountException. Its code is the server's string error field
     /// when there is one, otherwise account_unavailable.
     /// </summary>
-    internal static async Task<JsonObject> Call(string path, JsonObject? body, CancellationToken cancel = default,
+    internal static async Task<JsonObject> Call(string path, JsonObject? body = null, CancellationToken cancel = default,
         JsonObject? account = null)
     {
         var response = await Request(path, body, cancel, true, account);

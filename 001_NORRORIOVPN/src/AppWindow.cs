@@ -109,7 +109,7 @@ internal static class AppWindow {
 
     public static bool TryShowExisting(bool show, string? executable = null) {
         var handle = FindWindow(null, "NORRORIO VPN");
-        if (handle == nint.Zero)
+        if (handle == IntPtr.Zero)
             return false;
         try {
             GetWindowThreadProcessId(handle, out uint process);
@@ -121,7 +121,7 @@ internal static class AppWindow {
             if (executable != null) {
                 // With an executable given, only a window marked by MarkReady and run from that
                 // exact path, compared case-insensitively, counts.
-                if (GetProp(handle, ReadyProperty) == nint.Zero)
+                if (GetProp(handle, ReadyProperty) == IntPtr.Zero)
                     return false;
                 var actual = owner.MainModule?.FileName;
                 if (!string.Equals(actual, executable, StringComparison.OrdinalIgnoreCase))

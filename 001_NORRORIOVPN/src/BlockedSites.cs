@@ -50,7 +50,7 @@ internal static class BlockedSites {
             string stamp = "v" + ReadySchema + " " + source + " " + info.LastWriteTimeUtc.Ticks + " " + info.Length;
             string[] lines = File.ReadAllLines(Ready);
             // Checks each cached line's prefix as a cheap guard in place of a full re-parse.
-            if (lines.Length > 1000 && lines[0] == stamp && lines.Skip(1).All(x => x.StartsWith("domain:") || x.StartsWith("full:"))) return lines[1..];
+            if (lines.Length > 1000 && lines[0] == stamp && lines.Skip(1).All(x => x.StartsWith("domain:") || x.StartsWith("full:"))) return lines.Skip(1).ToArray();
         } catch { }
         return null;
     }
@@ -102,7 +102,7 @@ internal static class BlockedSites {
                     return;
                 }
                 // The refresh follows no redirects.
-                using HttpClientHandler handler = new() { AllowAutoRedirect = false, UseProxy = socksPort > 0,
+                using SocketsHttpHandler handler = new() { AllowAutoRedirect = false, UseProxy = socksPort > 0,
                     Proxy = socksPort > 0 ? new System.Net.WebProxy("socks5://127.0.0.1:" + socksPort) : null };
                 using HttpClient client = new(handler) { Timeout = TimeSpan.FromSeconds(45) };
                 using HttpResponseMessage response = await client.GetAsync(Source,
@@ -112,7 +112,7 @@ internal static class BlockedSites {
                 // Rejects an oversized declared length early; the loop below still enforces the
                 // cap when the length is missing or wrong.
                 if (contentLength > Limit) throw new InvalidDataException();
-                await using Stream stream = await response.Content.ReadAsStreamAsync();
+                using Stream stream = await response.Content.ReadAsStreamAsync();
                 using MemoryStream body = new();
                 byte[] chunk = new byte[16 << 10];
                 for (int count; (count = await stream.ReadAsync(chunk)) > 0;) {

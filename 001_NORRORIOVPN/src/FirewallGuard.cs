@@ -72,8 +72,8 @@ internal static class FirewallGuard
         // second rule; its exit code is ignored since there may be none.
         Netsh(DeleteArgs());
         bool ok = Netsh(AddArgs(ranges)) == 0;
-        VpnLog.Write(ok ? VpnEvent.GuardInstalled : VpnEvent.GuardFailed,
-            ok ? VpnReason.UserAction : VpnReason.FirewallRefused, null, null, null, null, null, VpnLogChannel.Worker);
+        VpnLog.Write(ok ? VpnEvent.GuardRaised : VpnEvent.GuardFailed,
+            ok ? VpnReason.User : VpnReason.FirewallRefused, null, null, null, null, null, VpnLogChannel.Worker);
         return ok;
     }
 

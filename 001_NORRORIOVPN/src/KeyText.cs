@@ -9,7 +9,7 @@ internal static class KeyText
 
     public static (string[] Keys, int Rejected) Parse(string text)
     {
-        var words = text.Split([' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var words = text.Split([' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         string[] items = words.Where(x => x.StartsWith("vless://", StringComparison.OrdinalIgnoreCase)).ToArray();
         string[] valid = items.Where(x => { try { Core.Validate(x); return true; } catch { return false; } }).ToArray();
         string[] keys = valid.Distinct().ToArray();

@@ -93,7 +93,7 @@ sealed partial class MainWindow : Form
     }
     async Task<string> DownloadSpeed(int proxyPort,CancellationToken token)
     {
-        using var handler=new HttpClientHandler{UseProxy=true,Proxy=new WebProxy($"socks5://127.0.0.1:{proxyPort}"),AllowAutoRedirect=false};
+        using var handler=new SocketsHttpHandler{UseProxy=true,Proxy=new WebProxy($"socks5://127.0.0.1:{proxyPort}"),AllowAutoRedirect=false};
         // Identity encoding keeps the bytes counted equal to the bytes transferred.
         using var client=new HttpClient(handler);client.DefaultRequestHeaders.AcceptEncoding.ParseAdd("identity");
         // ResponseHeadersRead returns before the body arrives, so the body read is what gets

@@ -5,7 +5,7 @@ namespace NORRORIO.VPN;
 internal sealed partial class MainWindow : Form
 {
     private readonly VpnHealth health = new();
-    internal Func<IReadOnlyList<OtherVpn>> OtherVpnDiscovery = VpnSwitch.DiscoverActive;
+    internal Func<IReadOnlyList<OtherVpn>> OtherVpnDiscovery = VpnSwitch.Discover;
     private VpnAccountProfile[] accountProfiles = Array.Empty<VpnAccountProfile>();
     // Полный каталог без фильтра и без активной ссылки.
     private VpnAccountProfile[] serverCatalog = Array.Empty<VpnAccountProfile>();

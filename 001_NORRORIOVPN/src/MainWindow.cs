@@ -260,7 +260,7 @@ internal sealed partial class MainWindow : Form
         // Anything that bumps accountEpoch, such as ReleaseAccountSession, makes the checks below
         // this line bail out.
         var connectEpoch = ++accountEpoch;
-        Log(VpnEvent.ConnectRequested, automaticRequest ? VpnReason.Automatic : VpnReason.User);
+        Log(VpnEvent.ConnectRequested, automaticRequest ? VpnReason.AutoConnect : VpnReason.User);
         busy = true;connect.Enabled = servers.Enabled = false;accountWanted = true;status.Text = "ПОДКЛЮЧЕНИЕ";
         using var wait = new CancellationTokenSource();
         try

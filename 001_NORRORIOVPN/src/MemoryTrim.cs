@@ -12,7 +12,7 @@ internal static class MemoryTrim
         GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
         // Collect all managed generations before asking Windows for a smaller
         // working set; otherwise the same heap pages can be copied again.
-        GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, blocking: true, compacting: true);
+        GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, blocking: true, compacting: true);
         GC.WaitForPendingFinalizers();
         // The working set is emptied only when idle, since active code would fault its pages
         // straight back in.

@@ -203,7 +203,7 @@ internal sealed class SettingsWindow : Form
 		var title = Note("Обновление приложения");
 		title.Font = VpnTheme.Font(S(16), true);
 		title.ForeColor = VpnTheme.Ink;
-		var current = Note("Установлена 0.3.42");
+		var current = Note("Установлена 0.3.70");
 		var detailsLink = new System.Windows.Forms.LinkLabel
 		{
 			Text = "Подробности",
@@ -241,12 +241,12 @@ internal sealed class SettingsWindow : Form
 			{
 				// Messages that only repeat the installed version or the auto-update state are
 				// blanked, so the row collapses to zero height.
-				if (updateNote.Text == "Версия 0.3.42" || updateNote.Text == "Автообновление включено")
+				if (updateNote.Text == "Версия 0.3.70" || updateNote.Text == "Автообновление включено")
 					updateNote.Text = "";
-				else if (updateNote.Text == "Обновлено до 0.3.42")
+				else if (updateNote.Text == "Обновлено до 0.3.70")
 					updateNote.Text = "Обновление установлено.";
 				else if (updateNote.Text.StartsWith("Установлена последняя версия (", StringComparison.Ordinal))
-					updateNote.Text = "Версия 0.3.42 актуальна.";
+					updateNote.Text = "Версия 0.3.70 актуальна.";
 				else
 				{
 					// Only this exact sentence is rewritten. For example, "…установлена (1.2.3)."

@@ -21,7 +21,7 @@ internal sealed partial class NodeDnsRelay : IDisposable
     /// Upstream wraps the nullable tuple in a reference so Set can swap it atomically; a null
     /// target means the HTTPS fallback.
     /// </summary>
-    internal (string Address, int Port)? Target => Volatile.Read(in current).Value;
+    internal (string Address, int Port)? Target => Volatile.Read(ref current).Value;
 
     internal NodeDnsRelay(int healthPort, int ordinaryPort, (string Address, int Port)? target)
     {
@@ -40,6 +40,23 @@ internal sealed partial class NodeDnsRelay : IDisposable
 
     internal void Set((string Address, int Port)? target) =>
         Volatile.Write(ref current, new Upstream(target));
+
+    /// <summary>
+    /// Receives queries until the relay is disposed; each one is answered on its own task through
+    /// the upstream current at its arrival.
+    /// </summary>
+    private async Task Listen(CancellationToken stop)
+    {
+        while (!stop.IsCancellationRequested)
+        {
+            UdpReceiveResult message;
+            try { message = await listener.ReceiveAsync().ConfigureAwait(false); }
+            catch (ObjectDisposedException) { return; }
+            catch (SocketException) { continue; }
+            Interlocked.Increment(ref requests);
+            _ = Reply(message, Target, stop);
+        }
+    }
 
     private async Task Reply(UdpReceiveResult message, (string Address, int Port)? target, CancellationToken stop)
     {

@@ -139,7 +139,7 @@ internal static class Program
     {
         // Sends the trace request through the local SOCKS5 inbound on the given port, with an
         // 18-second timeout.
-        using var h=new HttpClientHandler{Proxy=new WebProxy($"socks5://127.0.0.1:{port}"),UseProxy=true};using var c=new HttpClient(h){Timeout=TimeSpan.FromSeconds(18)};return await c.GetStringAsync("https://www.cloudflare.com/cdn-cgi/trace");
+        using var h=new SocketsHttpHandler{Proxy=new WebProxy($"socks5://127.0.0.1:{port}"),UseProxy=true};using var c=new HttpClient(h){Timeout=TimeSpan.FromSeconds(18)};return await c.GetStringAsync("https://www.cloudflare.com/cdn-cgi/trace");
     }
     public static async Task<string> TraceSystem()
     {
@@ -182,13 +182,13 @@ internal static class Program
             // The firewall guard is taken from the config before the core starts and is installed
             // only after the core is running and state.json reports running.
             var guard = FirewallGuard.Take(node);
-            if (args.Length == 6) VpnSwitch.TakeOverAsync().GetAwaiter().GetResult(); else VpnSwitch.RequireUnoccupied(VpnSwitch.DiscoverActive);
+            if (args.Length == 6) VpnSwitch.TakeOverAsync().GetAwaiter().GetResult(); else VpnSwitch.RequireUnoccupied(VpnSwitch.Discover);
             Core.Start(node); File.WriteAllText(statePath, "{\"running\":true}"); FirewallGuard.Install(guard); MemoryTrim.Run(false);
             // A summary log entry is written every 300,000 ms, which is 5 minutes.
             long nextSummary = Environment.TickCount64 + 300_000;
             while (!parent.HasExited && !File.Exists(Path.Combine(control, "stop")))
             { WorkerCommand(control, configPath, Core.Start, Core.Stop); if (Environment.TickCount64 >= nextSummary) { VpnLog.Write(VpnEvent.WorkerSummary, VpnReason.None, null, null, null, null, null, VpnLogChannel.Worker); nextSummary = Environment.TickCount64 + 300_000; } Thread.Sleep(200); }
-            VpnLog.Write(VpnEvent.WorkerStopped, parent.HasExited ? VpnReason.ParentGone : VpnReason.StopRequested, null, null, null, null, null, VpnLogChannel.Worker);
+            VpnLog.Write(VpnEvent.WorkerStopped, parent.HasExited ? VpnReason.ParentExited : VpnReason.StopRequested, null, null, null, null, null, VpnLogChannel.Worker);
             string stopFile = Path.Combine(control, "stop");
             // The guard is removed only on a requested stop while the parent still exists and the
             // stop file does not say "keep". If the parent has exited, the guard is left

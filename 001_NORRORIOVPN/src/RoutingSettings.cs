@@ -16,6 +16,8 @@ using System.Text.RegularExpressions;
 
 namespace NORRORIO.VPN;
 
+internal sealed record RouteRule(string Kind, string Value, string Action);
+
 /// <summary>
 /// Mode must be one of three strings and Rules may be null; Checked enforces both and fills Rules
 /// with normalized copies.

@@ -76,10 +76,9 @@ static class SystemRouteHealth
                 // address comparable with a reference of that family.
                 if (family is not null)
                 {
-                    var addresses = await Dns.GetHostAddressesAsync(
-                        context.DnsEndPoint.Host,
-                        family.Value,
-                        token);
+                    var addresses = (await Dns.GetHostAddressesAsync(
+                        context.DnsEndPoint.Host))
+                        .Where(a => a.AddressFamily == family.Value).ToArray();
                     await socket.ConnectAsync(
                         addresses,
                         context.DnsEndPoint.Port,
@@ -118,10 +117,10 @@ static class SystemRouteHealth
                 Timeout = TimeSpan.FromSeconds(8),
                 MaxResponseContentBufferSize = 8192
             };
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("NORRORIO-VPN/0.3.42");
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("NORRORIO-VPN/0.3.70");
             var lines = (await client.GetStringAsync(
                                          $"https://{host}/cdn-cgi/trace"))
-                .Split('\n', StringSplitOptions.TrimEntries);
+                .Split('\n').Select(line => line.Trim()).ToArray();
             var address = lines.FirstOrDefault(
                 line => line.StartsWith("ip=", StringComparison.Ordinal));
             var rawAddress = address?[3..];
@@ -217,7 +216,7 @@ static class SystemRouteHealth
                 if (first.AddressFamily != second.AddressFamily) continue;
                 return new RouteEvidence(
                     first.Equals(second)
-                        ? RouteReadiness.Ready
+                        ? RouteReadiness.Verified
                         : RouteReadiness.Failed,
                     reference.Country);
             }

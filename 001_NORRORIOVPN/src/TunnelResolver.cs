@@ -57,3 +57,36 @@ static partial class TunnelResolver
         response.AsSpan(12, query.Length - 12).SequenceEqual(
             query.AsSpan(12));
 }
+
+static partial class TunnelResolver
+{
+    private static CancellationTokenSource pending = new();
+
+    /// <summary>
+    /// Sends one query to the resolver over DNS-over-TCP through the core's SOCKS5 inbound and
+    /// returns the raw reply, or null when the exchange fails.
+    /// </summary>
+    internal static async Task<byte[]?> Exchange(int socksPort, (string Address, int Port) resolver, byte[] query, CancellationToken token)
+    {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, Volatile.Read(ref pending).Token);
+        try
+        {
+            using var stream = await Socks5.Connect(socksPort, resolver.Address, resolver.Port, linked.Token).ConfigureAwait(false);
+            using var abort = linked.Token.Register(stream.Dispose);
+            var frame = new byte[query.Length + 2];
+            BinaryPrimitives.WriteUInt16BigEndian(frame, (ushort)query.Length);
+            query.CopyTo(frame, 2);
+            await stream.WriteAsync(frame, 0, frame.Length, linked.Token).ConfigureAwait(false);
+            await stream.ReadExactlyAsync(frame, 0, 2, linked.Token).ConfigureAwait(false);
+            var answer = new byte[BinaryPrimitives.ReadUInt16BigEndian(frame)];
+            await stream.ReadExactlyAsync(answer, 0, answer.Length, linked.Token).ConfigureAwait(false);
+            return answer;
+        }
+        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException) { return null; }
+    }
+
+    /// <summary>
+    /// Abandons every exchange still in flight.
+    /// </summary>
+    internal static void Reset() => Interlocked.Exchange(ref pending, new CancellationTokenSource()).Cancel();
+}

@@ -234,7 +234,7 @@ internal sealed class RoutingEditor : Form
         var kind = new VpnComboBox { RenderScale = scale, Font = VpnTheme.Font(S(14)), Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList }; kind.Items.AddRange(["Сайт (домен)", "IP-адрес / подсеть", "Приложение Windows"]); kind.SelectedIndex = existing?.Kind switch { "ip" => 1, "process" => 2, _ => 0 };
         // The domain: prefix is hidden and full: is shown as "=", the same display used in the
         // list.
-        var input = new TextBox { AutoSize = false, Height = S(44), Font = VpnTheme.Font(S(14)), PlaceholderText = "Например: example.com", Dock = DockStyle.Top, Text = existing?.Value.Replace("domain:", "").Replace("full:", "=") ?? "", BackColor = VpnTheme.Surface, ForeColor = VpnTheme.Ink };
+        var input = new TextBox { AutoSize = false, Height = S(44), Font = VpnTheme.Font(S(14)), Dock = DockStyle.Top, Text = existing?.Value.Replace("domain:", "").Replace("full:", "=") ?? "", BackColor = VpnTheme.Surface, ForeColor = VpnTheme.Ink };
         VpnButton choose = Button("ВЫБРАТЬ ПРИЛОЖЕНИЕ", () => { using var d = new OpenFileDialog { Filter = "Приложения Windows (*.exe)|*.exe", CheckFileExists = true }; if (d.ShowDialog(dialog) == DialogResult.OK) { kind.SelectedIndex = 2; input.Text = d.FileName; } }); choose.Dock = DockStyle.Top; choose.Height = S(50);
         var help = new Label { Dock = DockStyle.Top, Height = S(150), ForeColor = VpnTheme.Muted, Text = (action == "proxy" ? "Будет работать через VPN." : "Будет работать напрямую, без VPN.") + "\nexample.com (с поддоменами), 192.0.2.0/24 или EXE." };
         VpnButton save = Button("ДОБАВИТЬ", () =>

@@ -9,5 +9,6 @@ internal enum VpnEvent {
     TunnelAttempt, TunnelReady, TunnelFailed, Disconnect, RecoveryStarted, RecoveryResult,
     LeaseSummary, LeaseFailed, LeaseExpired, NetworkChanged,
     LoginStarted, LoginResult, WorkerStarted, WorkerStopped, WorkerPaused, WorkerReload,
-    WorkerFailed, WorkerSummary, TunnelAbsent, GuardRaised, GuardDropped
+    WorkerFailed, WorkerSummary, TunnelAbsent, GuardRaised, GuardDropped,
+    GuardFailed, PresentationChanged
 }

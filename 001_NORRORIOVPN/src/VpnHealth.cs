@@ -62,7 +62,7 @@ internal sealed class VpnHealth
             {
                 // Redirects are not followed, so only a direct success status counts. Exceptions
                 // from one endpoint are swallowed and the next endpoint is tried.
-                using var handler = new HttpClientHandler {
+                using var handler = new SocketsHttpHandler {
                     Proxy = new WebProxy($"socks5://127.0.0.1:{port}"),
                     UseProxy = true, AllowAutoRedirect = false
                 };

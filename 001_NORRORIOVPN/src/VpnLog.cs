@@ -17,9 +17,6 @@ using System.Threading;
 
 namespace NORRORIO.VPN;
 
-internal enum VpnReason { None, OperatorStart, OperatorStop, Unavailable, TokenRejected,
-    Offline, TransportFailed, LeaseRefreshFailed, LeaseExpired, LeaseRelease, Replaced }
-
 internal static class VpnLog
 {
     internal const int MaxBytes = 262144, Archives = 3;
@@ -60,13 +57,11 @@ internal static class VpnLog
             // text never reaches the file.
             var safeNode = node == null ? null : Regex.IsMatch(node, "^[a-z0-9][a-z0-9-]{0,31}$")
                 ? node : "other";
-            // The HttpRequestError name is kept only for defined enum values.
-            var reasonText = error is HttpRequestException hr &&
-                Enum.IsDefined(hr.HttpRequestError) ? hr.HttpRequestError.ToString() : null;
-            // The account exception's status is used first, then the HTTP status code; values
-            // outside 100 to 599 are dropped in the record.
-            var status = (error as VpnAccountException)?.Status ??
-                (int?)(error as HttpRequestException)?.StatusCode;
+            // net48's HttpRequestException carries no error kind or status code, so only the
+            // account exception's status is recorded.
+            string? reasonText = null;
+            // Values outside 100 to 599 are dropped in the record.
+            var status = (error as VpnAccountException)?.Status;
             // Lease seconds and profile counts are clamped, so a 300-second lease is written as
             // 180, and null fields are omitted by the serializer options.
             var record = new {

@@ -2,10 +2,11 @@ using System.Text.Json;
 namespace NORRORIO.VPN;
 internal sealed record VpnPreferences(bool Automatic = true, bool WholePc = true,
     bool StartWithWindows = false, bool AutoConnect = false, int SelectedServer = 0, bool LocalDirect = true,
-    bool? AutoUpdate = null, bool AdBlock = false)
+    bool? AutoUpdate = null, bool AdBlock = false, string? SelectedLocation = null)
 {
     internal static string? DirectoryOverride;
-    static string FilePath => Path.Combine(DirectoryOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORRORIO", "VPN"), "preferences.json");
+    internal static string DirectoryPath => DirectoryOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORRORIO", "VPN");
+    static string FilePath => Path.Combine(DirectoryPath, "preferences.json");
     /// <summary>
     /// A missing, unreadable or malformed file gives default preferences.
     /// </summary>

@@ -9,7 +9,8 @@ internal enum VpnReason {
     NetworkResume, None, User, AutoConnect, AccountSwitch, Logout, Update, AppExit,
     Retry, ProfileChanged, ExitProbeFailed, WorkerExited, TunnelInactive,
     AccessDenied, LeaseExpired, NoProfiles, AllProfilesFailed, Success,
-    Cancelled, ParentExited, StopRequested, RouteUnverified
+    Cancelled, ParentExited, StopRequested, RouteUnverified,
+    FirewallRefused, TunnelFailure, LoginFailed
 }
 
 internal enum RouteReadiness { Verified, Unverified, Failed }

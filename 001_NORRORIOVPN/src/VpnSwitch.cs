@@ -18,6 +18,10 @@ internal sealed record OtherVpn(
     public bool Supported => Action == "adguard-disconnect" || Handle != 0;
 }
 
+internal class VpnSwitchException(string message) : Exception(message);
+
+internal sealed class OtherVpnActiveException() : VpnSwitchException("Активен другой VPN.");
+
 internal static class VpnSwitch {
     /// <summary>
     /// The field layout and Pack = 4 must stay in step with the native structure; Marshal.SizeOf of
@@ -152,6 +156,13 @@ internal static class VpnSwitch {
         }
 
         return found;
+    }
+
+    /// <summary>
+    /// Any VPN found stops the start; a failed discovery stays a VpnSwitchException.
+    /// </summary>
+    internal static void RequireUnoccupied(Func<IReadOnlyList<OtherVpn>> discover) {
+        if (discover().Count > 0) throw new OtherVpnActiveException();
     }
 
     private static Task Disconnect(OtherVpn vpn) {

@@ -190,7 +190,7 @@ internal static class VpnTelemetry
 		if (state.Queue.Count == 0 || now < state.RetryAt) return;
 		var selected = state.Queue.Take(BatchLimit).ToArray();
 		var nodes = selected.Select(e => e.DeepClone()).ToArray();
-		string body = new JsonObject { ["schema"] = 1, ["stream_id"] = state.Stream, ["platform"] = "windows", ["app_version"] = "0.3.42", ["events"] = new JsonArray(nodes) }.ToJsonString();
+		string body = new JsonObject { ["schema"] = 1, ["stream_id"] = state.Stream, ["platform"] = "windows", ["app_version"] = "0.3.70", ["events"] = new JsonArray(nodes) }.ToJsonString();
 		// An oversized batch is not sent and the queue is left as it is.
 		if (Encoding.UTF8.GetByteCount(body) > 32 * 1024) return;
 		// Failure count and retry time are written before the request is sent, so a crash or hang
@@ -202,9 +202,9 @@ internal static class VpnTelemetry
 		req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 		using var res = await (TestClient ?? Http).SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancel);
 		// The Retry-After delta or date is honored, defaulting to 60 s and clamped to 15–3600 s.
-		if (res.StatusCode == System.Net.HttpStatusCode.TooManyRequests) { state.RetryAt = now + (long)Math.Clamp(res.Headers.RetryAfter?.Delta?.TotalSeconds ?? ((res.Headers.RetryAfter?.Date) is { } date ? (date - DateTimeOffset.UtcNow).TotalSeconds : 60), 15, 3600); Save(file, state); return; }
+		if (res.StatusCode == (System.Net.HttpStatusCode)429) { state.RetryAt = now + (long)Math.Clamp(res.Headers.RetryAfter?.Delta?.TotalSeconds ?? ((res.Headers.RetryAfter?.Date) is { } date ? (date - DateTimeOffset.UtcNow).TotalSeconds : 60), 15, 3600); Save(file, state); return; }
 		if (!res.IsSuccessStatusCode) return;
-		await using var responseStream = await res.Content.ReadAsStreamAsync(cancel);
+		using var responseStream = await res.Content.ReadAsStreamAsync(cancel);
 		using var copy = new MemoryStream();
 		byte[] buffer = new byte[1024];
 		int count;

@@ -32,6 +32,33 @@ internal static class WindowsUpdateDelta {
         return File.Exists(archive) ? archive : null;
     }
 
+    /// <summary>
+    /// Fetches the patch from the cached archive's digest to this release, next to the release
+    /// archive, and rebuilds targetZip from it. False, with nothing left at targetZip, sends the
+    /// caller to the full download; only the caller's cancellation passes through.
+    /// </summary>
+    internal static async Task<bool> TryPrepare(VpnRelease release, string? cachedArchive, string targetZip,
+        Func<string, Stream, long, CancellationToken, Task> transfer, Action<string> status, CancellationToken cancellation) {
+        if (cachedArchive is null) return false;
+        var patchPath = targetZip + ".delta";
+        try {
+            var url = release.Url[..^".zip".Length] + "-" + VpnRelease.Hash(cachedArchive) + ".delta";
+            status($"Скачиваем изменения {release.Version}…");
+            using (var patch = new FileStream(patchPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                await transfer(url, patch, DownloadLimit(release.Size), cancellation);
+            using (var baseline = File.OpenRead(cachedArchive))
+            using (var patch = File.OpenRead(patchPath))
+            using (var output = new FileStream(targetZip, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                await Reconstruct(baseline, patch, output, release.Size, cancellation);
+            return true;
+        } catch (Exception) when (!cancellation.IsCancellationRequested) {
+            try { File.Delete(targetZip); } catch { }
+            return false;
+        } finally {
+            try { File.Delete(patchPath); } catch { }
+        }
+    }
+
     internal static async Task Reconstruct(Stream baseline, Stream patch, Stream output, long targetSize,
         CancellationToken cancellation) {
         using var reader = new BinaryReader(patch, System.Text.Encoding.UTF8, true);
