@@ -16,8 +16,8 @@ internal static class AppWindow {
     private static string NameForUser() {
         using var identity = WindowsIdentity.GetCurrent();
         // The Global prefix makes the name visible across sessions, and the SID suffix keeps users
-        // apart, so one user's copy never blocks another's.
-        return "Global\\NORRORIO.VPN." + identity.User!.Value;
+        // apart, so one user's copy never blocks another's. Mono has no SIDs; its user name does.
+        return "Global\\NORRORIO.VPN." + (Type.GetType("Mono.Runtime") == null ? identity.User!.Value : identity.Name);
     }
 
     /// <summary>

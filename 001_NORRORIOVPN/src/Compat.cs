@@ -212,3 +212,12 @@ internal sealed class SocketsHttpHandler : HttpClientHandler
         base.Dispose(disposing);
     }
 }
+
+internal static class ApplicationConfiguration
+{
+    internal static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

@@ -35,9 +35,9 @@ sealed partial class MainWindow : Form
             try{
                 var route=await CheckActiveRoute(healthPort);
                 if(!Current())return;
-                // The new target is committed to appliedDns only after a Secure route check;
+                // The new target is committed to appliedDns only after a verified route check;
                 // otherwise the previous target is restored and nextExitCheck is cleared.
-                if(route.State==RouteState.Secure){appliedDns=target;ShowRouteEvidence(route);}
+                if(route.State==RouteReadiness.Verified){appliedDns=target;ShowRouteEvidence(route);}
                 else{relay.Set(previous);nextExitCheck=0;}
             }catch{if(Current()){relay.Set(previous);nextExitCheck=0;}}
             // This is true only on the UI thread, while active, with the same account epoch and

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 
 namespace NORRORIO.VPN;
@@ -41,11 +42,11 @@ internal sealed partial class MainWindow : Form
         bool deferConnectOnStart = false)
     {
         presentationPreview = uiPreview;
-        renderScale = uiPreview ? previewScale : DeviceDpi / 96f;
+        renderScale = uiPreview ? previewScale : VpnTheme.Dpi(this) / 96f;
         resumeExistingOnLaunch = connectOnStart == true;
         if (!uiPreview) ShellIdentity.Register();
         AutoScaleMode = AutoScaleMode.Dpi;
-        AutoScaleDimensions = new SizeF(DeviceDpi, DeviceDpi);
+        AutoScaleDimensions = new SizeF(VpnTheme.Dpi(this), VpnTheme.Dpi(this));
         Text = "NORRORIO VPN";
         ClientSize = new Size(S(440), S(650));
         BackColor = background;
@@ -106,23 +107,34 @@ internal sealed partial class MainWindow : Form
         speed.RenderScale = uiPreview ? renderScale : 0f;
         speed.Quiet = true;
         serverCard.Controls.Add(speed);
-        speed.Click += async (_, _) => await ProbeServers();
+        speed.Click += async (_, _) => await CheckDownloadSpeed();
         monitor.Tick += ObserveConnection;
         Disposed += (_, _) => TunnelResolver.Reset();
-        servers.DropDown += OpenServerGroups;
-        servers.DropDownClosed += async (_, _) =>
+        // Every second: the blocklist, a worker that exited while connected, and the time online.
+        void ObserveConnection(object? sender, EventArgs e)
         {
-            if (serverMenuOpen)
+            BlockedSites.RefreshIfDue(active ? port : 0);
+            if (active && worker is { HasExited: true } && !busy)
             {
-                serverMenuClosing = true;
-                try { BeginInvoke(() => CommitServerChoice()); }
-                catch (InvalidOperationException exception)
-                {
-                    VpnLog.Failure("server_choice", exception,
-                        "значение сервера не было записано из-за конкурентного закрытия.",
-                        eventName: VpnEvent.SettingsApplied, channel: VpnLogChannel.Client);
-                }
+                VpnLog.Write(VpnEvent.TunnelAbsent, VpnReason.WorkerExited);
+                _ = RecoverAccountTunnel(VpnReason.WorkerExited);
+                return;
             }
+            RefreshConnectedDuration(elapsed);
+        }
+        // While the list is open, or until the close has been handled, nothing rebuilds it.
+        servers.DropDown += (_, _) => serverMenuOpen = true;
+        servers.DropDownClosed += (_, _) =>
+        {
+            serverMenuOpen = false;
+            serverMenuClosing = true;
+            BeginInvoke(new Action(async () =>
+            {
+                if (IsDisposed || serverMenuOpen) return;
+                serverMenuClosing = false;
+                RefreshServers(selectedServerIndex);
+                if (!uiPreview) await MeasureServerList();
+            }));
         };
         servers.SelectionChangeCommitted += async (_, _) => await CommitServerChoice();
 
@@ -136,27 +148,7 @@ internal sealed partial class MainWindow : Form
             AccessibleName = "Выйти из аккаунта NORRORIO",
         };
         credentials.Controls.Add(forget);
-        forget.LinkClicked += async (_, _) =>
-        {
-            try { await StopAccountProfile(); }
-            catch (Exception exception)
-            { VpnLog.Failure("account_read", exception, eventName: VpnEvent.SettingsApplied); }
-            try
-            {
-                await Session.CheckedSession(AccountSession.Uri, HttpMethod.Post, path: null,
-                    headerHandle: null, userIntent: true);
-            }
-            catch (Exception exception)
-            { VpnLog.Failure("session_apply", exception, eventName: VpnEvent.SettingsApplied); }
-            forgetRelaySecret = false;
-            AccountSession.StartOver();
-            VpnPreferences.ForgetRelaySecret(VpnPreferences.Read());
-            CommitBuiltInServers(Array.Empty<VpnAccountProfile>());
-            relayOrigins = null;
-            SetActiveProfile(null);
-            RefreshAccountLabel(Array.Empty<VpnAccountProfile>());
-            ShowPage(2);
-        };
+        forget.LinkClicked += (_, _) => { if (!uiPreview) LogoutAccount(); };
         Style(connect, true);
         connect.Click += async (_, _) => await RequestConnection();
         connection.Controls.Add(connect);
@@ -181,6 +173,21 @@ internal sealed partial class MainWindow : Form
         };
         routes.Controls.Add(exceptions);
         exceptions.Click += (_, _) => SwitchExceptionMode();
+        void SwitchExceptionMode()
+        {
+            if (uiPreview) return;
+            try
+            {
+                using var settingsForm = new SettingsWindow(VpnPreferences.Read(), active, 0, false);
+                settingsForm.AutoConnectDisabled += CancelAutomaticStart;
+                settingsForm.ShowDialog(this);
+            }
+            catch
+            {
+                MessageBox.Show(this,
+                    "Не удалось прочитать правила. Сохранённый файл routing-settings.json требует восстановления.", Text);
+            }
+        }
 
         var keyLabel = L("", 14, true);
         keyLabel.ForeColor = ink;
@@ -191,99 +198,7 @@ internal sealed partial class MainWindow : Form
         connection.Controls.Add(keyNote);
         var import = new VpnButton { Text = "Войти через кабинет NORRORIO", DrawArrow = true };
         Style(import);
-        import.Click += async (_, _) =>
-        {
-            if (!guestAccess && !AccountSession.Uri.IsAbsoluteUri)
-            {
-                ShowPage(2);
-                return;
-            }
-            if (active || activation is not null || busy)
-                Disconnect(false, VpnReason.ProfileSwitch, false);
-            WarnRunningSwitch(active);
-            VpnLog.Write(new VpnLogRecord(VpnEvent.SubscriptionImport, VpnReason.ProfileIsolation,
-                "pc-relay-auth", null, null, null, null, VpnLogChannel.Relay));
-            using var wait = BeginProfileWait();
-            LogProfileWait("net_check_begin",
-                $"начало проверки сетевого доступа NORRORIO: {health.Detail ?? health.Value.ToString()}.");
-            if (!await health.Confirmed(wait.Token))
-            {
-                if (wait.Token.IsCancellationRequested)
-                {
-                    LogProfileWait("net_check_cancel", "закрыто аккаунт NORRORIO во время проверки сетевого доступа.");
-                    return;
-                }
-                guestAccess = false;
-                AccountSession.StartOver();
-                RefreshAccountLabel(null);
-                profileWait?.Cancel();
-                CommitBuiltInServers(Array.Empty<VpnAccountProfile>());
-                relayOrigins = null;
-                activeProfileId = null;
-                accountWanted = false;
-                ClearResume();
-                MessageBox.Show(this,
-                    "Сначала настройте сеть этого ПК: VPN заработает после успешной проверки.",
-                    "NORRORIO VPN",
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                LogProfileWait("net_check_fail",
-                    "кабинет NORRORIO отказал во время проверки сетевого доступа.");
-                ShowPage(2);
-                return;
-            }
-            guestAccess = true;
-            if (!guestResync)
-            {
-                guestResync = true;
-                var http = LinkServers.CreateClient();
-                try
-                {
-                    await AccountCookies.SynchronizeAsync(http, resyncRelay: true, wait.Token);
-                    var refreshed = LinkServers.Load(AccountSession.Uri);
-                    if (refreshed.Length == 0)
-                        throw new InvalidOperationException("Кабинет не выдал активных серверов подключения.");
-                    CommitBuiltInServers(refreshed);
-                    relayOrigins = null;
-                }
-                catch (OperationCanceledException)
-                {
-                    LogProfileWait("session_verify_cancel",
-                        "отмена ожидания сессии NORRORIO; настройки не менялись.");
-                    return;
-                }
-                catch (Exception exception)
-                {
-                    ResetBenignLease(exception, "session_verify",
-                        "не удалось подтвердить свежую сессию NORRORIO; ссылки обновятся после успешной проверки.",
-                        eventName: VpnEvent.SettingsApplied, channel: VpnLogChannel.Relay);
-                }
-                finally { http.Dispose(); guestResync = false; }
-            }
-            VpnLog.Code(LogCode.ClientSessionConfirmed);
-            ShowPage(2);
-            var confirmed = await health.Confirmed(wait.Token);
-            LogProfileWait("session_verify_check", $"проверка свежей сессии NORRORIO: confirmed={confirmed}.");
-            if (!confirmed)
-            {
-                if (wait.Token.IsCancellationRequested)
-                {
-                    LogProfileWait("session_verify_cancel", "закрыто аккаунт NORRORIO во время проверки свежей сессии.");
-                    return;
-                }
-                guestAccess = false;
-                AccountSession.StartOver();
-                MessageBox.Show(this,
-                    "Страница NORRORIO составлена, но сервер её не принял. Настройки Wi‑Fi и DNS не менялись.",
-                    "NORRORIO VPN", MessageBoxButtons.OK,
-                    MessageBoxIcon.Warning);
-                RefreshAccountLabel(null);
-                connect.Enabled = true;
-                accountWanted = false;
-                ClearResume();
-                LogProfileWait("session_verify_fail", VpnEvent.SessionVerification(false));
-                ShowPage(2);
-            }
-        };
+        import.Click += async (_, _) => { if (!uiPreview) await LoginAccount(); };
         void refresh(object? _, EventArgs __) { try { RefreshAccountLabel(null); } catch { } }
         connection.Controls.Add(import);
         accountLabel = keyLabel;
@@ -306,6 +221,10 @@ internal sealed partial class MainWindow : Form
         };
         credentials.Controls.Add(bot);
         bot.LinkClicked += (_, _) => OpenCabinet();
+        void OpenCabinet()
+        {
+            if (!uiPreview) Process.Start(new ProcessStartInfo("https://cabinet.example") { UseShellExecute = true });
+        }
 
         var update = new VpnButton
         {
@@ -327,10 +246,10 @@ internal sealed partial class MainWindow : Form
         canvas.Controls.Add(autoUpdate);
         var nextAutoCheck = DateTime.UtcNow.AddSeconds(45);
         var updateRoot = VpnUpdater.Root;
-        UpdateOperation? updateOperation = null;
+        // Identity of the running update, compared by reference; null when idle.
+        object? updateOperation = null;
         CancellationTokenSource? updateCancellation = null;
         string? stagedUpdate = null;
-        long updateBegan = 0;
         if (!uiPreview)
         {
             AutoUpdate.Started(updateRoot);
@@ -345,6 +264,167 @@ internal sealed partial class MainWindow : Form
             monitor.Tick += PollUpdate;
         }
         update.Click += async (_, _) => await CheckForUpdate();
+        void SetUpdateAction(string text)
+        {
+            update.Primary = text == "Перезапустить";
+            update.Text = text;
+            update.AccessibleName = text switch
+            {
+                "Обновить" => "Обновить NORRORIO VPN",
+                "Отменить" => "Отменить обновление",
+                "Перезапустить" => "Перезапустить NORRORIO VPN",
+                _ => text,
+            };
+        }
+        // A prepared release always offers a restart; otherwise a failure offers a retry.
+        void ShowUpdateResult(string line, bool failed = false)
+        {
+            stagedUpdate = VpnUpdater.Prepared(updateRoot) is { } prepared ? VpnUpdater.PreparedLine(prepared) : null;
+            SetUpdateAction(stagedUpdate != null ? "Перезапустить" : failed ? "Повторить" : "Обновить");
+            updateNote.Text = stagedUpdate != null && !failed ? stagedUpdate : line;
+        }
+        void UpdateDecision(object? sender, EventArgs e)
+        {
+            try { AutoUpdate.Set(updateRoot, autoUpdate.Checked); }
+            catch { }
+            if (updateOperation == null) ShowUpdateResult(AutoUpdate.Line(updateRoot, VpnPreferences.Read()));
+            nextAutoCheck = DateTime.UtcNow.AddSeconds(2);
+        }
+        async void PollUpdate(object? sender, EventArgs e)
+        {
+            if (updateOperation != null || stagedUpdate != null || busy || DateTime.UtcNow < nextAutoCheck) return;
+            if (!autoUpdate.Checked)
+            {
+                nextAutoCheck = DateTime.UtcNow.AddMinutes(1);
+                return;
+            }
+            nextAutoCheck = DateTime.UtcNow + AutoUpdate.Every;
+            await CheckForUpdate(true);
+        }
+        // A press during a run cancels it. A prepared release is started in place of this
+        // window; otherwise the feed is checked and a newer release prepared.
+        async Task CheckForUpdate(bool automaticPass = false)
+        {
+            if (updateOperation != null)
+            {
+                updateCancellation?.Cancel();
+                return;
+            }
+            var operation = new object();
+            updateOperation = operation;
+            updateCancellation?.Dispose();
+            updateCancellation = new CancellationTokenSource();
+            var token = updateCancellation.Token;
+            // Reports of a replaced or cancelled run are dropped.
+            void Progress(string message)
+            {
+                if (IsDisposed || !IsHandleCreated) return;
+                BeginInvoke(new Action(() =>
+                {
+                    if (updateOperation == operation && !token.IsCancellationRequested) updateNote.Text = message;
+                }));
+            }
+            try
+            {
+                if (stagedUpdate != null)
+                {
+                    update.Enabled = false;
+                    await RunRestart(Progress);
+                    return;
+                }
+                SetUpdateAction("Отменить");
+                updateNote.Text = "Проверяем обновления";
+                var line = await Task.Run(() => automaticPass
+                    ? AutoUpdate.Check(updateRoot, uiPreview, Progress, token)
+                    : VpnUpdater.Upgrade(updateRoot, uiPreview, Progress, null, false, false, null, token));
+                if (updateOperation == operation)
+                    ShowUpdateResult(line, automaticPass && AutoUpdate.Read(updateRoot)?.State is "error" or "failed");
+            }
+            catch (OperationCanceledException)
+            {
+                if (updateOperation == operation) ShowUpdateResult("Обновление отменено");
+            }
+            catch (Exception exception)
+            {
+                if (updateOperation == operation) ShowUpdateResult("Не удалось проверить — " + AutoUpdate.Reason(exception), true);
+            }
+            finally
+            {
+                if (updateOperation == operation)
+                {
+                    updateOperation = null;
+                    updateCancellation?.Dispose();
+                    updateCancellation = null;
+                }
+                if (!IsDisposed) update.Enabled = true;
+            }
+        }
+        // The VPN is stopped and the instance yielded before the new version starts; if it
+        // does not start, this window takes the instance back and reconnects.
+        async Task RunRestart(Action<string> progress)
+        {
+            AppWindow.Lease? handoff = null;
+            bool switching = false, reconnect = false, yielded = false;
+            Task<bool> ReleaseForRestart()
+            {
+                var released = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                BeginInvoke(new Action(() =>
+                {
+                    try
+                    {
+                        if (busy) throw new InvalidOperationException("vpn_busy");
+                        if (AppInstance != null)
+                            handoff = AppWindow.ReserveLaunch() ?? throw new IOException("launch_in_progress");
+                        switching = true;
+                        busy = true;
+                        var transition = active || accountWanted || resumePending;
+                        if (transition || worker != null)
+                        {
+                            Disconnect(true, VpnReason.Update, true);
+                            if (workerStopUnconfirmed || worker is { HasExited: false })
+                                throw new InvalidOperationException("vpn_stop_unconfirmed");
+                            reconnect = transition;
+                        }
+                        connect.Enabled = servers.Enabled = wholePc.Enabled = false;
+                        if (AppInstance != null)
+                        {
+                            if (tray != null) tray.Visible = false;
+                            Hide();
+                            AppInstance.Dispose();
+                            yielded = true;
+                        }
+                        released.SetResult(reconnect);
+                    }
+                    catch (Exception exception) { released.SetException(exception); }
+                }));
+                return released.Task;
+            }
+            try
+            {
+                if (await Task.Run(() => VpnUpdater.RestartPrepared(updateRoot, uiPreview, progress, ReleaseForRestart)))
+                {
+                    ExitApplication();
+                    return;
+                }
+                ShowUpdateResult(AutoUpdate.Line(updateRoot, VpnPreferences.Read()));
+            }
+            catch (Exception exception)
+            {
+                ShowUpdateResult("Не удалось завершить обновление — " + AutoUpdate.Reason(exception), true);
+            }
+            finally { handoff?.Dispose(); }
+            if (yielded && AppInstance.TryAcquire())
+            {
+                if (tray != null) tray.Visible = true;
+                RestoreWindow();
+            }
+            if (!switching) return;
+            busy = false;
+            connect.Enabled = true;
+            servers.Enabled = !VpnAccount.IsGuest(VpnAccount.Effective());
+            wholePc.Enabled = !active;
+            if (reconnect) await Toggle(true);
+        }
         var licenses = new LinkLabel
         {
             Text = "Компоненты и лицензии", AutoSize = false,
@@ -379,6 +459,158 @@ internal sealed partial class MainWindow : Form
             foreach (var fitted in fittedFonts) fitted.Dispose();
             fittedFonts.Clear();
         };
+        int Scaled(int value) => (int)Math.Round(value * layoutScale);
+        // Fonts are rebuilt only for a new scale, and the new ones are set before the old ones go.
+        void ApplyScale(float scale)
+        {
+            layoutScale = scale;
+            if (appliedScale == scale) return;
+            appliedScale = scale;
+            var previous = fittedFonts.ToArray();
+            fittedFonts.Clear();
+            foreach (var (owner, size, bold) in scalableFonts)
+            {
+                var font = VpnTheme.Font(Math.Max(1, Scaled(size)), bold, GraphicsUnit.Pixel);
+                owner.Font = font;
+                fittedFonts.Add(font);
+            }
+            foreach (var font in previous) font.Dispose();
+            header.RenderScale = connection.RenderScale = serverCard.RenderScale = credentials.RenderScale = scale;
+            ((VpnButton)connect).RenderScale = speed.RenderScale = import.RenderScale = ((VpnComboBox)servers).RenderScale = scale;
+            servers.ItemHeight = Math.Max(1, Scaled(38));
+            navigation?.SetDisplayScale(scale);
+        }
+        const TextFormatFlags measureFlags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
+        int TextHeight(Label label, int available) =>
+            TextRenderer.MeasureText(label.Text, label.Font, new Size(available, int.MaxValue), measureFlags).Height + Scaled(2);
+        // Stacks the header and the cards at this width and returns the content height.
+        int LayoutPage(int pageWidth)
+        {
+            int margin = Scaled(14), gap = Scaled(10), pad = Scaled(12);
+            int width = Math.Max(pad * 2 + Scaled(24), pageWidth - margin * 2), x = margin, inner = width - pad * 2;
+            void PlaceLabel(Label label, int top, int minimum = 0) =>
+                label.SetBounds(pad, top, inner, Math.Max(Scaled(minimum), TextHeight(label, inner)));
+            // An empty label takes no room.
+            int PlaceOptional(Label label, int top)
+            {
+                label.Visible = label.Text.Length != 0;
+                if (label.Text.Length == 0)
+                {
+                    label.SetBounds(pad, top, inner, 0);
+                    return top;
+                }
+                PlaceLabel(label, top + Scaled(4));
+                return label.Bottom;
+            }
+            void PlaceButton(VpnButton button, int top, int minimum) =>
+                button.SetBounds(pad, top, inner, Math.Max(Scaled(minimum), button.ActionHeight(inner)));
+            header.SetBounds(x, margin, width, Scaled(56));
+            PlaceLabel(overline, pad, 18);
+            // The dot and the status text are centred together; the dot stays beside the first line.
+            int signalSize = Scaled(8), signalGap = Scaled(8);
+            int statusAvailable = Math.Max(1, inner - signalSize - signalGap);
+            int statusWidth = Math.Min(statusAvailable, TextRenderer.MeasureText(status.Text, status.Font,
+                new Size(statusAvailable, int.MaxValue), measureFlags).Width);
+            int statusX = pad + (inner - signalSize - signalGap - statusWidth) / 2;
+            int statusTop = overline.Bottom + Scaled(3);
+            status.SetBounds(statusX + signalSize + signalGap, statusTop, statusWidth,
+                Math.Max(Scaled(28), TextHeight(status, statusWidth)));
+            signal.SetBounds(statusX, statusTop + (Scaled(28) - signalSize) / 2, signalSize, signalSize);
+            int bottom = PlaceOptional(elapsed, status.Bottom);
+            bottom = PlaceOptional(explanation, bottom);
+            PlaceButton((VpnButton)connect, bottom + Scaled(8), 48);
+            bottom = guestAccess ? connect.Bottom : PlaceOptional(modeHint, connect.Bottom);
+            modeHint.Visible = !guestAccess && modeHint.Text.Length > 0;
+            // Guests sign in from the connection card; an account has its own card below.
+            if (guestAccess)
+            {
+                PlaceLabel(keyNote, bottom + Scaled(8));
+                PlaceButton(import, keyNote.Bottom + Scaled(8), 44);
+                bottom = import.Bottom;
+            }
+            connection.SetBounds(x, header.Bottom + gap, width, bottom + pad);
+
+            PlaceLabel(serverLabel, pad, 23);
+            var hasChoice = servers.Items.Count > 0 && links.Length != 0;
+            servers.Visible = hasChoice;
+            serverNote.Visible = !hasChoice || !guestAccess && (catalogueCached || !HasCountryChoice());
+            var serverBottom = serverLabel.Bottom;
+            if (serverNote.Visible)
+            {
+                serverNote.Text = guestAccess
+                    ? "Войдите в аккаунт NORRORIO для выбора страны. Гостевой сервер выбирается автоматически."
+                    : catalogueCached ? "Сохранённый список. Доступность проверим при подключении."
+                    : hasChoice ? "Выберите страну перед подключением."
+                    : catalogueLoading ? "Получаем список стран…"
+                    : catalogueFailed ? "Список стран недоступен. Нажмите «Подключить» для повтора."
+                    : "Сейчас нет доступных стран.";
+                PlaceLabel(serverNote, serverBottom + Scaled(8));
+                serverBottom = serverNote.Bottom;
+            }
+            if (hasChoice)
+            {
+                servers.SetBounds(pad, serverBottom + Scaled(8), inner, Scaled(36));
+                serverBottom = servers.Bottom;
+            }
+            PlaceButton(speed, serverBottom + Scaled(6), 34);
+            serverCard.SetBounds(x, connection.Bottom + gap, width, speed.Bottom + pad);
+
+            var end = serverCard.Bottom;
+            if (!guestAccess)
+            {
+                PlaceLabel(keyLabel, pad, 20);
+                PlaceLabel(keyNote, keyLabel.Bottom + Scaled(3));
+                PlaceButton(import, keyNote.Bottom + Scaled(8), 44);
+                var linkWidth = (inner - gap) / 2;
+                bot.SetBounds(pad, import.Bottom + Scaled(4), linkWidth, Scaled(34));
+                forget.SetBounds(pad + linkWidth + gap, bot.Top, inner - linkWidth - gap, bot.Height);
+                credentials.SetBounds(x, end + gap, width, bot.Bottom + pad / 2);
+                end = credentials.Bottom;
+            }
+            if (uiPreview && PreviewWorkArea == null) note.SetBounds(x, end + gap, width, Scaled(20));
+            return end + Scaled(10);
+        }
+        // Lays out the page; once the window may be fitted, picks the largest scale up to the
+        // DPI at which the page fits the work area and sizes the window to it.
+        void LayoutWindow()
+        {
+            if (layingOut || serverMenuOpen || serverMenuClosing) return;
+            layingOut = true;
+            try
+            {
+                if (!fitWindow)
+                {
+                    LayoutPage(canvas.ClientSize.Width);
+                    return;
+                }
+                var area = Screen.FromControl(this).WorkingArea;
+                var work = PreviewWorkArea ?? area.Size;
+                var maximumWidth = Math.Max(1, work.Width - (Width - ClientSize.Width));
+                var maximumHeight = Math.Max(1, work.Height - (Height - ClientSize.Height));
+                var fit = Math.Min(uiPreview ? renderScale : VpnTheme.Dpi(this) / 96f,
+                    Math.Min(maximumWidth / 440f, maximumHeight / 666f));
+                int width = ClientSize.Width, contentHeight = 0;
+                for (var attempt = 0; attempt < 4; attempt++)
+                {
+                    ApplyScale(fit);
+                    width = Math.Max(1, Math.Min(maximumWidth, Scaled(440)));
+                    contentHeight = LayoutPage(width) + (navigation?.Height ?? Scaled(78));
+                    if (contentHeight <= maximumHeight) break;
+                    fit *= Math.Max(1, maximumHeight - 4) / (float)contentHeight;
+                }
+                var height = Math.Min(maximumHeight, Math.Max(Scaled(guestAccess ? 560 : 650),
+                    Math.Max(contentHeight, initialFit ? 0 : ClientSize.Height)));
+                initialFit = false;
+                var client = new Size(width, height);
+                if (ClientSize != client) ClientSize = client;
+                if (!uiPreview)
+                {
+                    Left = Math.Clamp(Left, area.Left, Math.Max(area.Left, area.Right - Width));
+                    Top = Math.Clamp(Top, area.Top, Math.Max(area.Top, area.Bottom - Height));
+                }
+            }
+            finally { layingOut = false; }
+        }
 
         var pages = new Panel { Dock = DockStyle.Fill, BackColor = VpnTheme.Bg };
         Controls.Remove(canvas);
@@ -393,15 +625,101 @@ internal sealed partial class MainWindow : Form
         pages.BringToFront();
         Control? exceptionsPage = null;
         Control? settingsPage = null;
+        // Both pages are built on first use.
+        void ShowPage(int index)
+        {
+            canvas.Visible = index == 0;
+            exceptionsHost.Visible = index == 1;
+            settingsHost.Visible = index == 2;
+            if (index == 1 && (exceptionsPage == null || exceptionsPage.IsDisposed))
+            {
+                exceptionsPage = new RoutingEditor(uiPreview ? new RoutingSettings("norrorio", null) : RoutingSettings.Read(),
+                    uiPreview ? renderScale : 0, true)
+                {
+                    TopLevel = false, FormBorderStyle = FormBorderStyle.None,
+                    Dock = DockStyle.Fill, MinimumSize = Size.Empty,
+                };
+                exceptionsHost.Controls.Add(exceptionsPage);
+                exceptionsPage.Show();
+            }
+            if (index == 2 && (settingsPage == null || settingsPage.IsDisposed))
+            {
+                var page = new SettingsWindow(uiPreview ? new VpnPreferences(true, true, false, false, 0, true) : VpnPreferences.Read(),
+                    active, layoutScale, true, uiPreview)
+                {
+                    TopLevel = false, FormBorderStyle = FormBorderStyle.None,
+                    Dock = DockStyle.Fill, MinimumSize = Size.Empty,
+                };
+                page.AutoConnectDisabled += CancelAutomaticStart;
+                page.AttachFooter(autoUpdate, update, updateNote, licenses);
+                settingsHost.Controls.Add(page);
+                page.Show();
+                page.BringToFront();
+                settingsPage = page;
+            }
+            if (index == 1) exceptionsHost.BringToFront();
+            if (index == 2) settingsHost.BringToFront();
+            if (index == 0) canvas.BringToFront();
+        }
         foreach (var moved in new Control[] { autoUpdate, update, updateNote, licenses })
             moved.Parent?.Controls.Remove(moved);
         navigation.Changed += ShowPage;
         routes.Visible = false;
+        // The status text sets the tone, the action button, the hints and where sign-in sits.
+        void RefreshPresentation()
+        {
+            RefreshSpeedAction();
+            if (serverMenuOpen || serverMenuClosing) return;
+            var state = status.Text;
+            var success = RouteVerified && state != "ПРОВЕРЯЕМ СВЯЗЬ";
+            var tone = state.StartsWith("НЕ УДАЛОСЬ") || state.StartsWith("ДОСТУП ПРИОСТАНОВЛЕН") ? VpnTheme.Error
+                : success ? VpnTheme.Ok
+                : busy || active || accountWanted || resumePending ? VpnTheme.Warning
+                : VpnTheme.Muted;
+            status.ForeColor = tone;
+            signal.SetTone(tone);
+            var action = (VpnButton)connect;
+            action.Running = success;
+            var label = action.Text;
+            var cancelAttempt = label.StartsWith("ОТМЕНИТЬ", StringComparison.OrdinalIgnoreCase);
+            var establishing = !action.Enabled && busy && !success
+                && (state.StartsWith("ПОДКЛЮЧЕНИЕ") || state.StartsWith("ГОТОВИМ") || state == "ПРОВЕРЯЕМ СВЯЗЬ");
+            action.DrawArrow = !establishing;
+            action.Symbol = cancelAttempt ? VpnActionSymbol.Cancel : active ? VpnActionSymbol.Power : VpnActionSymbol.Arrow;
+            action.DisplayLabel = establishing ? "Подключаем…" : cancelAttempt ? "Отменить"
+                : label.Length > 0 ? label[..1] + label[1..].ToLowerInvariant() : label;
+            action.AccessibleName = action.DisplayLabel;
+            modeHint.Text = guestAccess || !active ? "" : wholePc.Checked ? "VPN для всего компьютера" : "Локальный прокси SOCKS";
+            routeNote.Text = wholePc.Checked ? "" : "Для системного VPN нужны права администратора.";
+            elapsed.Text = success ? "В сети " + VpnFailure.Duration(DateTime.UtcNow - connectedAt) : "";
+            explanation.Text = state.StartsWith("ГОТОВИМ БЕСПЛАТНЫЙ") ? "Получаем бесплатный доступ…"
+                : state.StartsWith("ГОТОВИМ") ? "Кабинет готовит профиль VPN · "
+                    + VpnFailure.Duration(TimeSpan.FromMilliseconds(Math.Max(0, ProfileClock() - profileWaitStarted)))
+                : state is "ОТМЕНЯЕМ ПОДКЛЮЧЕНИЕ" or "ЗАВЕРШАЕМ ОТМЕНУ" ? "Завершаем запрос в кабинете…"
+                : state == "ПРОВЕРЯЕМ СВЯЗЬ" ? "Проверяем выход в интернет."
+                : state == "ВЫХОД НЕ ПРОВЕРЕН" ? "Повторяем проверку интернета через VPN."
+                : state.StartsWith("ПОДКЛЮЧЕНИЕ") ? "Устанавливаем соединение с сервером…"
+                : state == "ОТКЛЮЧЁН" || success ? "" : hint;
+            var card = guestAccess ? connection : credentials;
+            if (keyNote.Parent != card) card.Controls.Add(keyNote);
+            if (import.Parent != card) card.Controls.Add(import);
+            credentials.Visible = !guestAccess;
+            LayoutWindow();
+        }
         refreshConnectionPresentation = RefreshPresentation;
-        Load += (_, _) => LayoutWindow();
+        // The window is fitted to the work area from the first layout after loading on.
+        Load += (_, _) =>
+        {
+            fitWindow = !uiPreview || PreviewWorkArea.HasValue;
+            note.Visible = uiPreview && !PreviewWorkArea.HasValue;
+            LayoutWindow();
+        };
         canvas.ClientSizeChanged += (_, _) => LayoutWindow();
         ResizeEnd += (_, _) => LayoutWindow();
-        DpiChanged += (_, _) => LayoutWindow();
+        // Mono's WinForms has no DpiChanged; the JIT fails on the subscription, so it sits apart.
+        void FollowDpi() => DpiChanged += (_, _) => LayoutWindow();
+        try { FollowDpi(); }
+        catch (Exception exception) when (exception is TypeLoadException or MissingMemberException) { }
         status.TextChanged += (_, _) => RefreshPresentation();
         connect.TextChanged += refresh;
         connect.EnabledChanged += refresh;
@@ -429,23 +747,18 @@ internal sealed partial class MainWindow : Form
         accountButton = import;
         RefreshAccountLabel(null);
         EnableTray(true);
-        monitor.Tick += async (_, _) =>
-        {
-            var valueBefore = health.Value;
-            await health.CheckPublicAddress();
-            if ((valueBefore == VpnHealth.Status.Confirmed) != (health.Value == VpnHealth.Status.Confirmed))
-                ObserveConnection(this, EventArgs.Empty);
-        };
-        monitor.Tick += UI;
+        monitor.Tick += (_, _) => AccountTick();
         monitor.Start();
-        Shown += async (_, _) =>
+        // A deferred start connects once the updater lets it (Program.cs, --update-start).
+        Shown += (_, _) =>
         {
-            VpnLog.Code(LogCode.ClientWindowShownState(active, busy));
-            if (resumeExistingOnLaunch) ResumeStatus("Авто: сохранённый сеанс. Обращаемся…",
-                muted: true, visible: true);
-            if (offerImport != null) await UseAccess(offerImport, deferConnectOnStart);
-            if (resumeExistingOnLaunch) await Resume();
-            catalogRefreshSafe = true;
+            _ = LoadCatalog();
+            if (startMinimized) Hide();
+            if (deferConnectOnStart) return;
+            if (connectOnStart ?? settings.AutoConnect)
+                BeginInvoke(new Action(async () => await ConnectWhenNetworkReady()));
+            else
+                ClearOrphanGuard();
         };
     }
 
@@ -596,6 +909,16 @@ internal sealed partial class MainWindow : Form
                 servers.SelectedIndex = item;
                 return;
             }
+        }
+    }
+
+    private static class PackageLicenses
+    {
+        // The third-party notices shipped beside the program.
+        internal static void Show(bool preview)
+        {
+            if (!preview)
+                Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY.txt")) { UseShellExecute = true });
         }
     }
 }

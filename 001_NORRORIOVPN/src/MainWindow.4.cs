@@ -30,78 +30,6 @@ internal sealed partial class MainWindow : Form
     {
         public override string ToString() => Label;
     }
-    /// <summary>
-    /// Both ports are reassigned on every StartAccountTunnel, and the loop there guarantees they
-    /// differ.
-    /// </summary>
-    private int port, healthPort;
-    private readonly float renderScale;
-    private readonly bool presentationPreview;
-    private readonly bool resumeExistingOnLaunch;
-    private bool resumePending;
-    private string? resumeCredential;
-    private bool connectionIntent;
-    private string? networkSignature;
-    /// <summary>
-    /// Holds the networkSignature value recorded when the running tunnel was started with the
-    /// probed exit.
-    /// </summary>
-    private string? russianExitNetwork;
-    private bool activeRussianExit;
-    private bool? observedNetwork;
-    private long accountGeneration;
-    private long accountEpoch;
-    private bool accountWanted;
-    /// <summary>
-    /// Compared against profile Id and transport links by MatchesConnectedMenuItem and
-    /// MatchesConnectedLocation.
-    /// </summary>
-    private string? connectedServer, connectedLink;
-    /// <summary>
-    /// Set when Disconnect could not confirm that the worker stopped, and cleared at the start of
-    /// every Disconnect.
-    /// </summary>
-    private bool workerStopUnconfirmed;
-    /// <summary>
-    /// When set, Disconnect hands the worker to this delegate instead of waiting for it and killing
-    /// it.
-    /// </summary>
-    internal Action<Process>? TestStopWorker;
-    /// <summary>
-    /// IsCurrentServerRequest compares this counter with CatalogueOperation.Request, so a response
-    /// to an older request is ignored.
-    /// </summary>
-    private int catalogueRequest;
-    private VpnAccountProfile[] accountProfiles = [];
-    private RoutingSettings? activeRoutes;
-    private RouteReadiness lastReadiness = RouteReadiness.Unverified;
-    /// <summary>
-    /// Keyed by profile Id; a value found here is appended to that profile's menu label.
-    /// </summary>
-    private readonly Dictionary<string, string> measuredLatency = [];
-    private NodeDnsRelay? dnsRelay;
-    private (string Host, int Port)? appliedDns;
-    private long nextDnsCheck;
-    private readonly Color background = VpnTheme.Background, ink = VpnTheme.Text, coral = VpnTheme.Accent;
-    private bool active, busy, exiting, autoRetried, dropNotice;
-    private DateTime connectedAt;
-    private int selectedServerIndex;
-    private bool serverMenuOpen, serverMenuClosing;
-    private readonly Label status;
-    private readonly ComboBox servers;
-    private readonly CheckBox automatic, wholePc;
-    private readonly Button connect;
-    private NotifyIcon? tray;
-    private string[] links = [];
-    private string hint = "";
-    private Process? worker;
-    private string? control;
-    private CancellationTokenSource? autoConnectCancellation;
-    /// <summary>
-    /// Invoked after every server list rebuild, including one that throws, because the call sits in
-    /// the finally block.
-    /// </summary>
-    private Action? refreshConnectionPresentation;
 
     private void RefreshServers(int select = 0)
     {
@@ -187,86 +115,52 @@ internal sealed partial class MainWindow : Form
         using var form = KeyDialog(renderScale);
         form.ShowDialog(this);
     }
-    /// <summary>
-    /// Builds the key-entry dialog without showing it. Every pixel size goes through st, so all
-    /// sizes follow the scale argument.
-    /// </summary>
-    internal Form KeyDialog(float scale)
-    {
-        int st(int value) => Scale(value, scale);
-        var form = new Form {
-            Text = "NORRORIO VPN · персональные ключи", ClientSize = new(st(440), st(330)),
-            FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
-            ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent,
-            BackColor = background, ForeColor = ink, Font = VpnTheme.Font(st(13)), Padding = new(st(16))
-        };
-        var title = new Label { Text = "Добавить ключи", Dock = DockStyle.Top, Height = st(34), Font = VpnTheme.Font(st(18), true), ForeColor = ink };
-        var info = new Label { Text = "Ключи из бота NORRORIO VPN, по одному в строке.", Dock = DockStyle.Top, Height = st(46), ForeColor = VpnTheme.Muted };
-        var input = new TextBox {
-            Multiline = true, AcceptsReturn = true, WordWrap = true, ScrollBars = ScrollBars.None, Dock = DockStyle.Fill,
-            BackColor = VpnTheme.Surface, ForeColor = ink, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", st(11), GraphicsUnit.Pixel),
-            AccessibleName = "Ключи VLESS, по одному в строке"
-        };
-        var feedback = new Label { Text = "", Dock = DockStyle.Bottom, Height = st(30), ForeColor = coral, TextAlign = ContentAlignment.MiddleLeft };
-        var row = new Panel { Dock = DockStyle.Bottom, Height = st(56), BackColor = background };
-        // An explicit RenderScale is passed only in presentation preview; otherwise it is 0.
-        var paste = new VpnButton { Text = "ИЗ БУФЕРА", DrawArrow = false, Font = VpnTheme.Font(st(13), true), RenderScale = presentationPreview ? scale : 0, BackColor = VpnTheme.Surface, ForeColor = ink };
-        var save = new VpnButton { Text = "ДОБАВИТЬ", Primary = true, DrawArrow = true, Font = VpnTheme.Font(st(13), true), RenderScale = presentationPreview ? scale : 0, BackColor = coral, ForeColor = background };
-        row.Controls.Add(paste); row.Controls.Add(save);
-        // Splits the row into two equal buttons with a 12-unit gap. At scale 1, a width of 400
-        // gives buttons 194 wide, with the second starting at 206.
-        row.ClientSizeChanged += (_, _) => { paste.Width = (row.ClientSize.Width - st(12)) / 2; paste.Height = row.ClientSize.Height - st(14); save.Width = paste.Width; save.Height = paste.Height; save.Left = paste.Width + st(12); };
-        // Applies the same layout once now, because the handler above only runs on later size
-        // changes.
-        paste.Width = (row.ClientSize.Width - st(12)) / 2; paste.Height = row.ClientSize.Height - st(14); save.Width = paste.Width; save.Height = paste.Height; save.Left = paste.Width + st(12);
-        paste.Click += (_, _) => {
-            try {
-                // Reading the clipboard can throw while another program holds it; that case is
-                // caught below.
-                input.Text = System.Windows.Forms.Clipboard.GetText();
-                feedback.ForeColor = VpnTheme.Ready; feedback.Text = "Вставлено из буфера.";
-            } catch { feedback.ForeColor = coral; feedback.Text = "Буфер сейчас занят другой программой."; }
-        };
-        save.Click += (_, _) => {
-            try {
-                var body = input.Text;
-                // In presentation preview, the special input is replaced with a sample link.
-                if (this.presentationPreview && body == "@demo") body = "trojan://demo-password@demo.vpn.example:443?security=tls&type=tcp#Demo";
-                var (merged, added, duplicates) = KeyText.Merge(links, body);
-                // When nothing new was found, nothing is saved, and the text is selected so it can
-                // be corrected.
-                if (added == 0) {
-                    feedback.ForeColor = coral; feedback.Text = duplicates > 0 ? "Эти ключи уже есть в списке." : "Не найдено корректных ссылок.";
-                    input.SelectAll(); input.Focus(); return;
-                }
-                // The key list is persisted before links changes, so a failed save leaves the
-                // current list in place.
-                SecretStore.Save(merged);
-                links = merged;
-                RefreshServers();
-                // Without an account, the selection index moves to the last link.
-                if (VpnAccount.Effective() is null) selectedServerIndex = links.Length - 1;
-                feedback.ForeColor = VpnTheme.Ready;
-                feedback.Text = "Добавлено: " + added + (duplicates > 0 ? "; дублей пропущено: " + duplicates : "");
-                input.Text = ""; input.Focus();
-            } catch { feedback.ForeColor = coral; feedback.Text = "Не удалось сохранить. Проверьте права Windows."; }
-        };
-        // WinForms docks controls in reverse z-order, so the controls added last (title, info)
-        // claim their edges first. BringToFront puts the Fill input at the front, so it takes the
-        // space left over.
-        form.Controls.Add(input);
-        form.Controls.Add(row);
-        form.Controls.Add(feedback);
-        form.Controls.Add(info);
-        form.Controls.Add(title);
-        input.BringToFront();
-        VpnTheme.Window(form);
-        return form;
-    }
+ internal Form KeyDialog(float scale){
+  int Px(int value)=>(int)Math.Round(value*scale);
+  var d=new Form{Text="NORRORIO VPN · персональные ключи",ClientSize=new(Px(440),Px(330)),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,StartPosition=FormStartPosition.CenterParent,BackColor=background,ForeColor=ink,Font=VpnTheme.Font(Px(13),false),Padding=new(Px(16))};
+  var heading=new Label{Text="Добавить ключи",Dock=DockStyle.Top,Height=Px(34),Font=VpnTheme.Font(Px(18),true),ForeColor=ink};
+  var text=new Label{Text="Ключи из бота NORRORIO VPN, по одному в строке.",Dock=DockStyle.Top,Height=Px(46),ForeColor=VpnTheme.Muted};
+  var input=new TextBox{Multiline=true,AcceptsReturn=true,WordWrap=true,ScrollBars=ScrollBars.None,Dock=DockStyle.Fill,BackColor=VpnTheme.Surface,ForeColor=ink,BorderStyle=BorderStyle.FixedSingle,Font=new Font("Consolas",Px(11),GraphicsUnit.Pixel),AccessibleName="Ключи VLESS, по одному в строке"};
+  var feedback=new Label{Text="",Dock=DockStyle.Bottom,Height=Px(30),ForeColor=coral,TextAlign=ContentAlignment.MiddleLeft};
+  var row=new Panel{Dock=DockStyle.Bottom,Height=Px(56),BackColor=background};var paste=new VpnButton{Text="ИЗ БУФЕРА",DrawArrow=false,Font=VpnTheme.Font(Px(13),true),RenderScale=presentationPreview?scale:0,BackColor=VpnTheme.Surface,ForeColor=ink};
+  var save=new VpnButton{Text="ДОБАВИТЬ",Primary=true,DrawArrow=true,Font=VpnTheme.Font(Px(13),true),RenderScale=presentationPreview?scale:0,BackColor=coral,ForeColor=background};row.Controls.Add(paste);row.Controls.Add(save);
+  void ArrangeButtons(){int gap=Px(10);int half=(row.ClientSize.Width-gap)/2;paste.SetBounds(0,Px(10),half,Px(44));save.SetBounds(half+gap,Px(10),row.ClientSize.Width-half-gap,Px(44));}
+  row.ClientSizeChanged+=(_,_)=>ArrangeButtons();ArrangeButtons();
+  paste.Click+=(_,_)=>{
+   if(presentationPreview)return;
+   try
+   {
+    var clipboard=Clipboard.GetText();
+    if(string.IsNullOrWhiteSpace(clipboard)){feedback.Text="В буфере нет текста.";return;}
+    var (parsed,_)=KeyText.Parse(clipboard);input.Text=string.Join(Environment.NewLine,parsed!=null&&parsed.Length>0?parsed:new[]{clipboard.Trim()});feedback.Text="";
+   }
+   catch
+   {
+    feedback.Text="Буфер обмена недоступен.";
+   }
+  };
+  save.Click+=(_,_)=>{
+   if(presentationPreview)return;
+   try
+   {
+    var (parsed,skipped)=KeyText.Parse(input.Text);
+    if(parsed.Length==0){feedback.Text="Нужны ключи VLESS / Reality / XHTTP из бота NORRORIO VPN.";return;}
+    var (merged,added,selectedIndex)=KeyText.Merge(links,parsed);
+    if(added==0){feedback.Text="Эти ключи уже добавлены.";return;}
+    SecretStore.Save(merged);links=merged;RefreshServers(active||busy?selectedServerIndex:selectedIndex);(VpnPreferences.Read() with{SelectedServer=selectedServerIndex}).Save();
+    if(skipped>0)MessageBox.Show(d,$"Добавлено ключей: {added}. Не подошло: {skipped}.",Text);
+    d.DialogResult=DialogResult.OK;
+   }
+   catch(ArgumentException e)
+   {feedback.Text=e.Message;}
+   catch{feedback.Text="Не удалось сохранить ключи на этом компьютере.";}
+  };
+  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);return d;
+ }
     /// <summary>
     /// Font size is passed through S, and text is muted on a transparent background.
     /// </summary>
-    private Label Label(string value, int size = 13, bool heading = false) => new() {
+    private Label L(string value, int size = 13, bool heading = false) => new() {
         Text = value, AutoSize = false, Font = VpnTheme.Font(S(size), heading), ForeColor = VpnTheme.Muted, BackColor = Color.Transparent, Margin = Padding.Empty
     };
     internal async Task ConnectWhenNetworkReady()
@@ -307,24 +201,15 @@ internal sealed partial class MainWindow : Form
         var guest = VpnAccount.IsGuest(VpnAccount.Effective());
         // Only profile indices supply DNS; imported links get null.
         var dns = selectedServerIndex < accountProfiles.Length ? accountProfiles[selectedServerIndex].Dns : null;
-        // networkSignature is captured before the awaited probe. If it changes during the probe,
-        // the probe result is discarded so the exit is not tied to a different network.
-        var refreshedNetwork = networkSignature;
-        var russianExit = routes.Mode == "norrorio"
-            ? await RussianWebExit.Probe(VpnAccount.Effective()?["access_token"]?.GetValue<string>())
-            : null;
-        if (refreshedNetwork != networkSignature) russianExit = null;
         port = Program.FreePort();
         // Draws again until the health port differs from the proxy port.
         do healthPort = Program.FreePort(); while (healthPort == port);
         // Only accounts that are not guests get a DNS relay. Guests get health checks in the
         // config instead.
         appliedDns = Core.DnsTarget(dns, VpnPreferences.Read().AdBlock); if (!guest) dnsRelay = new NodeDnsRelay(healthPort, port, appliedDns);
-        var config = Core.Make(links[selectedServerIndex], automatic.Checked, port, wholePc.Checked, routes, healthEnabled: guest, healthPort: healthPort, dns: dns, dnsRelayPort: dnsRelay?.Port ?? 0, russianExit: russianExit);
+        var config = Core.Make(links[selectedServerIndex], automatic.Checked, port, wholePc.Checked, routes, guest: guest, healthPort: healthPort, dns: dns, relayPort: dnsRelay?.Port ?? 0);
         if (wholePc.Checked) await StartAccountWorker(config, explicitHandover);
         else await Task.Run(() => Core.Start(config));
-        activeRussianExit = russianExit is not null;
-        russianExitNetwork = refreshedNetwork;
         lastReadiness = RouteReadiness.Unverified;
         // active is set before the route check, so the exception below leaves active true.
         active = true;
@@ -421,20 +306,4 @@ internal sealed partial class MainWindow : Form
         UpdateTray();
     }
 
-    /// <summary>
-    /// A catalogue response applies only if the window is alive and the request number matches. The
-    /// response's token must also still be the effective account's token.
-    /// </summary>
-    private bool IsCurrentServerRequest(ref CatalogueOperation operation) =>
-        !IsDisposed && operation.Request == catalogueRequest &&
-        VpnAccount.Effective()?["access_token"]?.GetValue<string>() == operation.Token;
-    private bool MatchesConnectedMenuItem(VpnAccountProfile p) =>
-        p.Id == connectedServer && p.AllTransports.Any(t => t.Link == connectedLink);
-    private bool MatchesConnectedLocation(VpnAccountProfile p) => p.Id == connectedServer;
-    /// <summary>
-    /// A worker result applies only to the same epoch and the same relay instance, so results from
-    /// an earlier connection are ignored.
-    /// </summary>
-    private bool OwnsDnsRelay(ref WorkerResult result) =>
-        active && accountWanted && accountEpoch == result.Epoch && ReferenceEquals(dnsRelay, result.Relay);
 }

@@ -9,7 +9,7 @@ namespace NORRORIO.VPN;
 using System.Text.Json.Nodes;
 
 internal sealed partial class MainWindow : Form {
-    private async Task BypassAccountSelectionIfReady() {
+    private async Task CommitServerChoice() {
         if (presentationPreview && !TestAccountMode) {
             return;
         }

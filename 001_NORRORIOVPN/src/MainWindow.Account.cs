@@ -94,7 +94,7 @@ sealed partial class MainWindow : Form
     long nextDnsCheck;
     int latencyRound;
     const string SpeedPrompt = "Проверить скорость";
-    (DateTime Connected, string Server, int Bytes)? speedSession;
+    (DateTime Connected, string Server, int Port)? speedSession;
     CancellationTokenSource? speedRequest;
     const int SpeedTestBytes = 1_048_576;
     bool active;
@@ -141,7 +141,7 @@ sealed partial class MainWindow : Form
                     TestGuardClear();
                     return;
                 }
-                var clear = new ProcessStartInfo(Environment.ProcessPath!)
+                var clear = new ProcessStartInfo(Application.ExecutablePath!)
                 {
                     UseShellExecute = true,
                     Verb = "runas",
@@ -209,7 +209,7 @@ sealed partial class MainWindow : Form
                 control = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORRORIO", "VPN", "sessions", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(control);
                 using var current = Process.GetCurrentProcess();
-                var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas", WorkingDirectory = AppContext.BaseDirectory };
+                var start = new ProcessStartInfo(Application.ExecutablePath!) { UseShellExecute = true, Verb = "runas", WorkingDirectory = AppContext.BaseDirectory };
                 // The worker receives its flag, this process's id and its UTC start ticks, the
                 // config path and the control directory. The id and start time together identify
                 // this process instance.
@@ -437,7 +437,7 @@ sealed partial class MainWindow : Form
             if (observedNetwork != available)
             {
                 observedNetwork = available;
-                VpnLog.Write(VpnEvent.PresentationChanged, VpnReason.Success, channel: VpnLogChannel.Client, available: available);
+                VpnLog.Write(VpnEvent.PresentationChanged, VpnReason.Success, channel: VpnLogChannel.Client, networkAvailable: available);
             }
         }
         catch

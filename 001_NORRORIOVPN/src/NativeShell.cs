@@ -357,7 +357,7 @@ internal static class StartupRegistration
 	public static void Configure(bool enabled)
 	{
 		using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey, true);
-		if (enabled) key.SetValue("NORRORIO VPN", Command(Environment.ProcessPath!), Microsoft.Win32.RegistryValueKind.String);
+		if (enabled) key.SetValue("NORRORIO VPN", Command(Application.ExecutablePath!), Microsoft.Win32.RegistryValueKind.String);
 		else key.DeleteValue("NORRORIO VPN", false);
 	}
 }

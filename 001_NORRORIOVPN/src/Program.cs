@@ -45,7 +45,7 @@ internal static class Program
                     // the instance, normal and startup modes wait for its window, then acknowledge
                     // the update and pause for 3 seconds before exiting 0. Resume and updated
                     // modes exit 0 at once.
-                    using var instance = args[3] == "smoke" ? null : AppWindow.ClaimInstance(); if (args[3] != "smoke" && instance == null) { if (args[3] is "normal" or "startup") { var current=Environment.ProcessPath; if (current!=null&&AppWindow.WaitForWindow(args[3]=="normal",current)) { VpnUpdater.Acknowledge(args[1],args[2]); Thread.Sleep(3000); } } return 0; }
+                    using var instance = args[3] == "smoke" ? null : AppWindow.ClaimInstance(); if (args[3] != "smoke" && instance == null) { if (args[3] is "normal" or "startup") { var current=Application.ExecutablePath; if (current!=null&&AppWindow.WaitForWindow(args[3]=="normal",current)) { VpnUpdater.Acknowledge(args[1],args[2]); Thread.Sleep(3000); } } return 0; }
                     // A resume is deferred only in resume mode and only when the gate file already
                     // exists. The flag is checked again after WaitForResume.
                     var gate = VpnUpdater.ResumeGatePath(args[1]); bool deferredResume = args[3]=="resume"&&File.Exists(gate);

@@ -163,7 +163,7 @@ static class SystemRouteHealth
         Func<string, AddressFamily, Task<ExitTrace>>? comparableTrace = null)
     {
         var systemFailures = 0;
-        var executable = Environment.ProcessPath ?? "";
+        var executable = Application.ExecutablePath ?? "";
         foreach (var host in Hosts)
         {
             // A host is skipped only if its domain is not tunnelled and no ip proxy rule exists,
