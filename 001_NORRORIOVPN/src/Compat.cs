@@ -212,3 +212,18 @@ internal sealed class SocketsHttpHandler : HttpClientHandler
         base.Dispose(disposing);
     }
 }
+
+/// <summary>
+/// Control.DeviceDpi where the runtime has it. Mono's WinForms lacks it and the JIT fails on the
+/// call, so the screen's DPI is used there.
+/// </summary>
+internal static class DisplayDpi
+{
+    internal static int Of(Control control)
+    {
+        try { return Device(control); }
+        catch (MissingMemberException) { using var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(g.DpiX); }
+    }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int Device(Control control) => control.DeviceDpi;
+}

@@ -29,12 +29,12 @@ internal sealed class SettingsWindow : Form
 	internal SettingsWindow(VpnPreferences value, bool connected, float displayScale,
 		bool embedded, bool previewNetwork)
 	{
-		scale = displayScale > 0 ? displayScale : DeviceDpi / 96f;
+		scale = displayScale > 0 ? displayScale : DisplayDpi.Of(this) / 96f;
 		Text = "NORRORIO VPN · Настройки";
 		ClientSize = new System.Drawing.Size(S(440), S(650));
 		StartPosition = FormStartPosition.CenterParent;
 		AutoScaleMode = AutoScaleMode.Dpi;
-		AutoScaleDimensions = new System.Drawing.SizeF(DeviceDpi, DeviceDpi);
+		AutoScaleDimensions = new System.Drawing.SizeF(DisplayDpi.Of(this), DisplayDpi.Of(this));
 		Font = VpnTheme.Font(S(13), false);
 		BackColor = VpnTheme.Bg;
 		ForeColor = VpnTheme.Ink;

@@ -116,9 +116,9 @@ internal sealed class RoutingEditor : Form
     private int S(int v) => (int)Math.Round(v * scale);
     public RoutingEditor(RoutingSettings value, float previewScale = 0, bool embedded = false)
     {
-        scale = previewScale > 0 ? previewScale : DeviceDpi / 96f; draft = value.Checked();
+        scale = previewScale > 0 ? previewScale : DisplayDpi.Of(this) / 96f; draft = value.Checked();
         Text = "NORRORIO VPN · Через VPN и без VPN"; ClientSize = new(S(440), S(650)); StartPosition = FormStartPosition.CenterScreen;
-        AutoScaleMode = AutoScaleMode.Dpi; AutoScaleDimensions = new SizeF(DeviceDpi, DeviceDpi);
+        AutoScaleMode = AutoScaleMode.Dpi; AutoScaleDimensions = new SizeF(DisplayDpi.Of(this), DisplayDpi.Of(this));
         Font = VpnTheme.Font(S(13)); BackColor = VpnTheme.Bg; ForeColor = VpnTheme.Ink; Padding = new(S(16)); AutoScroll = false;
         mode = new VpnComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Top };
         // Mode strings map to combo positions in this order; the same order is used when saving
@@ -229,7 +229,7 @@ internal sealed class RoutingEditor : Form
         if (!add && row == null) return null;
         var index = row?.Index ?? -1; var existing = row?.Rule;
         var action = existing?.Action ?? selectedAction;
-        var dialog = new Form { Text = (add ? "Добавить в список «" : "Изменить правило «") + (action == "proxy" ? "Через VPN" : "Без VPN") + "»", ClientSize = new(S(440), S(480)), StartPosition = FormStartPosition.CenterScreen, BackColor = VpnTheme.Bg, ForeColor = VpnTheme.Ink, Font = VpnTheme.Font(S(14)), Padding = new(S(16)), AutoScaleMode = AutoScaleMode.Dpi, AutoScaleDimensions = new SizeF(DeviceDpi, DeviceDpi) };
+        var dialog = new Form { Text = (add ? "Добавить в список «" : "Изменить правило «") + (action == "proxy" ? "Через VPN" : "Без VPN") + "»", ClientSize = new(S(440), S(480)), StartPosition = FormStartPosition.CenterScreen, BackColor = VpnTheme.Bg, ForeColor = VpnTheme.Ink, Font = VpnTheme.Font(S(14)), Padding = new(S(16)), AutoScaleMode = AutoScaleMode.Dpi, AutoScaleDimensions = new SizeF(DisplayDpi.Of(this), DisplayDpi.Of(this)) };
         VpnTheme.Window(dialog);
         var kind = new VpnComboBox { RenderScale = scale, Font = VpnTheme.Font(S(14)), Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList }; kind.Items.AddRange(["Сайт (домен)", "IP-адрес / подсеть", "Приложение Windows"]); kind.SelectedIndex = existing?.Kind switch { "ip" => 1, "process" => 2, _ => 0 };
         // The domain: prefix is hidden and full: is shown as "=", the same display used in the
