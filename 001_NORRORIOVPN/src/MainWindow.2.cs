@@ -124,6 +124,6 @@ sealed partial class MainWindow : Form
     /// <summary>
     /// For example, 10 at 144 DPI gives 10 × 1.5 = 15.
     /// </summary>
-    int S(int value)=>(int)Math.Round(value*(presentationPreview?renderScale:DeviceDpi/96f));
+    int S(int value)=>(int)Math.Round(value*(presentationPreview?renderScale:DisplayDpi.Of(this)/96f));
     public MainWindow() : this(false, 1, false, null, false) { }
 }

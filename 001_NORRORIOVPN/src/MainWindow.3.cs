@@ -42,11 +42,11 @@ internal sealed partial class MainWindow : Form
         bool deferConnectOnStart = false)
     {
         presentationPreview = uiPreview;
-        renderScale = uiPreview ? previewScale : VpnTheme.Dpi(this) / 96f;
+        renderScale = uiPreview ? previewScale : DisplayDpi.Of(this) / 96f;
         resumeExistingOnLaunch = connectOnStart == true;
         if (!uiPreview) ShellIdentity.Register();
         AutoScaleMode = AutoScaleMode.Dpi;
-        AutoScaleDimensions = new SizeF(VpnTheme.Dpi(this), VpnTheme.Dpi(this));
+        AutoScaleDimensions = new SizeF(DisplayDpi.Of(this), DisplayDpi.Of(this));
         Text = "NORRORIO VPN";
         ClientSize = new Size(S(440), S(650));
         BackColor = background;
@@ -587,7 +587,7 @@ internal sealed partial class MainWindow : Form
                 var work = PreviewWorkArea ?? area.Size;
                 var maximumWidth = Math.Max(1, work.Width - (Width - ClientSize.Width));
                 var maximumHeight = Math.Max(1, work.Height - (Height - ClientSize.Height));
-                var fit = Math.Min(uiPreview ? renderScale : VpnTheme.Dpi(this) / 96f,
+                var fit = Math.Min(uiPreview ? renderScale : DisplayDpi.Of(this) / 96f,
                     Math.Min(maximumWidth / 440f, maximumHeight / 666f));
                 int width = ClientSize.Width, contentHeight = 0;
                 for (var attempt = 0; attempt < 4; attempt++)
