@@ -236,3 +236,24 @@ internal static class DisplayDpi
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     static int Device(Control control) => control.DeviceDpi;
 }
+
+internal static class ControlImage
+{
+    /// <summary>
+    /// Control.DrawToBitmap; Mono's paints the control alone, so there its children are painted
+    /// over it, back to front, as Windows does.
+    /// </summary>
+    internal static void Draw(Control control, Bitmap bitmap, Rectangle bounds)
+    {
+        control.DrawToBitmap(bitmap, bounds);
+        if (Type.GetType("Mono.Runtime") == null) return;
+        using var g = Graphics.FromImage(bitmap);
+        foreach (Control child in control.Controls.Cast<Control>().Reverse())
+            if (child.Visible && child.Width > 0 && child.Height > 0)
+            {
+                using var part = new Bitmap(child.Width, child.Height);
+                Draw(child, part, new Rectangle(Point.Empty, child.Size));
+                g.DrawImageUnscaled(part, bounds.X + child.Left, bounds.Y + child.Top);
+            }
+    }
+}
