@@ -241,7 +241,7 @@ internal sealed class SettingsWindow : Form
 			{
 				// Messages that only repeat the installed version or the auto-update state are
 				// blanked, so the row collapses to zero height.
-				if (updateNote.Text == "Версия 0.3.70" || updateNote.Text == "Автообновление включено")
+				if (updateNote.Text == "Версия 0.3.42" || updateNote.Text == "Автообновление включено")
 					updateNote.Text = "";
 				else if (updateNote.Text == "Обновлено до 0.3.70")
 					updateNote.Text = "Обновление установлено.";

@@ -2,7 +2,7 @@ namespace NORRORIO.VPN.Tests;
 
 public class WindowTests
 {
-    static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+    static IEnumerable<Control> All(Control parent) => Data.All(parent);
 
     [Fact]
     public void SettingsToggleSavesPreferences()
