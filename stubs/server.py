@@ -21,6 +21,7 @@
 #   speed.cloudflare.com                  /__down?bytes=N
 #   antizapret.prostovpn.org              /domains-export.txt (generated, deterministic)
 #   1.1.1.1                               /dns-query (RFC 8484, POST or GET)
+#   plain TCP on the same port            DNS over TCP, as the VPN node's resolver
 #   any host, loopback clients only       /__stub/... test hooks, below
 #
 # Test hooks (JSON bodies; from 127.0.0.1 only):
@@ -32,7 +33,8 @@
 #        ("connect", "login/token") matched under both /project/vpn/ and /project/vpn/guest/
 #   POST /__stub/clear-fails
 #   POST /__stub/config {"connection_limit", "guest_connection_limit", "expires_in",
-#        "pending_beats", "available": {"de": false}, "loc", "trace_ip", "blocklist_count", "dns_a"}
+#        "pending_beats", "available": {"de": false}, "loc", "trace_ip", "blocklist_count", "dns_a",
+#        "dns"}
 #   POST /__stub/approve {"code", "email"?, "admin"?, "deny"?}  same as opening the login page
 #   POST /__stub/reset  forget everything (also the state file)
 #
@@ -119,6 +121,7 @@ DEFAULT_CONFIG = {
     "available": {},              # {"de": false} marks a country unavailable
     "blocklist_count": 1500,      # domains in domains-export.txt
     "dns_a": "127.0.0.1",         # address in DoH A answers
+    "dns": None,                  # {"address", "plain", "filter"}: the node resolver in heartbeat profiles
 }
 
 
@@ -517,6 +520,11 @@ class StubServer(socketserver.ThreadingMixIn, http.server.HTTPServer):
         # The TLS handshake runs here, on the connection's own thread.
         request.settimeout(20)
         try:
+            # The node also answers DNS over TCP (RFC 7766), which the core relays to it when the
+            # client asks the profile's resolver; a TLS connection starts with 0x16.
+            first = request.recv(1, socket.MSG_PEEK)
+            if first and first != b"\x16":
+                return self.dns_over_tcp(request)
             connection = self.certificates.wrap(request)
         except (ssl.SSLError, OSError) as error:
             if not self.quiet:
@@ -533,6 +541,24 @@ class StubServer(socketserver.ThreadingMixIn, http.server.HTTPServer):
                 connection.close()
             except OSError:
                 pass
+
+    def dns_over_tcp(self, request):
+        try:
+            while True:
+                head = request.recv(2, socket.MSG_WAITALL)
+                if len(head) < 2:
+                    return
+                query = request.recv(struct.unpack(">H", head)[0], socket.MSG_WAITALL)
+                answer = dns_reply(query, self.state.config["dns_a"])
+                if answer is None:
+                    return
+                if not self.quiet:
+                    log("dns over tcp: %d-byte query answered" % len(query))
+                request.sendall(struct.pack(">H", len(answer)) + answer)
+        except OSError:
+            pass
+        finally:
+            request.close()
 
     def handle_error(self, request, client_address):
         error = sys.exc_info()[1]
@@ -849,6 +875,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             "available": lambda v: isinstance(v, dict),
             "blocklist_count": lambda v: is_int(v) and 0 <= v <= 400000,
             "dns_a": lambda v: isinstance(v, str) and re.fullmatch(r"\d{1,3}(\.\d{1,3}){3}", v),
+            "dns": lambda v: v is None or isinstance(v, dict),
         }
         for key, value in data.items():
             if key not in checks or not checks[key](value):
@@ -945,7 +972,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
             generation = data.get("generation")
             if not is_int(generation) or generation <= 0:
                 raise Reply(400, {"error": "invalid_generation"})
-            return self.heartbeat(account_id, account, generation, data.get("transports") is True)
+            return self.heartbeat(account_id, account, generation, data.get("transports") is True,
+                                  data.get("dns") is True)
         if op == "disconnect":
             self.require("POST")
             data = self.json_body(body)
@@ -973,7 +1001,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             payload["routing"] = ROUTING
         return self.account_reply(200, payload)
 
-    def heartbeat(self, account_id, account, generation, transports):
+    def heartbeat(self, account_id, account, generation, transports, dns=False):
         state = self.state
         result = state.heartbeat(account_id, generation)
         if result is None:
@@ -989,6 +1017,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
                     entry = {"id": country_id, "name": name, "revision": state.revision(country_id, name),
                              "link": state.link(account_id, country_id, name, sni, "xhttp"),
                              "protocol": PROTOCOL}
+                    if dns and not guest and state.config["dns"]:
+                        entry["dns"] = state.config["dns"]
                     if transports and not guest:
                         entry["transports"] = [
                             {"type": "xhttp", "link": entry["link"]},

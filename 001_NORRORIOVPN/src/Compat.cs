@@ -56,11 +56,13 @@ internal static class Socks5
     internal static async Task<Stream> Connect(int socksPort, string host, int port, CancellationToken token)
     {
         var client = new TcpClient();
-        var stream = new NetworkStream(client.Client, true);
-        using var abort = token.Register(stream.Dispose);
+        using var abort = token.Register(client.Close);
+        NetworkStream? stream = null;
         try
         {
+            // net48 makes a NetworkStream from a connected socket only.
             await client.ConnectAsync(IPAddress.Loopback, socksPort).ConfigureAwait(false);
+            stream = new NetworkStream(client.Client, true);
             await stream.WriteAsync(new byte[] { 5, 1, 0 }, 0, 3, token).ConfigureAwait(false);
             var reply = new byte[262];
             await stream.ReadExactlyAsync(reply, 0, 2, token).ConfigureAwait(false);
@@ -79,7 +81,7 @@ internal static class Socks5
             return stream;
         }
         catch (ObjectDisposedException) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
-        catch { stream.Dispose(); throw; }
+        catch { client.Close(); throw; }
     }
 }
 

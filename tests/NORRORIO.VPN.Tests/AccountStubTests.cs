@@ -9,17 +9,17 @@ public class AccountStubTests
 {
     static readonly HttpClient Http = new();
 
-    static async Task<JsonObject> Post(string path, JsonObject? body = null)
+    internal static async Task<JsonObject> Post(string path, JsonObject? body = null)
     {
         // Callers block on it on the window's thread.
         using var reply = await Http.PostAsync("https://service.example" + path, new StringContent((body ?? new()).ToJsonString(), System.Text.Encoding.UTF8, "application/json")).ConfigureAwait(false);
         return JsonNode.Parse(await reply.Content.ReadAsStringAsync().ConfigureAwait(false))!.AsObject();
     }
 
-    static JsonObject State() => JsonNode.Parse(Http.GetStringAsync("https://service.example/__stub/state").Result)!.AsObject();
+    internal static JsonObject State() => JsonNode.Parse(Http.GetStringAsync("https://service.example/__stub/state").Result)!.AsObject();
 
     // The device flow done by hand: the token reply is what --account-import takes.
-    static JsonObject Token(string email, bool reset = true)
+    internal static JsonObject Token(string email, bool reset = true)
     {
         if (reset) Post("/__stub/reset").Wait();
         var start = Post("/project/vpn/login/start", new() { ["platform"] = "windows", ["name"] = "test" }).Result;
@@ -28,7 +28,7 @@ public class AccountStubTests
     }
 
     // The built exe under Mono, HOME in the temp folder: the registry and LocalApplicationData follow it.
-    static int Exe(string home, params string[] args)
+    internal static int Exe(string home, params string[] args)
     {
         var start = new ProcessStartInfo("mono", string.Join(" ", args.Prepend(Path.Combine(AppContext.BaseDirectory, "NORRORIO.VPN.exe")).Select(a => "\"" + a + "\""))) { UseShellExecute = false };
         start.EnvironmentVariables["HOME"] = home;
@@ -86,7 +86,7 @@ public class AccountStubTests
     }
 
     // A preview window with the test hooks; its private steps run by reflection while the message loop is pumped.
-    static MainWindow Window(List<string>? started = null)
+    internal static MainWindow Window(List<string>? started = null)
     {
         var window = new MainWindow(true) { TestAccountMode = true, StartPosition = FormStartPosition.Manual, Location = new(-16000, -16000) };
         window.TestNetworkAvailable = () => true;
@@ -95,9 +95,9 @@ public class AccountStubTests
         return window;
     }
 
-    static T Get<T>(MainWindow w, string field) => (T)typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+    internal static T Get<T>(MainWindow w, string field) => (T)typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
 
-    static void Run(MainWindow w, string method, params object?[] args)
+    internal static void Run(MainWindow w, string method, params object?[] args)
     {
         var previous = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
