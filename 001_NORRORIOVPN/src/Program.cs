@@ -174,8 +174,9 @@ internal static class Program
         {
             using var parent = Process.GetProcessById(parentId);
             // Comparing the parent's start time guards against a reused process id. A mismatch
-            // returns 3 before any config is read.
-            if (parent.StartTime.ToUniversalTime().Ticks != startTicks) return 3;
+            // returns 3 before any config is read. Mono works another process's start time out
+            // from its uptime, so there the value read moves by a few milliseconds.
+            if (Math.Abs(parent.StartTime.ToUniversalTime().Ticks - startTicks) > (Type.GetType("Mono.Runtime") == null ? 0 : TimeSpan.TicksPerMillisecond * 100)) return 3;
             // The config file is deleted as soon as it has been parsed, so the worker keeps the
             // only copy in memory.
             var node = JsonNode.Parse(File.ReadAllText(configPath))!.AsObject(); File.Delete(configPath);
