@@ -34,7 +34,7 @@
 #   POST /__stub/clear-fails
 #   POST /__stub/config {"connection_limit", "guest_connection_limit", "expires_in",
 #        "pending_beats", "available": {"de": false}, "loc", "trace_ip", "blocklist_count", "dns_a",
-#        "dns"}
+#        "dns", "release_dir" (the folder the update host serves; null for none)}
 #   POST /__stub/approve {"code", "email"?, "admin"?, "deny"?}  same as opening the login page
 #   POST /__stub/reset  forget everything (also the state file)
 #
@@ -876,6 +876,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             "blocklist_count": lambda v: is_int(v) and 0 <= v <= 400000,
             "dns_a": lambda v: isinstance(v, str) and re.fullmatch(r"\d{1,3}(\.\d{1,3}){3}", v),
             "dns": lambda v: v is None or isinstance(v, dict),
+            "release_dir": lambda v: v is None or isinstance(v, str) and os.path.isdir(v),
         }
         for key, value in data.items():
             if key not in checks or not checks[key](value):
@@ -883,6 +884,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         for key, value in data.items():
             if key == "loc":
                 value = value.upper()
+            if key == "release_dir":
+                self.state.release_dir = value and os.path.abspath(value)
+                continue
             if key == "available":
                 merged = dict(config["available"])
                 merged.update({str(k): bool(v) for k, v in value.items()})

@@ -14,7 +14,7 @@ sealed record VpnRelease(
     long Size,
     string Text)
 {
-    public const string Base = "https://vpn-updates.example/vpn/updates";
+    public const string Base = "https://updates.example/vpn/updates";
     static readonly string[] Fields = ["schema", "platform", "package_id", "version", "version_code", "url", "sha256", "size", "certificate_sha256", "signature"];
 
     public static VpnRelease Parse(string text)

@@ -172,7 +172,7 @@ internal static class VpnTelemetry
 		var state = File.Exists(file) && new FileInfo(file).Length <= 1024 * 1024 ? JsonSerializer.Deserialize<State>(File.ReadAllBytes(file)) ?? new() : new();
 		var token = VpnAccount.Effective()?["access_token"]?.ToString();
 		// Without a well-formed access token nothing is collected, saved or sent.
-		if (token is null || !Regex.IsMatch(token, "^norrorio[vg]_[A-Za-z0-9_-]{43}$")) return;
+		if (token is null || !Regex.IsMatch(token, "^axm[vg]_[A-Za-z0-9_-]{43}$")) return;
 		string owner = Hash(token);
 		// When the token changes, existing log files are marked as fully read for the new owner,
 		// and the queue and sequence are reset, so rows collected under one account are never
