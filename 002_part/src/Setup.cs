@@ -151,10 +151,3 @@ internal static class Program
         }
     }
 }
-internal static class Release
-{
-    internal const string Version="0.3.42";
-    internal const int Code=73;
-    internal const string Sha="744659b1c6f598d210fdcc05eae54e425b87e9fd946a8db91054e368c78add66";
-    internal const long Size=68_322_123;
-}
