@@ -57,12 +57,11 @@ internal static class Socks5
     {
         var client = new TcpClient();
         using var abort = token.Register(client.Close);
-        NetworkStream? stream = null;
         try
         {
             // net48 makes a NetworkStream from a connected socket only.
             await client.ConnectAsync(IPAddress.Loopback, socksPort).ConfigureAwait(false);
-            stream = new NetworkStream(client.Client, true);
+            var stream = new NetworkStream(client.Client, true);
             await stream.WriteAsync(new byte[] { 5, 1, 0 }, 0, 3, token).ConfigureAwait(false);
             var reply = new byte[262];
             await stream.ReadExactlyAsync(reply, 0, 2, token).ConfigureAwait(false);

@@ -27,13 +27,10 @@ public class AccountStubTests
         return Post("/project/vpn/login/token", new() { ["device_code"] = start["device_code"]!.DeepClone() }).Result;
     }
 
-    // The built exe under Mono, HOME in the temp folder: the registry and LocalApplicationData follow it.
+    // The built exe under Mono, HOME in the temp folder.
     internal static int Exe(string home, params string[] args)
     {
-        var start = new ProcessStartInfo("mono", string.Join(" ", args.Prepend(Path.Combine(AppContext.BaseDirectory, "NORRORIO.VPN.exe")).Select(a => "\"" + a + "\""))) { UseShellExecute = false };
-        start.EnvironmentVariables["HOME"] = home;
-        start.EnvironmentVariables.Remove("XDG_DATA_HOME");
-        using var process = Process.Start(start)!;
+        using var process = Data.Mono(Path.Combine(AppContext.BaseDirectory, "NORRORIO.VPN.exe"), args, home);
         Assert.True(process.WaitForExit(60_000));
         return process.ExitCode;
     }

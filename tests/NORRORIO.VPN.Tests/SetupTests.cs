@@ -9,13 +9,7 @@ public class SetupTests
 {
     static readonly string Setup = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NORRORIO.VPN.Tests"), "002_part"), "Setup.exe");
 
-    static Process Start(string home, string exe, params string[] args)
-    {
-        var start = new ProcessStartInfo("mono", string.Join(" ", args.Prepend(exe).Select(a => "\"" + a + "\""))) { UseShellExecute = false, WorkingDirectory = Directory.CreateDirectory(Path.Combine(home, "cwd")).FullName };
-        start.EnvironmentVariables["HOME"] = home;
-        start.EnvironmentVariables.Remove("XDG_DATA_HOME");
-        return Process.Start(start)!;
-    }
+    static Process Start(string home, string exe, params string[] args) => Data.Mono(exe, args, home);
 
     static int Wait(Process process)
     {

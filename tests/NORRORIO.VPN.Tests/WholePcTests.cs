@@ -17,7 +17,7 @@ public class WholePcTests
         Directory.CreateDirectory(Path.Combine(dir.Path, "control"));
         using var self = Process.GetCurrentProcess();
         var args = new[] { "--tun-worker", self.Id.ToString(), (startTicks ?? self.StartTime.ToUniversalTime().Ticks).ToString(), path, Path.Combine(dir.Path, "control"), handover };
-        return Process.Start(new ProcessStartInfo("mono", string.Join(" ", args.Where(a => a != null).Prepend(Path.Combine(AppContext.BaseDirectory, "NORRORIO.VPN.exe")).Select(a => "\"" + a + "\""))) { UseShellExecute = false })!;
+        return Data.Mono(Path.Combine(AppContext.BaseDirectory, "NORRORIO.VPN.exe"), args.Where(a => a != null)!);
     }
 
     static JsonNode State(TempDir dir, Process worker)
