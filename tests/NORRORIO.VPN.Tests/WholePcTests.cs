@@ -20,12 +20,13 @@ public class WholePcTests
         return Data.Mono(Path.Combine(AppContext.BaseDirectory, "NORRORIO.VPN.exe"), args.Where(a => a != null)!);
     }
 
-    static JsonNode State(TempDir dir, Process worker)
+    // state.json as soon as it is whole.
+    static JsonNode State(TempDir dir)
     {
         var path = Path.Combine(dir.Path, "control", "state.json");
-        for (var clock = Stopwatch.StartNew(); !File.Exists(path) && !worker.HasExited && clock.Elapsed < TimeSpan.FromSeconds(30);) Thread.Sleep(50);
-        Thread.Sleep(300); // the guard goes in after state.json
-        return JsonNode.Parse(File.ReadAllText(path))!;
+        for (var clock = Stopwatch.StartNew(); ; Thread.Sleep(50))
+            try { return JsonNode.Parse(File.ReadAllText(path))!; }
+            catch (Exception) when (clock.Elapsed < TimeSpan.FromSeconds(30)) { }
     }
 
     static int Stop(TempDir dir, Process worker, string text)
@@ -42,8 +43,10 @@ public class WholePcTests
     {
         using var dir = new TempDir();
         using var worker = Worker(dir);
-        Assert.True((bool)State(dir, worker)["running"]!);
+        Assert.True((bool)State(dir)["running"]!);
         Assert.Empty(Directory.GetFiles(Path.Combine(dir.Path, "runtime"))); // the config is read and deleted
+        // the guard goes in after state.json
+        for (var clock = Stopwatch.StartNew(); !FirewallGuard.Present() && clock.Elapsed < TimeSpan.FromSeconds(20);) Thread.Sleep(100);
         Assert.True(FirewallGuard.Present());
         Assert.Equal(0, Stop(dir, worker, stop));
         Assert.Equal(kept, FirewallGuard.Present());
@@ -71,14 +74,14 @@ public class WholePcTests
             Assert.Throws<OtherVpnActiveException>(() => VpnSwitch.RequireUnoccupied(VpnSwitch.Discover));
             using (var refused = Worker(dir))
             {
-                Assert.Equal("other_vpn_active", (string)State(dir, refused)["error"]!);
+                Assert.Equal("other_vpn_active", (string)State(dir)["error"]!);
                 Assert.True(refused.WaitForExit(20_000));
                 Assert.Equal(1, refused.ExitCode);
             }
             Assert.Contains("Work VPN", File.ReadAllText(ras));
             File.Delete(Path.Combine(dir.Path, "control", "state.json"));
             using var worker = Worker(dir, handover: "manual-handover");
-            Assert.True((bool)State(dir, worker)["running"]!);
+            Assert.True((bool)State(dir)["running"]!);
             Assert.DoesNotContain("Work VPN", File.ReadAllText(ras)); // hung up; the modem line is no VPN and stays
             Assert.Contains("Modem", File.ReadAllText(ras));
             Assert.Equal(0, Stop(dir, worker, ""));
