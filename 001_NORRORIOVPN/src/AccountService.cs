@@ -240,9 +240,7 @@ static class VpnAccount
             parsed.Host != "cabinet.service.example" || parsed.Port != 443 ||
             parsed.AbsolutePath != "/vpn-login.html" || parsed.UserInfo != "")
             throw new InvalidDataException("account_login_url_invalid");
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(complete) { UseShellExecute = true }); }
-        // Mono's shell opens no URL; there the desktop's xdg-open is asked directly.
-        catch (System.ComponentModel.Win32Exception) when (Type.GetType("Mono.Runtime") != null) { System.Diagnostics.Process.Start("xdg-open", "\"" + complete + "\"")?.Dispose(); }
+        Compat.ShellOpen(complete);
         // The limit is 10 minutes of wall-clock time, and each round waits 5 seconds first, so
         // there are at most about 120 polls.
         var deadline = DateTime.UtcNow.AddMinutes(10);

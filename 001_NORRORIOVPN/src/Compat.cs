@@ -2,7 +2,7 @@
  * Fills the few .NET APIs that net48 lacks and no served package supplies: UInt128 arithmetic as
  * BigInteger, the 64-bit tick count, UTF-8 pointer strings, CIDR matching, ECDSA verification
  * through BouncyCastle, and an HTTP handler that dials through the core's SOCKS5 inbound or a
- * connect callback.
+ * connect callback; under Mono, whose shell opens no URL or file, links go to xdg-open.
  */
 global using UInt128 = System.Numerics.BigInteger;
 using System.Diagnostics;
@@ -35,6 +35,13 @@ internal static class Compat
     {
         using (token.Register(socket.Dispose)) await connect.ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
+    }
+    // Opens a URL or file the way the shell does. Mono's shell opens neither; there the desktop's
+    // xdg-open is asked directly.
+    internal static void ShellOpen(string target)
+    {
+        try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+        catch (System.ComponentModel.Win32Exception) when (Type.GetType("Mono.Runtime") != null) { Process.Start("xdg-open", "\"" + target + "\"")?.Dispose(); }
     }
     extension(Marshal)
     {

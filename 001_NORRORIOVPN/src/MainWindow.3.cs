@@ -223,7 +223,7 @@ internal sealed partial class MainWindow : Form
         bot.LinkClicked += (_, _) => OpenCabinet();
         void OpenCabinet()
         {
-            if (!uiPreview) Process.Start(new ProcessStartInfo("https://cabinet.example") { UseShellExecute = true });
+            if (!uiPreview) Compat.ShellOpen("https://cabinet.example");
         }
 
         var update = new VpnButton
@@ -918,7 +918,7 @@ internal sealed partial class MainWindow : Form
         internal static void Show(bool preview)
         {
             if (!preview)
-                Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY.txt")) { UseShellExecute = true });
+                Compat.ShellOpen(Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY.txt"));
         }
     }
 }

@@ -49,6 +49,18 @@ public class MainWindowTests
         return (dialog.DialogResult, All(dialog).OfType<Label>().Single(l => l.Dock == DockStyle.Bottom).Text);
     }
 
+    [Fact]
+    public void LicencesLinkOpensWithoutClosingTheWindow()
+    {
+        using var dir = new TempDir();
+        Client(window =>
+        {
+            All(window).OfType<Button>().Single(b => b.Text == "Настройки").PerformClick();
+            var link = All(window).OfType<LinkLabel>().Single(l => l.Text == "Компоненты и лицензии");
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+        });
+    }
+
     static ComboBox Menu(MainWindow window) => All(window).OfType<VpnComboBox>().Single();
 
     [Fact]
