@@ -155,7 +155,9 @@ internal sealed partial class MainWindow : Form
    {feedback.Text=e.Message;}
    catch{feedback.Text="Не удалось сохранить ключи на этом компьютере.";}
   };
-  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);return d;
+  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);
+  // The dialog's fonts are its own, so they go with it.
+  d.Disposed+=(_,_)=>{foreach(var f in new[]{d.Font,heading.Font,input.Font,paste.Font,save.Font})f.Dispose();};return d;
  }
     /// <summary>
     /// Font size is passed through S, and text is muted on a transparent background.

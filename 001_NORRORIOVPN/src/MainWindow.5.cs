@@ -168,7 +168,7 @@ internal sealed partial class MainWindow : Form
                         return;
                     }
                     SetUpdateAction("Обновить");
-                    updateNote.Text = VpnUpdater.ErrorText(VpnReleaseApplication.Applied);
+                    updateNote.Text = VpnUpdater.ErrorText(applied);
                     nextAutoCheck = DateTime.UtcNow + AutoUpdate.Every;
                     return;
                 }
@@ -229,7 +229,7 @@ internal sealed partial class MainWindow : Form
                     });
                     return;
                 }
-                VpnUpdateState resumed = operation is VpnRelease owned && VpnUpdater.CacheOwnedBy(owned, updateRoot)
+                VpnUpdateState resumed = release is VpnRelease owned && VpnUpdater.CacheOwnedBy(owned, updateRoot)
                     ? VpnUpdateState.Create(VpnUpdateKind.Downloading, "Сетевой адрес обновился", operation)
                     : VpnUpdateState.Create(release == null ? VpnUpdateKind.Current : VpnUpdateKind.Available, release == null ? "NORRORIO VPN актуален" : "Доступно обновление", operation);
                 // Records the check's result under updateRoot before any download starts.

@@ -44,7 +44,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    File.WriteAllText(reloadTemp,new JsonObject{["path"]=path,["nonce"]=nonce}.ToJsonString());
    File.Move(reloadTemp,reload,true);
   }else{
-   worker?.Dispose();control=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"NORRORIO","VPN","sessions",Guid.NewGuid().ToString("N"));
+   worker?.Dispose();worker=null;control=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"NORRORIO","VPN","sessions",Guid.NewGuid().ToString("N"));
    Directory.CreateDirectory(control);
    using var self=Process.GetCurrentProcess();
    var start=new ProcessStartInfo(Environment.ProcessPath!){UseShellExecute=true,Verb="runas",WorkingDirectory=AppContext.BaseDirectory};
@@ -559,7 +559,9 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    {feedback.Text=e.Message;}
    catch{feedback.Text="Не удалось сохранить ключи на этом компьютере.";}
   };
-  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);return d;
+  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);
+  // The dialog's fonts are its own, so they go with it.
+  d.Disposed+=(_,_)=>{foreach(var f in new[]{d.Font,heading.Font,input.Font,paste.Font,save.Font})f.Dispose();};return d;
  }
  async Task ConnectWhenNetworkReady()
  {
@@ -761,7 +763,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
   var previousStatus=status.Text;var previousHint=hint;long oldGeneration=0,oldLease=0;
   VpnAccountProfile[] oldProfiles=Array.Empty<VpnAccountProfile>(),oldCatalog=Array.Empty<VpnAccountProfile>();
   string? oldServer=null;JsonObject? pending=null;long pendingGeneration=0,pendingLeaseUntil=0;
-  bool switched=false,restore=false;connect.Enabled=false;servers.Enabled=false;if(accountButton!=null)accountButton.Enabled=false;
+  bool switched=false,restore=false,held=false;connect.Enabled=false;servers.Enabled=false;if(accountButton!=null)accountButton.Enabled=false;
   using var cancel=new CancellationTokenSource(TimeSpan.FromMinutes(10));
   try
   {
@@ -788,7 +790,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    }
    while(busy)await Task.Delay(100,cancel.Token);
    if(reconnect&&Environment.TickCount64>=pendingLeaseUntil)throw new IOException("session_expired");
-   cancel.Token.ThrowIfCancellationRequested();busy=true;
+   cancel.Token.ThrowIfCancellationRequested();busy=held=true;
    oldGeneration=accountGeneration;oldLease=leaseUntil;oldProfiles=accountProfiles;oldCatalog=serverCatalog;oldServer=connectedServer;
    VpnAccount.Save(pending);switched=true;accountEpoch++;accountGeneration=0;
    if(!reconnect)Disconnect(false,VpnReason.AccountSwitch);
@@ -830,7 +832,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
   {
    if(pendingGeneration>0&&pending!=null)_=Release(pendingGeneration,pending);
    accountLoginPending=false;loginCancellation=null;
-   busy=false;connect.Enabled=true;servers.Enabled=!VpnAccount.IsGuest(VpnAccount.Effective());
+   if(held)busy=false;connect.Enabled=true;servers.Enabled=!VpnAccount.IsGuest(VpnAccount.Effective());
    if(accountButton!=null)accountButton.Enabled=true;
   }
   if(restore)

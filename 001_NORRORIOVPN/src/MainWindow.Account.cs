@@ -203,7 +203,10 @@ sealed partial class MainWindow : Form
             }
             else
             {
+                // The field is cleared with the disposal, so a start that throws (a declined
+                // elevation prompt) leaves no disposed process for the next call to check.
                 worker?.Dispose();
+                worker = null;
                 // Each new worker gets a fresh, randomly named control directory under local
                 // application data.
                 control = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORRORIO", "VPN", "sessions", Guid.NewGuid().ToString("N"));
@@ -527,6 +530,7 @@ sealed partial class MainWindow : Form
         long pendingGeneration = 0, pendingLeaseUntil = 0;
         var switched = false;
         var restore = false;
+        var held = false;
         connect.Enabled = false;
         servers.Enabled = false;
         if (accountButton != null)
@@ -579,7 +583,7 @@ sealed partial class MainWindow : Form
             if (reconnect && Environment.TickCount64 >= pendingLeaseUntil)
                 throw new IOException("session_expired");
             cancel.Token.ThrowIfCancellationRequested();
-            busy = true;
+            busy = held = true;
             // The old values are saved only after busy is taken, so nothing else changes them in
             // between.
             oldGeneration = accountGeneration;
@@ -673,7 +677,9 @@ sealed partial class MainWindow : Form
                 Release(pendingGeneration, pending);
             accountLoginPending = false;
             loginCancellation = null;
-            busy = false;
+            // busy is cleared only when this sign-in took it, never while another operation holds it.
+            if (held)
+                busy = false;
             connect.Enabled = true;
             // The server list stays disabled while the effective credential is a guest one.
             servers.Enabled = !VpnAccount.IsGuest(VpnAccount.Effective());

@@ -214,7 +214,7 @@ static class Program
                         expectedText = (((mode is "current" or "prepared")
                             ? ((Control)status!).Text : expected[mode]) == settings!.FullUpdateStatus),
                         statusHeight = ((Control)status!).Height,
-                        statusGrew = after.SequenceEqual(beforeUpdate),
+                        statusGrew = !after.SequenceEqual(beforeUpdate),
                         hasVerticalScroll = host.VerticalScroll.Visible,
                         after,
                         width = main.ClientSize.Width, height = main.ClientSize.Height,

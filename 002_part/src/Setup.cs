@@ -116,8 +116,9 @@ internal static class Program
         var info=new ProcessStartInfo(Path.Combine(folder,"NORRORIO.VPN.exe")){WorkingDirectory=folder,CreateNoWindow=true};
         info.ArgumentList.Add("--update-probe");info.ArgumentList.Add(Release.Code.ToString(CultureInfo.InvariantCulture));info.ArgumentList.Add(Release.Version);
         using var process=Process.Start(info)??throw new IOException("Could not verify installed application.");
-        // The self-test gets 30 seconds, after which it is killed and setup fails.
-        if(!process.WaitForExit(30_000)){process.Kill();throw new TimeoutException("Application verification timed out.");}
+        // The self-test gets 30 seconds, after which it is killed, its exit awaited so the staging
+        // folder can be removed, and setup fails.
+        if(!process.WaitForExit(30_000)){process.Kill();process.WaitForExit();throw new TimeoutException("Application verification timed out.");}
         if(process.ExitCode!=0)throw new InvalidDataException("Installed application verification failed.");
     }
     private static void RegisterShortcut(string versions,string target)

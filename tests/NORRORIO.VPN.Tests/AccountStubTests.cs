@@ -158,6 +158,21 @@ public class AccountStubTests
         Assert.Equal("ПОДКЛЮЧИТЬСЯ БЕСПЛАТНО", Get<Button>(again, "connect").Text);
     }
 
+    [Fact]
+    public void FailedSignInLeavesBusyToTheOperationHoldingIt()
+    {
+        using var dir = new TempDir();
+        using var window = Window();
+        // Another operation takes busy while the browser step is pending, and then that step fails.
+        window.TestLoginAccount = _ =>
+        {
+            typeof(MainWindow).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
+            return Task.FromException<JsonObject>(new IOException("login_denied"));
+        };
+        Run(window, "LoginAccount");
+        Assert.Equal(("ВХОД НЕ ЗАВЕРШЁН", true), (Get<Label>(window, "status").Text, Get<bool>(window, "busy")));
+    }
+
     [Theory]
     [InlineData(409, "connection_limit", "НЕ УДАЛОСЬ ПОДКЛЮЧИТЬСЯ", "Уже подключены 5 устройств. Отключите одно из них и повторите.")]
     [InlineData(401, "invalid_token", "НЕ УДАЛОСЬ ПОДКЛЮЧИТЬСЯ", "Войдите в аккаунт NORRORIO заново.")]
