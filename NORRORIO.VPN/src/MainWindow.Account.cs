@@ -182,8 +182,8 @@ sealed partial class MainWindow : Form
             config["norrorioGuard"] = guard;
         }
         // Each call gets a new random file name, so separate starts never share a config file.
-        var config_path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(config_path, config.ToJsonString());
+        var configPath = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(configPath, config.ToJsonString());
         // The nonce ties a reused worker's state report to this reload. A fresh worker skips the
         // check because its control directory is new.
         var nonce = Guid.NewGuid().ToString("N");
@@ -198,7 +198,7 @@ sealed partial class MainWindow : Form
                 // overwrite, so the final name is replaced in one step and is never seen
                 // half-written.
                 var tmp = reload + ".tmp";
-                File.WriteAllText(tmp, new JsonObject { ["path"] = config_path, ["nonce"] = nonce }.ToJsonString());
+                File.WriteAllText(tmp, new JsonObject { ["path"] = configPath, ["nonce"] = nonce }.ToJsonString());
                 File.Move(tmp, reload, true);
             }
             else
@@ -216,7 +216,7 @@ sealed partial class MainWindow : Form
                 // The worker receives its flag, this process's id and its UTC start ticks, the
                 // config path and the control directory. The id and start time together identify
                 // this process instance.
-                string[] values = ["--tun-worker", current.Id.ToString(), current.StartTime.ToUniversalTime().Ticks.ToString(), config_path, control];
+                string[] values = ["--tun-worker", current.Id.ToString(), current.StartTime.ToUniversalTime().Ticks.ToString(), configPath, control];
                 foreach (var value in values)
                     start.ArgumentList.Add(value);
                 if (explicitHandover)
@@ -228,13 +228,13 @@ sealed partial class MainWindow : Form
             {
                 if (!accountWanted)
                     throw new OperationCanceledException();
-                var state_path = Path.Combine(control!, "state.json");
-                if (File.Exists(state_path))
+                var statePath = Path.Combine(control!, "state.json");
+                if (File.Exists(statePath))
                 {
                     JsonNode? state = null;
                     // A partly written or unparsable state file leaves state null and is read
                     // again on the next pass.
-                    try { state = JsonNode.Parse(File.ReadAllText(state_path)); } catch { }
+                    try { state = JsonNode.Parse(File.ReadAllText(statePath)); } catch { }
                     if (state != null)
                     {
                         // A fresh worker's state is accepted as it is. A reused worker's state
@@ -264,8 +264,8 @@ sealed partial class MainWindow : Form
         }
         finally
         {
-            if (File.Exists(config_path))
-                File.Delete(config_path);
+            if (File.Exists(configPath))
+                File.Delete(configPath);
         }
     }
 
@@ -520,7 +520,7 @@ sealed partial class MainWindow : Form
         // The effective credential and the saved account are kept so the catch block can roll
         // back.
         var previous = VpnAccount.Effective();
-        var previous_account = VpnAccount.Read();
+        var previousAccount = VpnAccount.Read();
         var oldStatus = status.Text;
         var oldHint = hint;
         long oldGeneration = 0, oldLease = 0;
@@ -647,8 +647,8 @@ sealed partial class MainWindow : Form
                 Disconnect(false, VpnReason.AccountSwitch, false);
                 if (failedGeneration > 0 && pending != null)
                     Release(failedGeneration, pending);
-                if (previous_account != null)
-                    VpnAccount.Save(previous_account);
+                if (previousAccount != null)
+                    VpnAccount.Save(previousAccount);
                 else
                     VpnAccount.Forget();
                 if (previous != null)

@@ -29,8 +29,8 @@ sealed partial class MainWindow : Form
             elapsed.Text = success ? "В сети " + VpnFailure.Duration(DateTime.UtcNow - ra.qf.connectedAt) : "";
             explanation.Text = state.StartsWith("ГОТОВИМ БЕСПЛАТНЫЙ") ? "Получаем бесплатный доступ…" : state.StartsWith("ГОТОВИМ") ? $"Кабинет готовит профиль VPN · {VpnFailure.Duration(TimeSpan.FromMilliseconds(Math.Max(0, ra.qf.ProfileClock() - ra.qf.profileWaitStarted)))}" : state == "ОТМЕНЯЕМ ПОДКЛЮЧЕНИЕ" || state == "ЗАВЕРШАЕМ ОТМЕНУ" ? "Завершаем запрос в кабинете…" : state == "ПРОВЕРЯЕМ СВЯЗЬ" ? "Проверяем выход в интернет." : state == "ВЫХОД НЕ ПРОВЕРЕН" ? "Повторяем проверку интернета через VPN." : state.StartsWith("ПОДКЛЮЧЕНИЕ") ? "Устанавливаем соединение с сервером…" : state == "ОТКЛЮЧЁН" || success ? "" : ra.qf.hint;
             var card = ra.qf.guestAccess ? connection : credentials;
-            if (keyNote.Parent != card) card.Controls.Add(keyNote);
-            if (import.Parent != card) card.Controls.Add(import);
+            if (accountNote.Parent != card) card.Controls.Add(accountNote);
+            if (signIn.Parent != card) card.Controls.Add(signIn);
             credentials.Visible = !ra.qf.guestAccess;
             rr();
         }

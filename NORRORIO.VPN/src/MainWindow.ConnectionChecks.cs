@@ -74,21 +74,21 @@ sealed partial class MainWindow : Form
         int round=++latencyRound;
         // This starts from a copy of probeEndpoints; a vless link with an explicit port overrides
         // a server's host and port, and the connected server prefers connectedLink.
-        var hosts=probeEndpoints.ToDictionary(x=>x.Key,x=>x.Value);
+        var endpoints=probeEndpoints.ToDictionary(x=>x.Key,x=>x.Value);
         foreach(var profile in accountProfiles){
             string source=profile.Id==connectedServer?connectedLink??profile.Link:profile.Link;
-            if(Uri.TryCreate(source,UriKind.Absolute,out var uri)&&uri.Scheme=="vless"&&uri.Port>0)hosts[profile.Id]=(uri.Host,uri.Port);
+            if(Uri.TryCreate(source,UriKind.Absolute,out var uri)&&uri.Scheme=="vless"&&uri.Port>0)endpoints[profile.Id]=(uri.Host,uri.Port);
         }
-        var results=await Task.WhenAll(hosts.Select(async item=>{
+        var results=await Task.WhenAll(endpoints.Select(async item=>{
             using var cancel=new CancellationTokenSource(TimeSpan.FromSeconds(2.5));using var socket=new TcpClient();var clock=Stopwatch.StartNew();
             // Each connect has its own 2.5 s limit; a 0 ms result is shown as 1 ms.
-            try{await socket.ConnectAsync(item.Value.Item1,item.Value.Item2,cancel.Token);return(item.Key,$"{Math.Max(1,clock.ElapsedMilliseconds)} мс");}
+            try{await socket.ConnectAsync(item.Value.Address,item.Value.Port,cancel.Token);return(item.Key,$"{Math.Max(1,clock.ElapsedMilliseconds)} мс");}
             catch(Exception ex) when(ex is SocketException or OperationCanceledException)
             {return(item.Key,"нет ответа");}
         }));
         // Only the newest round writes results, so an overlapping older run cannot overwrite them.
         if(IsDisposed||round!=latencyRound)return;
-        measuredLatency.Clear();foreach(var item in results)measuredLatency[item.Item1]=item.Item2;
+        measuredLatency.Clear();foreach(var (id,latency) in results)measuredLatency[id]=latency;
         RefreshServers(selectedServerIndex);
     }
     async Task<string> DownloadSpeed(int proxyPort,CancellationToken token)

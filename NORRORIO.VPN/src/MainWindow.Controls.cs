@@ -16,7 +16,7 @@ internal sealed partial class MainWindow : Form
     private RouteReadiness lastReadiness = RouteReadiness.Unverified;
     internal Func<int, (string, int), Task<bool>> ProbeResolver = TunnelResolver.Answers;
     private readonly Dictionary<string, string> measuredLatency = new();
-    private readonly Dictionary<string, (string, int)> probeEndpoints = new();
+    private readonly Dictionary<string, (string Address, int Port)> probeEndpoints = new();
     private readonly VpnButton speed = new()
     {
         Name = "ConnectionSpeed", Text = "Проверить скорость",
@@ -166,14 +166,14 @@ internal sealed partial class MainWindow : Form
         automatic.Visible = false;
         var routeNote = L("", 12, false);
         routes.Controls.Add(routeNote);
-        var exceptions = new VpnButton
+        var settingsButton = new VpnButton
         {
             Text = "НАСТРОЙКИ", DrawArrow = true,
             Font = VpnTheme.Font(S(11), true), RenderScale = uiPreview ? renderScale : 0f,
         };
-        routes.Controls.Add(exceptions);
-        exceptions.Click += (_, _) => SwitchExceptionMode();
-        void SwitchExceptionMode()
+        routes.Controls.Add(settingsButton);
+        settingsButton.Click += (_, _) => OpenSettings();
+        void OpenSettings()
         {
             if (uiPreview) return;
             try
@@ -189,24 +189,24 @@ internal sealed partial class MainWindow : Form
             }
         }
 
-        var keyLabel = L("", 14, true);
-        keyLabel.ForeColor = ink;
-        keyLabel.TextAlign = ContentAlignment.MiddleCenter;
-        credentials.Controls.Add(keyLabel);
-        var keyNote = L("", 12, false);
-        keyNote.TextAlign = ContentAlignment.MiddleCenter;
-        connection.Controls.Add(keyNote);
-        var import = new VpnButton { Text = "Войти через кабинет NORRORIO", DrawArrow = true };
-        Style(import);
-        import.Click += async (_, _) => { if (!uiPreview) await LoginAccount(); };
-        void refresh(object? _, EventArgs __) { try { RefreshAccountLabel(null); } catch { } }
-        connection.Controls.Add(import);
-        accountLabel = keyLabel;
-        accountPolicy = keyNote;
+        var accountName = L("", 14, true);
+        accountName.ForeColor = ink;
+        accountName.TextAlign = ContentAlignment.MiddleCenter;
+        credentials.Controls.Add(accountName);
+        var accountNote = L("", 12, false);
+        accountNote.TextAlign = ContentAlignment.MiddleCenter;
+        connection.Controls.Add(accountNote);
+        var signIn = new VpnButton { Text = "Войти через кабинет NORRORIO", DrawArrow = true };
+        Style(signIn);
+        signIn.Click += async (_, _) => { if (!uiPreview) await LoginAccount(); };
+        void RefreshAccountOnChange(object? _, EventArgs __) { try { RefreshAccountLabel(null); } catch { } }
+        connection.Controls.Add(signIn);
+        accountLabel = accountName;
+        accountPolicy = accountNote;
         accountLogout = forget;
-        accountButton = import;
+        accountButton = signIn;
 
-        var bot = new LinkLabel
+        var cabinet = new LinkLabel
         {
             Text = "Кабинет NORRORIO",
             AutoSize = false,
@@ -219,8 +219,8 @@ internal sealed partial class MainWindow : Form
             TextAlign = ContentAlignment.MiddleCenter,
             AccessibleName = "Открыть кабинет NORRORIO",
         };
-        credentials.Controls.Add(bot);
-        bot.LinkClicked += (_, _) => OpenCabinet();
+        credentials.Controls.Add(cabinet);
+        cabinet.LinkClicked += (_, _) => OpenCabinet();
         void OpenCabinet()
         {
             if (!uiPreview) Compat.ShellOpen("https://cabinet.example");
@@ -450,8 +450,8 @@ internal sealed partial class MainWindow : Form
             (overline, 11, true), (status, 21, true), (elapsed, 12, false), (explanation, 13, false),
             (connect, 13, true), (modeHint, 11, false), (serverLabel, 16, true),
             (serverNote, 13, false), (servers, 14, false), (speed, 12, false),
-            (keyLabel, 14, true), (keyNote, 12, false), (import, 13, true),
-            (bot, 12, false), (forget, 11, false),
+            (accountName, 14, true), (accountNote, 12, false), (signIn, 13, true),
+            (cabinet, 12, false), (forget, 11, false),
         ];
         var fittedFonts = new List<Font>();
         Disposed += (_, _) =>
@@ -476,7 +476,7 @@ internal sealed partial class MainWindow : Form
             }
             foreach (var font in previous) font.Dispose();
             header.RenderScale = connection.RenderScale = serverCard.RenderScale = credentials.RenderScale = scale;
-            ((VpnButton)connect).RenderScale = speed.RenderScale = import.RenderScale = ((VpnComboBox)servers).RenderScale = scale;
+            ((VpnButton)connect).RenderScale = speed.RenderScale = signIn.RenderScale = ((VpnComboBox)servers).RenderScale = scale;
             servers.ItemHeight = Math.Max(1, Scaled(38));
             navigation?.SetDisplayScale(scale);
         }
@@ -524,9 +524,9 @@ internal sealed partial class MainWindow : Form
             // Guests sign in from the connection card; an account has its own card below.
             if (guestAccess)
             {
-                PlaceLabel(keyNote, bottom + Scaled(8));
-                PlaceButton(import, keyNote.Bottom + Scaled(8), 44);
-                bottom = import.Bottom;
+                PlaceLabel(accountNote, bottom + Scaled(8));
+                PlaceButton(signIn, accountNote.Bottom + Scaled(8), 44);
+                bottom = signIn.Bottom;
             }
             connection.SetBounds(x, header.Bottom + gap, width, bottom + pad);
 
@@ -558,13 +558,13 @@ internal sealed partial class MainWindow : Form
             var end = serverCard.Bottom;
             if (!guestAccess)
             {
-                PlaceLabel(keyLabel, pad, 20);
-                PlaceLabel(keyNote, keyLabel.Bottom + Scaled(3));
-                PlaceButton(import, keyNote.Bottom + Scaled(8), 44);
+                PlaceLabel(accountName, pad, 20);
+                PlaceLabel(accountNote, accountName.Bottom + Scaled(3));
+                PlaceButton(signIn, accountNote.Bottom + Scaled(8), 44);
                 var linkWidth = (inner - gap) / 2;
-                bot.SetBounds(pad, import.Bottom + Scaled(4), linkWidth, Scaled(34));
-                forget.SetBounds(pad + linkWidth + gap, bot.Top, inner - linkWidth - gap, bot.Height);
-                credentials.SetBounds(x, end + gap, width, bot.Bottom + pad / 2);
+                cabinet.SetBounds(pad, signIn.Bottom + Scaled(4), linkWidth, Scaled(34));
+                forget.SetBounds(pad + linkWidth + gap, cabinet.Top, inner - linkWidth - gap, cabinet.Height);
+                credentials.SetBounds(x, end + gap, width, cabinet.Bottom + pad / 2);
                 end = credentials.Bottom;
             }
             if (uiPreview && PreviewWorkArea == null) note.SetBounds(x, end + gap, width, Scaled(20));
@@ -701,8 +701,8 @@ internal sealed partial class MainWindow : Form
                 : state.StartsWith("ПОДКЛЮЧЕНИЕ") ? "Устанавливаем соединение с сервером…"
                 : state == "ОТКЛЮЧЁН" || success ? "" : hint;
             var card = guestAccess ? connection : credentials;
-            if (keyNote.Parent != card) card.Controls.Add(keyNote);
-            if (import.Parent != card) card.Controls.Add(import);
+            if (accountNote.Parent != card) card.Controls.Add(accountNote);
+            if (signIn.Parent != card) card.Controls.Add(signIn);
             credentials.Visible = !guestAccess;
             LayoutWindow();
         }
@@ -721,8 +721,8 @@ internal sealed partial class MainWindow : Form
         try { FollowDpi(); }
         catch (Exception exception) when (exception is TypeLoadException or MissingMemberException) { }
         status.TextChanged += (_, _) => RefreshPresentation();
-        connect.TextChanged += refresh;
-        connect.EnabledChanged += refresh;
+        connect.TextChanged += RefreshAccountOnChange;
+        connect.EnabledChanged += RefreshAccountOnChange;
         wholePc.CheckedChanged += (_, _) => RefreshPresentation();
         RefreshPresentation();
         if (uiPreview)
@@ -741,10 +741,10 @@ internal sealed partial class MainWindow : Form
         VpnTelemetry.Start();
         links = [];
         RefreshServers(0);
-        accountLabel = keyLabel;
-        accountPolicy = keyNote;
+        accountLabel = accountName;
+        accountPolicy = accountNote;
         accountLogout = forget;
-        accountButton = import;
+        accountButton = signIn;
         RefreshAccountLabel(null);
         EnableTray(true);
         monitor.Tick += (_, _) => AccountTick();
@@ -864,7 +864,7 @@ internal sealed partial class MainWindow : Form
 
     protected override void WndProc(ref Message message)
     {
-        if (message.Msg == 0x8029)
+        if (message.Msg == AppWindow.ShowMessage)
         {
             RestoreWindow();
             return;
@@ -901,12 +901,12 @@ internal sealed partial class MainWindow : Form
                 servers.SelectedIndex = selectedServerIndex;
             return;
         }
-        for (var item = 0; item < servers.Items.Count; item++)
+        for (var itemIndex = 0; itemIndex < servers.Items.Count; itemIndex++)
         {
-            if (servers.Items[item] is ServerMenuItem { ProfileId: { } profileId }
+            if (servers.Items[itemIndex] is ServerMenuItem { ProfileId: { } profileId }
                 && VpnAccountProfiles.Location(profileId) == location)
             {
-                servers.SelectedIndex = item;
+                servers.SelectedIndex = itemIndex;
                 return;
             }
         }

@@ -56,12 +56,12 @@ internal sealed partial class MainWindow : Form
         public (Control Owner, int Size, bool Bold)[] scalableFonts = null!;
         public VpnBrandHeader header = null!;
         public VpnCard connection = null!, serverCard = null!, credentials = null!;
-        public VpnButton import = null!;
+        public VpnButton signIn = null!;
         public Label overline = null!;
         public VpnSignal signal = null!;
-        public Label elapsed = null!, explanation = null!, modeHint = null!, keyNote = null!;
-        public Label serverLabel = null!, serverNote = null!, keyLabel = null!;
-        public LinkLabel bot = null!, forget = null!;
+        public Label elapsed = null!, explanation = null!, modeHint = null!, accountNote = null!;
+        public Label serverLabel = null!, serverNote = null!, accountName = null!;
+        public LinkLabel cabinet = null!, forget = null!;
         public Label note = null!;
         /// <summary>
         /// Guards FitLayout against being entered again while it runs, for example from events
@@ -419,7 +419,7 @@ internal sealed partial class MainWindow : Form
                 font.Dispose();
             }
             header.RenderScale = connection.RenderScale = serverCard.RenderScale = credentials.RenderScale = scale;
-            scope.qf.connect.RenderScale = scope.qf.speed.RenderScale = import.RenderScale = scope.qf.servers.RenderScale = scale;
+            scope.qf.connect.RenderScale = scope.qf.speed.RenderScale = signIn.RenderScale = scope.qf.servers.RenderScale = scale;
             scope.qf.servers.ItemHeight = Math.Max(1, Scaled(38));
             scope.qf.navigation?.SetDisplayScale(scale);
         }
@@ -463,7 +463,7 @@ internal sealed partial class MainWindow : Form
             sectionTop = PlaceOptional(explanation, sectionTop, ref inner, ref pad);
             PlaceButton(scope.qf.connect, sectionTop + Scaled(8), 48, ref inner, ref pad);
             int connectionHeight;
-            // For guests the mode hint is left out and the key note and import button move into
+            // For guests the mode hint is left out and the account note and sign-in button move into
             // the connection card; otherwise those two controls are placed in the credentials card
             // below.
             if (scope.qf.guestAccess)
@@ -478,9 +478,9 @@ internal sealed partial class MainWindow : Form
 
             if (scope.qf.guestAccess)
             {
-                PlaceLabel(keyNote, connectionHeight + Scaled(8), 0, ref inner, ref pad);
-                PlaceButton(import, keyNote.Bottom + Scaled(8), 44, ref inner, ref pad);
-                connectionHeight = import.Bottom;
+                PlaceLabel(accountNote, connectionHeight + Scaled(8), 0, ref inner, ref pad);
+                PlaceButton(signIn, accountNote.Bottom + Scaled(8), 44, ref inner, ref pad);
+                connectionHeight = signIn.Bottom;
             }
 
             // Card height is the bottom of its last child plus pad.
@@ -525,14 +525,14 @@ internal sealed partial class MainWindow : Form
             int credentialsInner = width - pad * 2;
             if (!scope.qf.guestAccess)
             {
-                PlaceLabel(keyLabel, pad, 20, ref credentialsInner, ref pad);
-                PlaceLabel(keyNote, keyLabel.Bottom + Scaled(3), 0, ref credentialsInner, ref pad);
-                PlaceButton(import, keyNote.Bottom + Scaled(8), 44, ref credentialsInner, ref pad);
+                PlaceLabel(accountName, pad, 20, ref credentialsInner, ref pad);
+                PlaceLabel(accountNote, accountName.Bottom + Scaled(3), 0, ref credentialsInner, ref pad);
+                PlaceButton(signIn, accountNote.Bottom + Scaled(8), 44, ref credentialsInner, ref pad);
                 // The two links split the remaining width: 388 with a gap of 10 gives 189 and 189.
                 int linkWidth = (credentialsInner - gap) / 2;
-                bot.SetBounds(pad, import.Bottom + Scaled(4), linkWidth, Scaled(34));
-                forget.SetBounds(pad + linkWidth + gap, bot.Top, credentialsInner - linkWidth - gap, bot.Height);
-                credentials.SetBounds(x, credentialsBottom + gap, width, bot.Bottom + pad / 2);
+                cabinet.SetBounds(pad, signIn.Bottom + Scaled(4), linkWidth, Scaled(34));
+                forget.SetBounds(pad + linkWidth + gap, cabinet.Top, credentialsInner - linkWidth - gap, cabinet.Height);
+                credentials.SetBounds(x, credentialsBottom + gap, width, cabinet.Bottom + pad / 2);
                 credentialsBottom = credentials.Bottom;
             }
             if (scope.uiPreview && scope.qf.PreviewWorkArea == null)

@@ -37,8 +37,8 @@ internal sealed partial class MainWindow : Form {
         // With a live connection and both profile ids known, locations are compared, so picking
         // another profile in the connected location does not reconnect. Otherwise any index change
         // counts.
-        bool connectedDifferent = active && item.ProfileId is string chosenProfile && connectedServer is string connectedLocation
-            ? VpnAccountProfiles.Location(chosenProfile) != VpnAccountProfiles.Location(connectedLocation)
+        bool connectedDifferent = active && item.ProfileId is string chosenProfile && connectedServer is string connectedId
+            ? VpnAccountProfiles.Location(chosenProfile) != VpnAccountProfiles.Location(connectedId)
             : selected != selectedServerIndex;
         if (item.ProfileId != null && !VpnAccountProfiles.ReadyForChoice(accountProfiles[selected])) {
             SelectServerIndex(selectedServerIndex);

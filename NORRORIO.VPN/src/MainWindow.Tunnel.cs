@@ -94,18 +94,18 @@ internal sealed partial class MainWindow : Form
     }
     private void Forget()
     {
-        var remove = selectedServerIndex;
+        var removedIndex = selectedServerIndex;
         // With no links the index is 0, and 0 is not less than 0, so nothing is removed.
-        if (remove >= links.Length) return;
+        if (removedIndex >= links.Length) return;
         if (active || busy) { MessageBox.Show(this, "Этот сервер сейчас используется. Сначала отключите VPN.", Text); return; }
         // The default button is No, so pressing Enter cancels.
         if (MessageBox.Show(this, "Удалить ключ «" + servers.SelectedItem + "» с этого компьютера? В боте он останется.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         try {
-            var remaining = KeyText.Remove(links, remove);
+            var remaining = KeyText.Remove(links, removedIndex);
             // The store is saved before links is replaced, so a failed save leaves the in-memory
             // list unchanged. The selection moves back one entry: removing index 2 selects 1, and
             // removing 0 keeps 0.
-            SecretStore.Save(remaining); links = remaining; RefreshServers(Math.Max(0, remove - 1));
+            SecretStore.Save(remaining); links = remaining; RefreshServers(Math.Max(0, removedIndex - 1));
             (VpnPreferences.Read() with { SelectedServer = selectedServerIndex }).Save();
         } catch { MessageBox.Show(this, "Не удалось сохранить список ключей.", Text); }
     }
@@ -117,7 +117,7 @@ internal sealed partial class MainWindow : Form
     }
  internal Form KeyDialog(float scale){
   int Px(int value)=>(int)Math.Round(value*scale);
-  var d=new Form{Text="NORRORIO VPN · персональные ключи",ClientSize=new(Px(440),Px(330)),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,StartPosition=FormStartPosition.CenterParent,BackColor=background,ForeColor=ink,Font=VpnTheme.Font(Px(13),false),Padding=new(Px(16))};
+  var dialog=new Form{Text="NORRORIO VPN · персональные ключи",ClientSize=new(Px(440),Px(330)),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,StartPosition=FormStartPosition.CenterParent,BackColor=background,ForeColor=ink,Font=VpnTheme.Font(Px(13),false),Padding=new(Px(16))};
   var heading=new Label{Text="Добавить ключи",Dock=DockStyle.Top,Height=Px(34),Font=VpnTheme.Font(Px(18),true),ForeColor=ink};
   var text=new Label{Text="Ключи из бота NORRORIO VPN, по одному в строке.",Dock=DockStyle.Top,Height=Px(46),ForeColor=VpnTheme.Muted};
   var input=new TextBox{Multiline=true,AcceptsReturn=true,WordWrap=true,ScrollBars=ScrollBars.None,Dock=DockStyle.Fill,BackColor=VpnTheme.Surface,ForeColor=ink,BorderStyle=BorderStyle.FixedSingle,Font=new Font("Consolas",Px(11),GraphicsUnit.Pixel),AccessibleName="Ключи VLESS, по одному в строке"};
@@ -148,22 +148,22 @@ internal sealed partial class MainWindow : Form
     var (merged,added,selectedIndex)=KeyText.Merge(links,parsed);
     if(added==0){feedback.Text="Эти ключи уже добавлены.";return;}
     SecretStore.Save(merged);links=merged;RefreshServers(active||busy?selectedServerIndex:selectedIndex);(VpnPreferences.Read() with{SelectedServer=selectedServerIndex}).Save();
-    if(skipped>0)MessageBox.Show(d,$"Добавлено ключей: {added}. Не подошло: {skipped}.",Text);
-    d.DialogResult=DialogResult.OK;
+    if(skipped>0)MessageBox.Show(dialog,$"Добавлено ключей: {added}. Не подошло: {skipped}.",Text);
+    dialog.DialogResult=DialogResult.OK;
    }
    catch(ArgumentException e)
    {feedback.Text=e.Message;}
    catch{feedback.Text="Не удалось сохранить ключи на этом компьютере.";}
   };
-  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);
+  dialog.Controls.Add(input);dialog.Controls.Add(row);dialog.Controls.Add(feedback);dialog.Controls.Add(text);dialog.Controls.Add(heading);input.BringToFront();VpnTheme.Window(dialog);
   // The dialog's fonts are its own, so they go with it.
-  d.Disposed+=(_,_)=>{foreach(var f in new[]{d.Font,heading.Font,input.Font,paste.Font,save.Font})f.Dispose();};return d;
+  dialog.Disposed+=(_,_)=>{foreach(var f in new[]{dialog.Font,heading.Font,input.Font,paste.Font,save.Font})f.Dispose();};return dialog;
  }
     /// <summary>
     /// Font size is passed through S, and text is muted on a transparent background.
     /// </summary>
-    private Label L(string value, int size = 13, bool heading = false) => new() {
-        Text = value, AutoSize = false, Font = VpnTheme.Font(S(size), heading), ForeColor = VpnTheme.Muted, BackColor = Color.Transparent, Margin = Padding.Empty
+    private Label L(string value, int size = 13, bool bold = false) => new() {
+        Text = value, AutoSize = false, Font = VpnTheme.Font(S(size), bold), ForeColor = VpnTheme.Muted, BackColor = Color.Transparent, Margin = Padding.Empty
     };
     internal async Task ConnectWhenNetworkReady()
     {
@@ -232,8 +232,8 @@ internal sealed partial class MainWindow : Form
     {
         // Only an in-process core, with no worker, is stopped through stopXray when confirmation
         // is asked for. In that case Core.Stop is skipped further down.
-        var managesCoreRoute = confirmCoreStop && active && worker is null;
-        if (managesCoreRoute) Core.Invoke("stopXray");
+        var coreStoppedDirectly = confirmCoreStop && active && worker is null;
+        if (coreStoppedDirectly) Core.Invoke("stopXray");
         workerStopUnconfirmed = false;
         if (releaseAccount)
         {
@@ -246,7 +246,7 @@ internal sealed partial class MainWindow : Form
         if (releaseAccount) ReleaseAccountSession();
         if (control is not null)
         {
-            var worked = false;
+            var paused = false;
             // Pausing is tried only for a live worker. That happens either when the account is
             // kept, or when the connection is still wanted and the reason is Retry or
             // LeaseExpired.
@@ -262,11 +262,11 @@ internal sealed partial class MainWindow : Form
                     // Success needs the worker alive, the pause file consumed, and state.json
                     // reporting paused true and running false. Any read or parse error counts as
                     // failure.
-                    worked = !worker.HasExited && !File.Exists(pause) && state?["paused"]?.GetValue<bool>() == true && state["running"]?.GetValue<bool>() == false;
+                    paused = !worker.HasExited && !File.Exists(pause) && state?["paused"]?.GetValue<bool>() == true && state["running"]?.GetValue<bool>() == false;
                 } catch { }
-                if (!worked) { if (!releaseAccount) ReleaseAccountSession(); CancelResume(); Log(VpnEvent.TunnelFailed, reason, null, new TimeoutException("worker_pause_timeout")); }
+                if (!paused) { if (!releaseAccount) ReleaseAccountSession(); CancelResume(); Log(VpnEvent.TunnelFailed, reason, null, new TimeoutException("worker_pause_timeout")); }
             }
-            if (!worked)
+            if (!paused)
             {
                 try {
                     // The stop file contains "keep" when the connection is still wanted, and is
@@ -299,7 +299,7 @@ internal sealed partial class MainWindow : Form
         }
         // The orphan guard is cleared only when no connection is wanted and no worker remains.
         if (!connectionIntent && worker is null) ClearOrphanGuard();
-        if (!managesCoreRoute) Core.Stop();
+        if (!coreStoppedDirectly) Core.Stop();
         dnsRelay?.Dispose(); dnsRelay = null; appliedDns = null;
         active = false; hint = ""; connect.Text = "ПОДКЛЮЧИТЬ"; status.Text = "ОТКЛЮЧЁН";
         servers.Enabled = !VpnAccount.IsGuest(VpnAccount.Effective()); automatic.Enabled = true; wholePc.Enabled = true;

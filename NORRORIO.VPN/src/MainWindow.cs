@@ -95,8 +95,8 @@ internal sealed partial class MainWindow : Form
         int index = Array.FindIndex(accountProfiles, p => p.Id == selected);
         if (preferences.SelectedLocation is { } location)
         {
-            var best = accountProfiles.Where(p => VpnAccountProfiles.Location(p.Id) == location).ToArray();
-            index = best.Length == 0 ? -1 : Array.IndexOf(accountProfiles, VpnAccountProfiles.LocationRepresentative(best));
+            var candidates = accountProfiles.Where(p => VpnAccountProfiles.Location(p.Id) == location).ToArray();
+            index = candidates.Length == 0 ? -1 : Array.IndexOf(accountProfiles, VpnAccountProfiles.LocationRepresentative(candidates));
         }
         // Example: a saved location with no match gives index -1, so RefreshServers(0) runs and
         // the next line clears the selection. With no location and no id match, the saved server
