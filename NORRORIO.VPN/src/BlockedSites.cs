@@ -119,9 +119,8 @@ internal static class BlockedSites {
                     if (body.Length + count > Limit) throw new InvalidDataException();
                     body.Write(chunk, 0, count);
                 }
-                byte[] bytes = body.ToArray();
                 // Throws on invalid UTF-8, so a corrupted body never replaces the cache.
-                string text = new UTF8Encoding(false, true).GetString(bytes);
+                string text = new UTF8Encoding(false, true).GetString(body.ToArray());
                 string[] list = Parse(text);
                 int before = Domains().Count;
                 // Refuses a list under half the current size, for example 40000 entries when

@@ -113,9 +113,9 @@ internal static class Core
         var outbound = Outbound(link);
         outbound["tag"] = "proxy";
         var bundled = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "routing.json")))!;
-        var settings2 = settings ?? RoutingSettings.Read();
-        var overlay = settings2.Mode == "norrorio" ? RouteCatalog.Load() : null;
-        var routing = settings2.Compile(bundled, tun, BlockedSites.Domains(), overlay);
+        var routingSettings = settings ?? RoutingSettings.Read();
+        var overlay = routingSettings.Mode == "norrorio" ? RouteCatalog.Load() : null;
+        var routing = routingSettings.Compile(bundled, tun, BlockedSites.Domains(), overlay);
         var inbounds = new JsonArray(new JsonObject { ["tag"] = "socks", ["listen"] = "127.0.0.1", ["port"] = port, ["protocol"] = "socks" });
         if (tun) inbounds.Add(new JsonObject { ["tag"] = "tun", ["protocol"] = "tun", ["settings"] = new JsonObject
         {
@@ -147,8 +147,8 @@ internal static class Core
         var cidr = overlay?["dns_direct"]?.GetValue<string>();
         if (!string.IsNullOrEmpty(cidr)) routing["rules"]!.AsArray().Insert(0,
             new JsonObject { ["type"] = "field", ["ip"] = new JsonArray(cidr), ["port"] = "53", ["outboundTag"] = "direct" });
-        var dnsNode = DnsTarget(dns, VpnPreferences.Read().AdBlock) is { } t2
-            ? (JsonNode)new JsonObject { ["address"] = t2.Host, ["port"] = t2.Port }
+        var dnsNode = DnsTarget(dns, VpnPreferences.Read().AdBlock) is { } resolver
+            ? (JsonNode)new JsonObject { ["address"] = resolver.Host, ["port"] = resolver.Port }
             : "https://1.1.1.1/dns-query";
         if (relayPort > 0)
         {

@@ -200,10 +200,10 @@ internal static class LocalNetwork
 
     public static string Describe(string[] connected)
     {
-        var equipped = "Мимо VPN: " + string.Join(" · ", Shown) + " и сети, подключённые к этому ПК";
+        var description = "Мимо VPN: " + string.Join(" · ", Shown) + " и сети, подключённые к этому ПК";
         // At most three networks are listed; for five, the text ends with "и ещё 2".
-        if (connected.Length > 0) equipped += " (сейчас: "
+        if (connected.Length > 0) description += " (сейчас: "
                 + string.Join(", ", connected.Take(3)) + (connected.Length > 3 ? " и ещё " + (connected.Length - 3) : "") + ")";
-        return equipped + ".";
+        return description + ".";
     }
 }

@@ -180,10 +180,10 @@ internal sealed class SettingsWindow : Form
 		updateNote.TextAlign = System.Drawing.ContentAlignment.TopLeft;
 		updateNote.BackColor = VpnTheme.Bg;
 		updateNote.ForeColor = VpnTheme.Muted;
-		if (update is VpnButton quiet)
+		if (update is VpnButton button)
 		{
-			quiet.Quiet = false;
-			quiet.RenderScale = scale;
+			button.Quiet = false;
+			button.RenderScale = scale;
 		}
 		update.Font = VpnTheme.Font(S(13), true);
 		if (licenses is WinFormsLabel license)

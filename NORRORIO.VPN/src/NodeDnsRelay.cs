@@ -67,12 +67,12 @@ internal sealed partial class NodeDnsRelay : IDisposable
             // reply send.
             timeout.CancelAfter(TimeSpan.FromSeconds(6));
             var token = timeout.Token;
-            var upstream = target is { } t
+            var answer = target is { } t
                 ? await TunnelResolver.Exchange(healthPort, t, message.Buffer, token).ConfigureAwait(false)
                 : await Fallback(message.Buffer, token).ConfigureAwait(false);
             // Never relay an answer that does not match the query.
-            if (upstream != null && TunnelResolver.Matches(upstream, message.Buffer))
-                await listener.SendAsync(upstream, message.RemoteEndPoint, token).ConfigureAwait(false);
+            if (answer != null && TunnelResolver.Matches(answer, message.Buffer))
+                await listener.SendAsync(answer, message.RemoteEndPoint, token).ConfigureAwait(false);
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or SocketException or HttpRequestException or ObjectDisposedException) { }
         finally { Interlocked.Decrement(ref requests); }

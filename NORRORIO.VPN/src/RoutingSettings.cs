@@ -92,12 +92,12 @@ internal sealed record RoutingSettings(string Mode = "norrorio", RouteRule[]? Ru
     public static string Shown(RouteRule r)
     {
         if (r.Kind != "domain") return r.Value;
-        bool only = r.Value.StartsWith("full:");
+        bool exact = r.Value.StartsWith("full:");
         // Drops the "domain:" or "full:" prefix; if the punycode cannot be converted back, the
         // ASCII form is shown instead.
         string value = r.Value[(r.Value.IndexOf(':') + 1)..];
         try { value = new IdnMapping().GetUnicode(value); } catch { }
-        return only ? value + " (только он)" : value + " (и поддомены)";
+        return exact ? value + " (только он)" : value + " (и поддомены)";
     }
 
     public static RouteRule Normalize(string kind, string input, string action)

@@ -121,12 +121,12 @@ static class SystemRouteHealth
             var lines = (await client.GetStringAsync(
                                          $"https://{host}/cdn-cgi/trace"))
                 .Split('\n').Select(line => line.Trim()).ToArray();
-            var address = lines.FirstOrDefault(
+            var addressLine = lines.FirstOrDefault(
                 line => line.StartsWith("ip=", StringComparison.Ordinal));
-            var rawAddress = address?[3..];
-            var country = lines.FirstOrDefault(
+            var rawAddress = addressLine?[3..];
+            var countryLine = lines.FirstOrDefault(
                 line => line.StartsWith("loc=", StringComparison.Ordinal));
-            var rawCountry = country?[4..];
+            var rawCountry = countryLine?[4..];
             var parsedAddress = IPAddress.TryParse(
                 rawAddress,
                 out var exit)

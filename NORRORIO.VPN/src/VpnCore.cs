@@ -32,34 +32,34 @@ internal static class RouteCatalog
     {
         // Only known keys are copied into a fresh object, so unknown fields in the input never
         // reach the cache or callers. A missing version becomes 0.
-        var o = raw.AsObject(); var outp = new JsonObject { ["version"] = o["version"]?.GetValue<int>() ?? 0 };
-        static void K(string key, Func<string, bool> ok, int limit, JsonObject o, JsonObject outp)
+        var source = raw.AsObject(); var result = new JsonObject { ["version"] = source["version"]?.GetValue<int>() ?? 0 };
+        static void CopyList(string key, Func<string, bool> ok, int limit, JsonObject source, JsonObject result)
         {
-            var a = o[key]?.AsArray() ?? new JsonArray();
+            var entries = source[key]?.AsArray() ?? new JsonArray();
             // Oversized lists are refused outright, so a huge catalog cannot be loaded into DNS or
             // routing lists; a missing key counts as an empty list.
-            if (a.Count > limit) throw new InvalidDataException("route_catalog_too_large");
-            var n = new JsonArray();
+            if (entries.Count > limit) throw new InvalidDataException("route_catalog_too_large");
+            var list = new JsonArray();
             // Any entry failing its pattern or longer than 255 characters rejects the whole
             // catalog rather than being dropped, so a partly bad file never yields a partial list.
             // Entries are trimmed before checking and stored trimmed.
-            foreach (var n0 in a) { var v = n0!.GetValue<string>().Trim(); if (v.Length > 255 || !ok(v)) throw new InvalidDataException("route_catalog_entry"); n.Add(v); }
-            outp[key] = n;
+            foreach (var entry in entries) { var v = entry!.GetValue<string>().Trim(); if (v.Length > 255 || !ok(v)) throw new InvalidDataException("route_catalog_entry"); list.Add(v); }
+            result[key] = list;
         }
         // IP lists accept either a geoip: tag, checked by the same pattern as domain entries, or a
         // literal CIDR or bare IPv4 address; guard_ip below accepts CIDR only.
         bool Ip(string v) => v.StartsWith("geoip:") ? Entry.IsMatch(v) : Cidr.IsMatch(v) || Ipv4.IsMatch(v);
-        K("proxy", Entry.IsMatch, 512, o, outp); K("direct", Entry.IsMatch, 512, o, outp); K("proxy_ip", Ip, 512, o, outp); K("direct_ip", Ip, 512, o, outp); K("guard_ip", Cidr.IsMatch, 64, o, outp);
-        K("direct_apps", v => Regex.IsMatch(v, "^[A-Za-z0-9_]+(\\.[A-Za-z0-9_]+)+$"), 200, o, outp);
-        var dns = o["dns_direct"]?.GetValue<string>() ?? ""; if (dns.Length > 0) { if (!Ipv4.IsMatch(dns) || dns.Split('.').Any(p => int.Parse(p) > 255)) throw new InvalidDataException("route_catalog_dns"); outp["dns_direct"] = dns; }
-        return outp;
+        CopyList("proxy", Entry.IsMatch, 512, source, result); CopyList("direct", Entry.IsMatch, 512, source, result); CopyList("proxy_ip", Ip, 512, source, result); CopyList("direct_ip", Ip, 512, source, result); CopyList("guard_ip", Cidr.IsMatch, 64, source, result);
+        CopyList("direct_apps", v => Regex.IsMatch(v, "^[A-Za-z0-9_]+(\\.[A-Za-z0-9_]+)+$"), 200, source, result);
+        var dns = source["dns_direct"]?.GetValue<string>() ?? ""; if (dns.Length > 0) { if (!Ipv4.IsMatch(dns) || dns.Split('.').Any(p => int.Parse(p) > 255)) throw new InvalidDataException("route_catalog_dns"); result["dns_direct"] = dns; }
+        return result;
     }
     public static bool Save(JsonNode raw)
     {
         // The catalog is checked before anything touches disk, written to a .tmp file and then
         // moved over the cache, so a failed or interrupted write leaves the previous cache intact.
         // All errors are reported only as false.
-        try { var v = Checked(raw) ?? throw new InvalidDataException("route_catalog"); Directory.CreateDirectory(Path.GetDirectoryName(Cache)!); var tmp = Cache + ".tmp"; File.WriteAllText(tmp, v.ToJsonString()); File.Move(tmp, Cache, true); return true; } catch { return false; }
+        try { var catalog = Checked(raw) ?? throw new InvalidDataException("route_catalog"); Directory.CreateDirectory(Path.GetDirectoryName(Cache)!); var tmp = Cache + ".tmp"; File.WriteAllText(tmp, catalog.ToJsonString()); File.Move(tmp, Cache, true); return true; } catch { return false; }
     }
     public static JsonObject? Load()
     {
@@ -75,22 +75,22 @@ internal static class RouteCatalog
     public static JsonArray List(JsonObject? catalog, string key) => catalog?[key]?.AsArray().DeepClone().AsArray() ?? new JsonArray();
     public static JsonArray DnsServers(JsonNode remote, JsonObject? catalog)
     {
-        var a = new JsonArray(); var direct = catalog?["dns_direct"]?.GetValue<string>() ?? "";
+        var servers = new JsonArray(); var direct = catalog?["dns_direct"]?.GetValue<string>() ?? "";
         JsonObject Copy(JsonNode r) { var c = r as JsonObject; return c == null ? new JsonObject { ["address"] = r.GetValue<string>() } : (JsonObject)c.DeepClone(); }
         // Split DNS is only built when a direct resolver is configured; otherwise every query goes
         // to the remote server alone.
         if (catalog != null && direct.Length > 0)
         {
-            var proxy = List(catalog, "proxy"); var d = List(catalog, "direct");
+            var proxy = List(catalog, "proxy"); var directDomains = List(catalog, "direct");
             // A string remote entry is turned into an object with an address so domains and
             // skipFallback can be added; an object remote is deep-cloned so the caller's node is
             // not changed.
-            if (proxy.Count > 0) { var s = Copy(remote); s["domains"] = proxy; s["skipFallback"] = true; a.Add(s); }
-            if (d.Count > 0) a.Add(new JsonObject { ["address"] = direct, ["port"] = 53, ["domains"] = d, ["skipFallback"] = true });
+            if (proxy.Count > 0) { var proxied = Copy(remote); proxied["domains"] = proxy; proxied["skipFallback"] = true; servers.Add(proxied); }
+            if (directDomains.Count > 0) servers.Add(new JsonObject { ["address"] = direct, ["port"] = 53, ["domains"] = directDomains, ["skipFallback"] = true });
         }
         // The unrestricted remote server is always appended last as the general resolver after any
         // domain-specific entries.
-        a.Add(remote.DeepClone()); return a;
+        servers.Add(remote.DeepClone()); return servers;
     }
 }
 internal sealed class RoutingEditor : Form
@@ -211,7 +211,7 @@ internal sealed class RoutingEditor : Form
             var rule = draft.Entries[i]; var list = rule.Action == "proxy" ? via : direct;
             // Equality is by record value, so the focused rule is reselected even though it is a
             // new instance after Checked.
-            var item = list.Items.Add(new Row(i, rule)); if (rule == focus) list.SelectedIndex = item;
+            var index = list.Items.Add(new Row(i, rule)); if (rule == focus) list.SelectedIndex = index;
         }
     }
     private void Edit(bool add, string action)

@@ -89,12 +89,12 @@ internal static class VpnSwitch {
             await disconnect(vpn);
         }
 
-        var until = Stopwatch.StartNew();
+        var waited = Stopwatch.StartNew();
 
         // Disconnecting only sends the request, so discovery is polled every 250 ms until nothing
         // is found. If the timeout passes first, an exception is thrown.
         while (discover().Count > 0) {
-            if (until.Elapsed >= timeout) {
+            if (waited.Elapsed >= timeout) {
                 throw new VpnSwitchException(
                     "Другой VPN не отключился. NORRORIO VPN пока не запущен."
                 );
