@@ -25,17 +25,17 @@ static class VpnAccount
     private static readonly HttpClient Http = new(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
     /// <summary>
     /// Test hooks: TestClient replaces Http in Request, and TestDirectory moves all three files,
-    /// because the guest and installation paths are built from PathName's directory.
+    /// because the guest and installation paths are built from AccountPath's directory.
     /// </summary>
     internal static HttpClient? TestClient;
     internal static string? TestDirectory;
     internal static TimeSpan RequestDeadline = TimeSpan.FromSeconds(25);
 
-    private static string PathName => Path.Combine(
+    private static string AccountPath => Path.Combine(
         TestDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORRORIO", "VPN"),
         "account.bin");
-    private static string GuestPath => Path.Combine(Path.GetDirectoryName(PathName)!, "guest.bin");
-    private static string InstallationPath => Path.Combine(Path.GetDirectoryName(PathName)!, "guest-installation.bin");
+    private static string GuestPath => Path.Combine(Path.GetDirectoryName(AccountPath)!, "guest.bin");
+    private static string InstallationPath => Path.Combine(Path.GetDirectoryName(AccountPath)!, "guest-installation.bin");
 
     /// <summary>
     /// True only for a string token with the guest prefix and exactly 43 URL-safe characters. The
@@ -121,7 +121,7 @@ static class VpnAccount
     {
         // Unlike ReadGuest, the token is not checked here, so any JSON object read from the
         // account file counts as an account.
-        try { return JsonNode.Parse(SecretStore.Transform(File.ReadAllBytes(PathName), false))?.AsObject(); }
+        try { return JsonNode.Parse(SecretStore.Transform(File.ReadAllBytes(AccountPath), false))?.AsObject(); }
         catch { return null; }
     }
 
@@ -133,13 +133,13 @@ static class VpnAccount
     {
         if (!Regex.IsMatch(account["access_token"]?.GetValue<string>() ?? "", "\\Aaxmv_[A-Za-z0-9_-]{43}\\z"))
             throw new InvalidDataException("invalid_account_token");
-        Directory.CreateDirectory(Path.GetDirectoryName(PathName)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(AccountPath)!);
         var bytes = Encoding.UTF8.GetBytes(account.ToJsonString());
-        var temp = PathName + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        var temp = AccountPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
             File.WriteAllBytes(temp, SecretStore.Transform(bytes, true));
-            File.Move(temp, PathName, true);
+            File.Move(temp, AccountPath, true);
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
@@ -150,7 +150,7 @@ static class VpnAccount
     /// </summary>
     public static void Forget()
     {
-        if (File.Exists(PathName)) File.Delete(PathName);
+        if (File.Exists(AccountPath)) File.Delete(AccountPath);
     }
 
     private static async Task<(HttpStatusCode Status, JsonObject Json)> Request(string path, JsonObject? body,

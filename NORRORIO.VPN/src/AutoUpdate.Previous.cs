@@ -25,12 +25,12 @@ internal static class AutoUpdate {
         catch { return null; }
         return Enabled(value) ? Welcome : null;
     }
-    private static string File_(string root) => Path.Combine(root, "auto-update.json");
+    private static string NotePath(string root) => Path.Combine(root, "auto-update.json");
     public static bool Enabled(VpnPreferences value) => value.AutoUpdate ?? Default;
     public static bool Due(DateTime last, DateTime now)
         => last == default || now < last || now - last >= Every;
     public static Note? Read(string root) {
-        try { return JsonSerializer.Deserialize<Note>(File.ReadAllText(File_(root))); }
+        try { return JsonSerializer.Deserialize<Note>(File.ReadAllText(NotePath(root))); }
         catch { return null; }
     }
     public static void Write(string root, string state, int code, string text) {
@@ -38,12 +38,12 @@ internal static class AutoUpdate {
             Directory.CreateDirectory(root);
             // Writes to a unique temporary file and then moves it over the target, so readers
             // never see a half-written note and concurrent writers never share a temporary file.
-            string tmp = File_(root) + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string tmp = NotePath(root) + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(new Note(state, code, text)));
-            File.Move(tmp, File_(root), true);
+            File.Move(tmp, NotePath(root), true);
         } catch { }
     }
-    public static void Clear(string root) { try { File.Delete(File_(root)); } catch { } }
+    public static void Clear(string root) { try { File.Delete(NotePath(root)); } catch { } }
     public static string Line(string root, VpnPreferences value) {
         Note? note = Read(root);
         // A failed note always wins, even when auto-update is off, so a rollback message stays

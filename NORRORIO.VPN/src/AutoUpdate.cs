@@ -25,8 +25,7 @@ internal static class AutoUpdate {
     public static void Set(string root, bool enabled) {
         lock (StateLock) {
             generation++;
-            VpnPreferences value = VpnPreferences.Read() with{ AutoUpdate = enabled };
-            value.Save();
+            (VpnPreferences.Read() with { AutoUpdate = enabled }).Save();
             // The note is deleted so a line written under the previous setting does not linger.
             Clear(root);
         }
@@ -57,13 +56,13 @@ internal static class AutoUpdate {
         return Welcome;
     }
 
-    private static string File_(string root) => Path.Combine(root, "auto-update.json");
+    private static string NotePath(string root) => Path.Combine(root, "auto-update.json");
 
     public sealed record Note(string State, int Code, string Text);
 
     public static Note? Read(string root) {
         try {
-            return JsonSerializer.Deserialize<Note>(System.IO.File.ReadAllText(File_(root)));
+            return JsonSerializer.Deserialize<Note>(File.ReadAllText(NotePath(root)));
         } catch {
             return null;
         }
@@ -72,19 +71,19 @@ internal static class AutoUpdate {
     public static void Write(string root, string state, int code, string text) {
         try {
             Directory.CreateDirectory(root);
-            string path = File_(root);
+            string path = NotePath(root);
             // Writing to a unique temporary file and moving it over the note means readers see the
             // old or the new JSON, never a partial one. Any failure is ignored and leaves the old
             // note in place.
             string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            System.IO.File.WriteAllText(temporary, JsonSerializer.Serialize(new Note(state, code, text)));
-            System.IO.File.Move(temporary, path, true);
+            File.WriteAllText(temporary, JsonSerializer.Serialize(new Note(state, code, text)));
+            File.Move(temporary, path, true);
         } catch { }
     }
 
     public static void Clear(string root) {
         try {
-            System.IO.File.Delete(File_(root));
+            File.Delete(NotePath(root));
         } catch { }
     }
 
@@ -93,7 +92,7 @@ internal static class AutoUpdate {
         // A failure note is shown even with auto-update off, so a rollback message stays visible.
         if (note?.State == "failed")
             return note.Text;
-        // Trace: an ok note with code 50 gives the version line, and an ok note with code 101
+        // For example, an ok note with code 50 gives the version line, and an ok note with code 101
         // gives its own text. An error note with code 0 also gives its text, because error is not
         // one of the listed states.
         if (!Enabled(value) || note == null || note.Code < 101 && note.State is "updated" or "ok" or "pending")
@@ -144,11 +143,11 @@ internal static class AutoUpdate {
         Action<string>? status = null,
         CancellationToken cancellation = default
     ) {
-        long enabledPass;
+        long generationSnapshot;
         lock (StateLock) {
             // The snapshot and the enabled check happen under one lock, so a concurrent Set falls
             // strictly before or after them.
-            enabledPass = generation;
+            generationSnapshot = generation;
             if (!Enabled(VpnPreferences.Read()))
                 return Line(root, VpnPreferences.Read());
         }
@@ -158,11 +157,11 @@ internal static class AutoUpdate {
             // unchanged since the snapshot.
             string upgraded = await VpnUpdater.Upgrade(root, smoke, status ?? (_ => { }), null, false, false, () => {
                 lock (StateLock) {
-                    return enabledPass == generation && Enabled(VpnPreferences.Read());
+                    return generationSnapshot == generation && Enabled(VpnPreferences.Read());
                 }
             }, cancellation);
             lock (StateLock) {
-                if (enabledPass != generation || !Enabled(VpnPreferences.Read()))
+                if (generationSnapshot != generation || !Enabled(VpnPreferences.Read()))
                     return Line(root, VpnPreferences.Read());
             }
             var prepared = VpnUpdater.Prepared(root);

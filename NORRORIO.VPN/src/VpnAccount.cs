@@ -27,11 +27,11 @@ static class VpnAccount
     internal static HttpClient? TestClient;
     internal static string? TestDirectory;
     internal static TimeSpan RequestDeadline = TimeSpan.FromSeconds(25);
-    static string PathName => Path.Combine(
+    static string AccountPath => Path.Combine(
         TestDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORRORIO", "VPN"),
         "account.bin");
-    static string GuestPath => Path.Combine(Path.GetDirectoryName(PathName)!, "guest.bin");
-    static string InstallationPath => Path.Combine(Path.GetDirectoryName(PathName)!, "guest-installation.bin");
+    static string GuestPath => Path.Combine(Path.GetDirectoryName(AccountPath)!, "guest.bin");
+    static string InstallationPath => Path.Combine(Path.GetDirectoryName(AccountPath)!, "guest-installation.bin");
 
     internal static bool IsGuest(JsonObject? credential)
     {
@@ -123,7 +123,7 @@ static class VpnAccount
     public static JsonObject? Read()
     {
         // Missing, undecryptable or malformed files all read as "not signed in".
-        try { return JsonNode.Parse(SecretStore.Transform(File.ReadAllBytes(PathName), false))?.AsObject(); }
+        try { return JsonNode.Parse(SecretStore.Transform(File.ReadAllBytes(AccountPath), false))?.AsObject(); }
         catch { return null; }
     }
 
@@ -132,12 +132,12 @@ static class VpnAccount
         // Only full-account tokens can be stored here; guest tokens belong in guest.bin.
         if (!System.Text.RegularExpressions.Regex.IsMatch(account["access_token"]?.GetValue<string>() ?? "", "\\Aaxmv_[A-Za-z0-9_-]{43}\\z"))
             throw new InvalidDataException("invalid_account_token");
-        Directory.CreateDirectory(Path.GetDirectoryName(PathName)!);
-        var pending = PathName + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(AccountPath)!);
+        var pending = AccountPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
             File.WriteAllBytes(pending, SecretStore.Transform(Encoding.UTF8.GetBytes(account.ToJsonString()), true));
-            File.Move(pending, PathName, true);
+            File.Move(pending, AccountPath, true);
         }
         finally
         {
@@ -148,7 +148,7 @@ static class VpnAccount
     public static void Forget()
     {
         // Only the account is removed; the guest pass and installation secret stay on disk.
-        if (File.Exists(PathName)) File.Delete(PathName);
+        if (File.Exists(AccountPath)) File.Delete(AccountPath);
     }
 
     static async Task<(HttpStatusCode Status, JsonObject Body)> Request(string path, JsonObject? body, CancellationToken cancel, bool authenticated = false, JsonObject? account = null, bool guest = false)

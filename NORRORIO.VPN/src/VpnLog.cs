@@ -59,7 +59,7 @@ internal static class VpnLog
                 ? node : "other";
             // net48's HttpRequestException carries no error kind or status code, so only the
             // account exception's status is recorded.
-            string? reasonText = null;
+            string? httpError = null;
             // Values outside 100 to 599 are dropped in the record.
             var status = (error as VpnAccountException)?.Status;
             // Lease seconds and profile counts are clamped, so a 300-second lease is written as
@@ -71,7 +71,7 @@ internal static class VpnLog
                 reason = Enum.IsDefined(reason) ? reason.ToString() : "None",
                 node = safeNode,
                 error = error is null ? null : Error(error),
-                httpError = reasonText,
+                httpError,
                 httpStatus = status is >= 100 and <= 599 ? status : null,
                 active = active, networkAvailable = networkAvailable,
                 guest = guest,

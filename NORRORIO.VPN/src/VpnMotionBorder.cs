@@ -97,17 +97,17 @@ internal sealed class VpnMotionBorder : IDisposable
                 var angle = (middle / perimeter - phase + 2) % 1;
                 // The distance to the highlight at 0.15 wraps around the loop, and within 0.055
                 // the color blends from Coral toward Ink. An angle of 0.18 gives a distance of
-                // 0.03 and a correction of about 0.45.
+                // 0.03 and a blend of about 0.45.
                 var distance = Math.Min(Math.Abs(angle - segment),
                     1 - Math.Abs(angle - segment));
-                var correction = Math.Max(0, 1 - distance / glow);
+                var blend = Math.Max(0, 1 - distance / glow);
                 // Pieces with an angle between 0.29 and 0.79 are drawn at 30 percent alpha.
-                var travelingEase = angle < 0.29f || angle > 0.79f ? 1f : 0.3f;
+                var alpha = angle < 0.29f || angle > 0.79f ? 1f : 0.3f;
                 var coral = VpnTheme.Coral;
-                var color = Color.FromArgb((int)(255 * travelingEase),
-                    (int)(coral.R + (VpnTheme.Ink.R - coral.R) * correction),
-                    (int)(coral.G + (VpnTheme.Ink.G - coral.G) * correction),
-                    (int)(coral.B + (VpnTheme.Ink.B - coral.B) * correction));
+                var color = Color.FromArgb((int)(255 * alpha),
+                    (int)(coral.R + (VpnTheme.Ink.R - coral.R) * blend),
+                    (int)(coral.G + (VpnTheme.Ink.G - coral.G) * blend),
+                    (int)(coral.B + (VpnTheme.Ink.B - coral.B) * blend));
                 using var pen = new Pen(color, 1.6f * scale) { StartCap = LineCap.Round,
                     EndCap = LineCap.Round };
                 g.DrawLine(pen, start, end);

@@ -75,11 +75,11 @@ internal static class VpnTelemetry
 			VpnReason.NoProfiles => "profile_missing", VpnReason.AllProfilesFailed => "unavailable", VpnReason.Success => "recovered",
 			VpnReason.Cancelled => "cancelled", VpnReason.ParentExited => "process_stopped", VpnReason.StopRequested => "stop_requested",
 			VpnReason.NetworkResume => "resume_grace", _ => "other" } : "other";
-		foreach ((string name2, string id) in new[] { ("active", "active"), ("networkAvailable", "network_available"), ("guest", "guest"), ("ok", "ok") })
-			if (data[name2] is JsonValue v && v.TryGetValue(out bool b)) fields[id] = b;
-		foreach ((string name2, string id, int max) in new[] { ("pid", "pid", int.MaxValue), ("httpStatus", "http_status", 599),
+		foreach ((string key, string id) in new[] { ("active", "active"), ("networkAvailable", "network_available"), ("guest", "guest"), ("ok", "ok") })
+			if (data[key] is JsonValue v && v.TryGetValue(out bool b)) fields[id] = b;
+		foreach ((string key, string id, int max) in new[] { ("pid", "pid", int.MaxValue), ("httpStatus", "http_status", 599),
 			("leaseSeconds", "lease_seconds", 180), ("profiles", "profiles", 100), ("elapsedMs", "elapsed_ms", 600000) })
-			if (data[name2] is JsonValue vv && vv.TryGetValue(out int number) && number is >= 0 && number <= max) fields[id] = number;
+			if (data[key] is JsonValue v && v.TryGetValue(out int number) && number is >= 0 && number <= max) fields[id] = number;
 		if (data["node"]?.ToString() is { } node)
 			fields["node"] = Regex.IsMatch(node, "^[a-z0-9][a-z0-9-]{0,31}$") ? node : "other";
 		if (data["error"]?.ToString() is { } error)
@@ -91,8 +91,8 @@ internal static class VpnTelemetry
 		if (data["country"]?.ToString() is { } country && Regex.IsMatch(country, "^[A-Z]{2}$")) fields["country"] = country;
 		if (observer) {
 			if (data["lastWorkerState"] is JsonObject w) {
-				foreach (string name2 in new[] { "running", "paused" })
-					if (w[name2] is JsonValue v && v.TryGetValue(out bool b)) fields[name2 == "running" ? "active" : "paused"] = b;
+				foreach (string key in new[] { "running", "paused" })
+					if (w[key] is JsonValue v && v.TryGetValue(out bool b)) fields[key == "running" ? "active" : "paused"] = b;
 				if (w["error"]?.ToString() is { } e) fields["error"] = e is "other_vpn_not_stopped" or "tunnel_start_failed" or "tunnel_reconfigure_failed" ? "process_error" : e == "state_read_failed" ? "io_error" : "other";
 			}
 			if (data["processes"] is JsonArray processes) fields["count"] = Math.Min(processes.Count, 100);
@@ -166,10 +166,10 @@ internal static class VpnTelemetry
 		Directory.CreateDirectory(Root);
 		// The exclusive lock file keeps a second process from polling at the same time. If the
 		// open fails, the outer catch ends this poll.
-		using var mutex = new FileStream(Path.Combine(Root, "upload.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+		using var lockFile = new FileStream(Path.Combine(Root, "upload.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
 		string file = Path.Combine(Root, "queue.json");
 		// A missing or oversized queue file starts a fresh state.
-		var state = File.Exists(file) && new FileInfo(file).Length <= 1024 * 1024 ? JsonSerializer.Deserialize<State>(File.ReadAllBytes(file)) ?? new() : new();
+		var state = File.Exists(file) && new FileInfo(file).Length <= StateLimit ? JsonSerializer.Deserialize<State>(File.ReadAllBytes(file)) ?? new() : new();
 		var token = VpnAccount.Effective()?["access_token"]?.ToString();
 		// Without a well-formed access token nothing is collected, saved or sent.
 		if (token is null || !Regex.IsMatch(token, "^axm[vg]_[A-Za-z0-9_-]{43}$")) return;

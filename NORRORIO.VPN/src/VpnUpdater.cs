@@ -45,7 +45,7 @@ internal static class VpnUpdater{
  /// entries whose Unix file-type bits in the high half of the external attributes mark a symbolic
  /// link.
  /// </summary>
- private static string EntryName(ZipArchiveEntry entry){string n=entry.FullName;if(n.Length==0||n.StartsWith('/')||n.Contains('\\')||n.Contains(':')||n.Split('/').Any(p=>p=="."||p=="..")||n.Contains("//")||((entry.ExternalAttributes>>16)&0xF000)==0xA000)throw new InvalidDataException("zip_path");return n;}
+ private static string EntryName(ZipArchiveEntry entry){string name=entry.FullName;if(name.Length==0||name.StartsWith('/')||name.Contains('\\')||name.Contains(':')||name.Split('/').Any(p=>p=="."||p=="..")||name.Contains("//")||((entry.ExternalAttributes>>16)&0xF000)==0xA000)throw new InvalidDataException("zip_path");return name;}
  /// <summary>
  /// Enumeration is lazy, so a reparse point only throws when the walk reaches it; VerifyFolder
  /// forces the whole walk up front with ToArray.
@@ -73,7 +73,7 @@ internal static class VpnUpdater{
  /// <summary>
  /// Folder names carry both code and digest, so two builds with the same code never share a folder.
  /// </summary>
- private static string DirectoryFor(string root,VpnRelease m)=>Path.Combine(root,"versions",$"{m.Code}-{m.Sha}");
+ private static string DirectoryFor(string root,VpnRelease release)=>Path.Combine(root,"versions",$"{release.Code}-{release.Sha}");
  /// <summary>
  /// Arguments go through ArgumentList without the shell, so each one is passed as a separate
  /// argument, and the child runs in its own executable's folder.
@@ -84,18 +84,18 @@ internal static class VpnUpdater{
  /// candidate_probe_timeout; caller cancellation or any other failure also kills it but rethrows
  /// the original exception.
  /// </summary>
- private static async Task Probe(string folder,VpnRelease m,CancellationToken cancellation=default){cancellation.ThrowIfCancellationRequested();Process child=Spawn(Path.Combine(folder,"payload","NORRORIO.VPN.exe"),new[]{"--update-probe",m.Code.ToString(),m.Version});try{using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(cancellation);timeout.CancelAfter(TimeSpan.FromSeconds(25));try{await child.WaitForExitAsync(timeout.Token);}catch(OperationCanceledException)when(!cancellation.IsCancellationRequested){try{child.Kill();}catch{}throw new TimeoutException("candidate_probe_timeout");}catch{try{child.Kill();}catch{}throw;}if(child.ExitCode!=0)throw new InvalidDataException("candidate_probe");}finally{child.Dispose();}}
+ private static async Task Probe(string folder,VpnRelease release,CancellationToken cancellation=default){cancellation.ThrowIfCancellationRequested();Process child=Spawn(Path.Combine(folder,"payload","NORRORIO.VPN.exe"),new[]{"--update-probe",release.Code.ToString(),release.Version});try{using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(cancellation);timeout.CancelAfter(TimeSpan.FromSeconds(25));try{await child.WaitForExitAsync(timeout.Token);}catch(OperationCanceledException)when(!cancellation.IsCancellationRequested){try{child.Kill();}catch{}throw new TimeoutException("candidate_probe_timeout");}catch{try{child.Kill();}catch{}throw;}if(child.ExitCode!=0)throw new InvalidDataException("candidate_probe");}finally{child.Dispose();}}
  /// <summary>
  /// The receipt path carries a fresh nonce, so a leftover file from an earlier launch cannot
  /// satisfy this one. When a resume gate is wanted, it is written as "waiting" before the child
  /// starts and its path is handed to the caller.
  /// </summary>
- private static async Task<Process> Ready(string folder,string root,VpnRelease m,bool smoke,string mode="normal",Action<string>? resumeGate=null){string nonce=Guid.NewGuid().ToString("N");string receipt=Path.Combine(root,$"ready-{nonce}.json");if(resumeGate!=null){string gatePath=ResumeGatePath(receipt);Atomic(gatePath,"waiting");resumeGate(gatePath);}
+ private static async Task<Process> Ready(string folder,string root,VpnRelease release,bool smoke,string mode="normal",Action<string>? resumeGate=null){string nonce=Guid.NewGuid().ToString("N");string receipt=Path.Combine(root,$"ready-{nonce}.json");if(resumeGate!=null){string gatePath=ResumeGatePath(receipt);Atomic(gatePath,"waiting");resumeGate(gatePath);}
    Process child=Spawn(Path.Combine(folder,"payload","NORRORIO.VPN.exe"),new[]{"--update-start",receipt,nonce,smoke?"smoke":mode});
    // Polls 200 times at 100 ms, so about 20 s. The receipt must echo the nonce, code and version,
    // and the child must still be alive one second later. On any failure the child is stopped, and
    // if that cannot be confirmed the original error is replaced by candidate_stop_unconfirmed.
-   try{for(int attempt=0;attempt<200;attempt++){if(child.HasExited)throw new InvalidDataException("candidate_exited");if(File.Exists(receipt)){using JsonDocument doc=JsonDocument.Parse(File.ReadAllText(receipt));JsonElement e=doc.RootElement;if(e.GetProperty("nonce").GetString()!=nonce||e.GetProperty("code").GetInt32()!=m.Code||e.GetProperty("version").GetString()!=m.Version)throw new InvalidDataException("readiness_mismatch");await Task.Delay(1000);if(child.HasExited)throw new InvalidDataException("candidate_unhealthy");return child;}await Task.Delay(100);}throw new TimeoutException("readiness_timeout");}catch{bool stopped=StopCandidate(child);child.Dispose();if(!stopped)throw new InvalidOperationException("candidate_stop_unconfirmed");throw;}}
+   try{for(int attempt=0;attempt<200;attempt++){if(child.HasExited)throw new InvalidDataException("candidate_exited");if(File.Exists(receipt)){using JsonDocument doc=JsonDocument.Parse(File.ReadAllText(receipt));JsonElement e=doc.RootElement;if(e.GetProperty("nonce").GetString()!=nonce||e.GetProperty("code").GetInt32()!=release.Code||e.GetProperty("version").GetString()!=release.Version)throw new InvalidDataException("readiness_mismatch");await Task.Delay(1000);if(child.HasExited)throw new InvalidDataException("candidate_unhealthy");return child;}await Task.Delay(100);}throw new TimeoutException("readiness_timeout");}catch{bool stopped=StopCandidate(child);child.Dispose();if(!stopped)throw new InvalidOperationException("candidate_stop_unconfirmed");throw;}}
  /// <summary>
  /// Returns false if the child is still running after 5 s or if killing or waiting throws.
  /// </summary>
@@ -116,59 +116,59 @@ internal static class VpnUpdater{
  /// lower.
  /// </summary>
  public static VpnRelease? Prepared(string root){string path=Path.Combine(root,"active.json");try{VpnRelease release=VpnRelease.Parse(File.ReadAllText(path));return release.Code>101?release:null;}catch(IOException){return null;}catch(UnauthorizedAccessException){return null;}catch(Exception ex)when(ex is InvalidDataException or FormatException or JsonException or CryptographicException){return null;}}
- internal static string PreparedLine(VpnRelease m)=>$"Обновление {m.Version} готово. Перезапустите приложение.";
+ internal static string PreparedLine(VpnRelease release)=>$"Обновление {release.Version} готово. Перезапустите приложение.";
  /// <summary>
  /// The lock file is opened with FileShare.None and kept open until return, so a second Upgrade or
  /// RestartPrepared on the same root fails to open it. In prepare mode an already recorded release
  /// is only re-verified, with no network request.
  /// </summary>
  public static async Task<string> Upgrade(string root,bool smoke,Action<string> status,Func<Task>? beforeSwitch=null,bool resume=false,bool launch=true,Func<bool>? prepareAllowed=null,CancellationToken cancellation=default){CheckRoot(root,smoke);Directory.CreateDirectory(root);using FileStream guard=new(Path.Combine(root,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);cancellation.ThrowIfCancellationRequested();if(!launch){VpnRelease? prepared=Prepared(root);if(prepared!=null){status("Проверяем готовый пакет…");VerifyFolder(DirectoryFor(root,prepared),prepared);return PreparedLine(prepared);}}
-  status("Проверяем подписанную версию…");VpnRelease m=await Latest(cancellation);if(m.Code<101)return "Сервер предлагает старую версию. Понижение отклонено.";if(m.Code==101)return "Установлена последняя версия (0.3.70).";
+  status("Проверяем подписанную версию…");VpnRelease release=await Latest(cancellation);if(release.Code<101)return "Сервер предлагает старую версию. Понижение отклонено.";if(release.Code==101)return "Установлена последняя версия (0.3.70).";
   // The current active text is kept in before so that later steps can detect another writer
   // changing active.json during the download.
-  string active=Path.Combine(root,"active.json");string? before=File.Exists(active)?File.ReadAllText(active):null;if(before!=null){VpnRelease current=VpnRelease.Parse(before);VerifyFolder(DirectoryFor(root,current),current);if(current.Code>=m.Code)return $"Более новая или текущая версия уже установлена ({current.Version}).";}
+  string active=Path.Combine(root,"active.json");string? before=File.Exists(active)?File.ReadAllText(active):null;if(before!=null){VpnRelease current=VpnRelease.Parse(before);VerifyFolder(DirectoryFor(root,current),current);if(current.Code>=release.Code)return $"Более новая или текущая версия уже установлена ({current.Version}).";}
   string stage=Path.Combine(root,"stage-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);
   // The delta path gets Transfer with the package limits. Otherwise the full download reports
   // progress only when the percentage changes and at least 250 ms have passed, except 100%, which
   // is always shown; 12,500,000 of 50,000,000 bytes gives 25.
-  try{string zip=Path.Combine(stage,"release.zip");if(!await WindowsUpdateDelta.TryPrepare(m,WindowsUpdateDelta.CachedArchive(AppContext.BaseDirectory),zip,async(url,output,limit,token)=>{await Transfer(url,output,limit,false,token);},status,cancellation)){status($"Скачиваем {m.Version} · 0%");using FileStream output=new(zip,FileMode.CreateNew,FileAccess.Write,FileShare.None);long last=Stopwatch.GetTimestamp();int lastPercent=0;await Transfer(m.Url,output,m.Size,false,cancellation,count=>{int percent=(int)(100L*count/m.Size);if(percent==lastPercent||(percent!=100&&Stopwatch.GetElapsedTime(last)<TimeSpan.FromMilliseconds(250)))return;lastPercent=percent;last=Stopwatch.GetTimestamp();status($"Скачиваем {m.Version} · {percent}%");});}
+  try{string zip=Path.Combine(stage,"release.zip");if(!await WindowsUpdateDelta.TryPrepare(release,WindowsUpdateDelta.CachedArchive(AppContext.BaseDirectory),zip,async(url,output,limit,token)=>{await Transfer(url,output,limit,false,token);},status,cancellation)){status($"Скачиваем {release.Version} · 0%");using FileStream output=new(zip,FileMode.CreateNew,FileAccess.Write,FileShare.None);long last=Stopwatch.GetTimestamp();int lastPercent=0;await Transfer(release.Url,output,release.Size,false,cancellation,count=>{int percent=(int)(100L*count/release.Size);if(percent==lastPercent||(percent!=100&&Stopwatch.GetElapsedTime(last)<TimeSpan.FromMilliseconds(250)))return;lastPercent=percent;last=Stopwatch.GetTimestamp();status($"Скачиваем {release.Version} · {percent}%");});}
  // The permission is checked under AutoUpdate.StateLock so it cannot change while the stage is
  // being discarded.
  if(!launch&&prepareAllowed!=null){lock(AutoUpdate.StateLock)if(!prepareAllowed()){Directory.Delete(stage,true);return "Автообновление выключено; загрузка отменена.";}}
  // Root, versions and stage are checked for reparse points just before the move. If the target
  // folder already exists it is verified instead, and the unused stage is removed by the finally
  // block.
- cancellation.ThrowIfCancellationRequested();status("Проверяем целостность пакета…");m.CheckFile(zip);status("Готовим новую версию…");File.WriteAllText(Path.Combine(stage,"release.json"),m.Text);Extract(zip,Path.Combine(stage,"payload"));VerifyFolder(stage,m);await Probe(stage,m,cancellation);cancellation.ThrowIfCancellationRequested();string target=DirectoryFor(root,m);Directory.CreateDirectory(Path.GetDirectoryName(target)!);foreach(string p in new[]{root,Path.Combine(root,"versions"),stage})if((File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("update_reparse");if(Directory.Exists(target))VerifyFolder(target,m);else Directory.Move(stage,target);
+ cancellation.ThrowIfCancellationRequested();status("Проверяем целостность пакета…");release.CheckFile(zip);status("Готовим новую версию…");File.WriteAllText(Path.Combine(stage,"release.json"),release.Text);Extract(zip,Path.Combine(stage,"payload"));VerifyFolder(stage,release);await Probe(stage,release,cancellation);cancellation.ThrowIfCancellationRequested();string target=DirectoryFor(root,release);Directory.CreateDirectory(Path.GetDirectoryName(target)!);foreach(string p in new[]{root,Path.Combine(root,"versions"),stage})if((File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("update_reparse");if(Directory.Exists(target))VerifyFolder(target,release);else Directory.Move(stage,target);
  // Prepare mode only records the version: under the state lock it re-checks permission, insists
  // active.json still holds before, saves before as previous.json and marks the new text active and
  // pending.
- if(!launch){lock(AutoUpdate.StateLock){cancellation.ThrowIfCancellationRequested();if(prepareAllowed!=null&&!prepareAllowed())return "Автообновление выключено; подготовленная версия не активирована.";if((File.Exists(active)?File.ReadAllText(active):null)!=before)throw new IOException("active_changed_during_update");if(before!=null)Atomic(Path.Combine(root,"previous.json"),before);Atomic(active,m.Text);string prepared=PreparedLine(m);AutoUpdate.Write(root,"pending",m.Code,prepared);return prepared;}}
+ if(!launch){lock(AutoUpdate.StateLock){cancellation.ThrowIfCancellationRequested();if(prepareAllowed!=null&&!prepareAllowed())return "Автообновление выключено; подготовленная версия не активирована.";if((File.Exists(active)?File.ReadAllText(active):null)!=before)throw new IOException("active_changed_during_update");if(before!=null)Atomic(Path.Combine(root,"previous.json"),before);Atomic(active,release.Text);string prepared=PreparedLine(release);AutoUpdate.Write(root,"pending",release.Code,prepared);return prepared;}}
      // beforeSwitch runs before the candidate starts, after every check has passed.
      if(beforeSwitch!=null)await beforeSwitch();
      // active.json is rewritten only once the candidate has reported ready. If that bookkeeping
      // fails, the running candidate is killed so no process runs a version that is not recorded as
      // active. Disposing child releases only the handle, not the process.
-     status("Запускаем проверенную версию…");using Process child=await Ready(target,root,m,smoke,resume?"resume":"updated");try{if((File.Exists(active)?File.ReadAllText(active):null)!=before)throw new IOException("active_changed_during_update");if(before!=null)Atomic(Path.Combine(root,"previous.json"),before);Atomic(active,m.Text);WriteReceipt(root,m,child,smoke);}catch{try{if(!child.HasExited)child.Kill();}catch{}throw;}return $"Обновление установлено: {m.Version}";
+     status("Запускаем проверенную версию…");using Process child=await Ready(target,root,release,smoke,resume?"resume":"updated");try{if((File.Exists(active)?File.ReadAllText(active):null)!=before)throw new IOException("active_changed_during_update");if(before!=null)Atomic(Path.Combine(root,"previous.json"),before);Atomic(active,release.Text);WriteReceipt(root,release,child,smoke);}catch{try{if(!child.HasExited)child.Kill();}catch{}throw;}return $"Обновление установлено: {release.Version}";
  }finally{try{if(Directory.Exists(stage))Directory.Delete(stage,true);}catch{}}}
- private static void WriteReceipt(string root,VpnRelease m,Process child,bool smoke){Atomic(Path.Combine(root,"last-receipt.json"),JsonSerializer.Serialize(new{version=m.Version,code=m.Code,sha256=m.Sha,pid=child.Id,health="ready",smoke}));}
+ private static void WriteReceipt(string root,VpnRelease release,Process child,bool smoke){Atomic(Path.Combine(root,"last-receipt.json"),JsonSerializer.Serialize(new{version=release.Version,code=release.Code,sha256=release.Sha,pid=child.Id,health="ready",smoke}));}
  /// <summary>
  /// Returns false when no version is recorded. A recorded version that fails verification or the
  /// probe is rolled back before the error is rethrown.
  /// </summary>
- public static async Task<bool> RestartPrepared(string root,bool smoke,Action<string> status,Func<Task<bool>> beforeSwitch){CheckRoot(root,smoke);using FileStream guard=new(Path.Combine(root,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);VpnRelease? m=Prepared(root);if(m is null)return false;string target=DirectoryFor(root,m);
-  try{status("Проверяем готовый пакет…");VerifyFolder(target,m);await Probe(target,m);}catch{RejectPrepared(root,m);throw;}
+ public static async Task<bool> RestartPrepared(string root,bool smoke,Action<string> status,Func<Task<bool>> beforeSwitch){CheckRoot(root,smoke);using FileStream guard=new(Path.Combine(root,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);VpnRelease? release=Prepared(root);if(release is null)return false;string target=DirectoryFor(root,release);
+  try{status("Проверяем готовый пакет…");VerifyFolder(target,release);await Probe(target,release);}catch{RejectPrepared(root,release);throw;}
   // beforeSwitch tells whether the new process should resume. Only a non-smoke resume gets a gate,
   // which holds the candidate until the receipt is written.
   bool resume=await beforeSwitch();string? resumeGate=null;Process? child=null;bool receiptWritten=false,committed=false;
   // The gate is set to "start" only after active.json has been confirmed and the receipt written;
   // on failure the receipt is removed and the version rejected.
-  try{status("Запускаем новую версию…");child=await Ready(target,root,m,smoke,resume?"resume":"updated",resume&&!smoke?gate=>resumeGate=gate:null);if(File.ReadAllText(Path.Combine(root,"active.json"))!=m.Text)throw new IOException("active_changed_during_update");WriteReceipt(root,m,child,smoke);receiptWritten=true;if(resumeGate!=null)Atomic(resumeGate,"start");committed=true;return true;}
-  catch{bool stopped=child==null||StopCandidate(child);if(receiptWritten){try{File.Delete(Path.Combine(root,"last-receipt.json"));}catch{}}RejectPrepared(root,m);if(!stopped)throw new InvalidOperationException("candidate_stop_unconfirmed");throw;}
+  try{status("Запускаем новую версию…");child=await Ready(target,root,release,smoke,resume?"resume":"updated",resume&&!smoke?gate=>resumeGate=gate:null);if(File.ReadAllText(Path.Combine(root,"active.json"))!=release.Text)throw new IOException("active_changed_during_update");WriteReceipt(root,release,child,smoke);receiptWritten=true;if(resumeGate!=null)Atomic(resumeGate,"start");committed=true;return true;}
+  catch{bool stopped=child==null||StopCandidate(child);if(receiptWritten){try{File.Delete(Path.Combine(root,"last-receipt.json"));}catch{}}RejectPrepared(root,release);if(!stopped)throw new InvalidOperationException("candidate_stop_unconfirmed");throw;}
   finally{child?.Dispose();if(!committed&&resumeGate!=null){try{File.Delete(resumeGate);}catch{}}}}
  /// <summary>
  /// Restores the prior version and records the failure for AutoUpdate.
  /// </summary>
- private static void RejectPrepared(string root,VpnRelease m){Restore(root,m.Text);AutoUpdate.Write(root,"failed",m.Code,$"Версия {m.Version} не запустилась. Сохранена текущая версия.");}
+ private static void RejectPrepared(string root,VpnRelease release){Restore(root,release.Text);AutoUpdate.Write(root,"failed",release.Code,$"Версия {release.Version} не запустилась. Сохранена текущая версия.");}
  /// <summary>
  /// Acts only while active.json still holds the failed body, so a later activation is left alone. A
  /// previous.json that parses, differs and verifies becomes active again; otherwise active.json is
