@@ -3,36 +3,36 @@ namespace NORRORIO.VPN;
 
 sealed partial class MainWindow : Form
 {
-    sealed partial class at
+    sealed partial class PageScope
     {
         internal void RefreshStatus()
         {
-            ra.qf.RefreshSpeedAction();
-            if (ra.qf.serverMenuOpen || ra.qf.serverMenuClosing) return;
-            string state = ra.qf.status.Text;
-            bool success = ra.qf.RouteVerified && state != "ПРОВЕРЯЕМ СВЯЗЬ";
-            Color tone = state.StartsWith("НЕ УДАЛОСЬ") || state.StartsWith("ДОСТУП ПРИОСТАНОВЛЕН") ? VpnTheme.Error : success ? VpnTheme.Ok : ra.qf.busy || ra.qf.active || ra.qf.accountWanted || ra.qf.resumePending ? VpnTheme.Warning : VpnTheme.Muted;
-            ra.qf.status.ForeColor = tone;
-            var powerButton = (VpnButton)ra.qf.connect;
+            scope.window.RefreshSpeedAction();
+            if (scope.window.serverMenuOpen || scope.window.serverMenuClosing) return;
+            string state = scope.window.status.Text;
+            bool success = scope.window.RouteVerified && state != "ПРОВЕРЯЕМ СВЯЗЬ";
+            Color tone = state.StartsWith("НЕ УДАЛОСЬ") || state.StartsWith("ДОСТУП ПРИОСТАНОВЛЕН") ? VpnTheme.Error : success ? VpnTheme.Ok : scope.window.busy || scope.window.active || scope.window.accountWanted || scope.window.resumePending ? VpnTheme.Warning : VpnTheme.Muted;
+            scope.window.status.ForeColor = tone;
+            var powerButton = (VpnButton)scope.window.connect;
             powerButton.Running = success;
             string label = powerButton.Text;
             bool cancelAttempt = label.StartsWith("ОТМЕНИТЬ", StringComparison.OrdinalIgnoreCase);
-            bool guardReconnect = !powerButton.Enabled && ra.qf.busy && !success && (state.StartsWith("ПОДКЛЮЧЕНИЕ") || state.StartsWith("ГОТОВИМ") || state == "ПРОВЕРЯЕМ СВЯЗЬ");
-            powerButton.DrawArrow = !guardReconnect;
-            powerButton.Symbol = cancelAttempt ? VpnActionSymbol.Cancel : (ra.qf.active ? VpnActionSymbol.Power : VpnActionSymbol.Arrow);
-            powerButton.DisplayLabel = guardReconnect ? "Подключаем…" : cancelAttempt ? "Отменить" : label.Length > 0 ? string.Concat(label[..1],
+            bool establishing = !powerButton.Enabled && scope.window.busy && !success && (state.StartsWith("ПОДКЛЮЧЕНИЕ") || state.StartsWith("ГОТОВИМ") || state == "ПРОВЕРЯЕМ СВЯЗЬ");
+            powerButton.DrawArrow = !establishing;
+            powerButton.Symbol = cancelAttempt ? VpnActionSymbol.Cancel : (scope.window.active ? VpnActionSymbol.Power : VpnActionSymbol.Arrow);
+            powerButton.DisplayLabel = establishing ? "Подключаем…" : cancelAttempt ? "Отменить" : label.Length > 0 ? string.Concat(label[..1],
             label[1..].ToLowerInvariant()) : label;
             powerButton.AccessibleName = powerButton.DisplayLabel;
             signal.SetTone(tone);
-            modeHint.Text = ra.qf.guestAccess || !ra.qf.active ? "" : ra.qf.wholePc.Checked ? "VPN для всего компьютера" : "Локальный прокси SOCKS";
-            routeNote.Text = ra.qf.wholePc.Checked ? "" : "Для системного VPN нужны права администратора.";
-            elapsed.Text = success ? "В сети " + VpnFailure.Duration(DateTime.UtcNow - ra.qf.connectedAt) : "";
-            explanation.Text = state.StartsWith("ГОТОВИМ БЕСПЛАТНЫЙ") ? "Получаем бесплатный доступ…" : state.StartsWith("ГОТОВИМ") ? $"Кабинет готовит профиль VPN · {VpnFailure.Duration(TimeSpan.FromMilliseconds(Math.Max(0, ra.qf.ProfileClock() - ra.qf.profileWaitStarted)))}" : state == "ОТМЕНЯЕМ ПОДКЛЮЧЕНИЕ" || state == "ЗАВЕРШАЕМ ОТМЕНУ" ? "Завершаем запрос в кабинете…" : state == "ПРОВЕРЯЕМ СВЯЗЬ" ? "Проверяем выход в интернет." : state == "ВЫХОД НЕ ПРОВЕРЕН" ? "Повторяем проверку интернета через VPN." : state.StartsWith("ПОДКЛЮЧЕНИЕ") ? "Устанавливаем соединение с сервером…" : state == "ОТКЛЮЧЁН" || success ? "" : ra.qf.hint;
-            var card = ra.qf.guestAccess ? connection : credentials;
+            modeHint.Text = scope.window.guestAccess || !scope.window.active ? "" : scope.window.wholePc.Checked ? "VPN для всего компьютера" : "Локальный прокси SOCKS";
+            routeNote.Text = scope.window.wholePc.Checked ? "" : "Для системного VPN нужны права администратора.";
+            elapsed.Text = success ? "В сети " + VpnFailure.Duration(DateTime.UtcNow - scope.window.connectedAt) : "";
+            explanation.Text = state.StartsWith("ГОТОВИМ БЕСПЛАТНЫЙ") ? "Получаем бесплатный доступ…" : state.StartsWith("ГОТОВИМ") ? $"Кабинет готовит профиль VPN · {VpnFailure.Duration(TimeSpan.FromMilliseconds(Math.Max(0, scope.window.ProfileClock() - scope.window.profileWaitStarted)))}" : state == "ОТМЕНЯЕМ ПОДКЛЮЧЕНИЕ" || state == "ЗАВЕРШАЕМ ОТМЕНУ" ? "Завершаем запрос в кабинете…" : state == "ПРОВЕРЯЕМ СВЯЗЬ" ? "Проверяем выход в интернет." : state == "ВЫХОД НЕ ПРОВЕРЕН" ? "Повторяем проверку интернета через VPN." : state.StartsWith("ПОДКЛЮЧЕНИЕ") ? "Устанавливаем соединение с сервером…" : state == "ОТКЛЮЧЁН" || success ? "" : scope.window.hint;
+            var card = scope.window.guestAccess ? connection : credentials;
             if (accountNote.Parent != card) card.Controls.Add(accountNote);
             if (signIn.Parent != card) card.Controls.Add(signIn);
-            credentials.Visible = !ra.qf.guestAccess;
-            rr();
+            credentials.Visible = !scope.window.guestAccess;
+            FitLayout();
         }
         internal void ShowPage(int index)
         {
@@ -41,7 +41,7 @@ sealed partial class MainWindow : Form
             settingsHost.Visible = index == 2;
             if (index == 1 && (exceptionsPage == null || exceptionsPage.IsDisposed))
             {
-                exceptionsPage = new RoutingEditor(ra.uiPreview ? new RoutingSettings("norrorio", null) : RoutingSettings.Read(), ra.uiPreview ? ra.qf.renderScale : 0, true)
+                exceptionsPage = new RoutingEditor(scope.uiPreview ? new RoutingSettings("norrorio", null) : RoutingSettings.Read(), scope.uiPreview ? scope.window.renderScale : 0, true)
                 {
                     TopLevel = false,
                     FormBorderStyle = FormBorderStyle.None,
@@ -55,14 +55,14 @@ sealed partial class MainWindow : Form
             }
             if (index == 2 && (settingsPage == null || settingsPage.IsDisposed))
             {
-                settingsPage = new SettingsWindow(ra.uiPreview ? new VpnPreferences(true, true, false, false, 0, true) : VpnPreferences.Read(), ra.qf.active, layoutScale, true, ra.uiPreview)
+                settingsPage = new SettingsWindow(scope.uiPreview ? new VpnPreferences(true, true, false, false, 0, true) : VpnPreferences.Read(), scope.window.active, layoutScale, true, scope.uiPreview)
                 {
                     TopLevel = false,
                     FormBorderStyle = FormBorderStyle.None,
                     Dock = DockStyle.Fill,
                     MinimumSize = Size.Empty
                 };
-                settingsPage.AutoConnectDisabled += ra.qf.CancelAutomaticStart;
+                settingsPage.AutoConnectDisabled += scope.window.CancelAutomaticStart;
                 settingsPage.AttachFooter(autoUpdate, update, updateNote, licenses);
 #pragma warning disable CA2000
                 settingsHost.Controls.Add(settingsPage);
@@ -74,56 +74,56 @@ sealed partial class MainWindow : Form
             if (index == 2) settingsHost.BringToFront();
             if (index == 0) canvas.BringToFront();
         }
-        internal void ApplyPreviewArea(object a, EventArgs e)
+        internal void ApplyPreviewArea(object sender, EventArgs e)
         {
-            fitWindow = !ra.uiPreview || ra.qf.PreviewWorkArea != null;
-            note.Visible = ra.uiPreview && ra.qf.PreviewWorkArea == null;
-            rr();
+            fitWindow = !scope.uiPreview || scope.window.PreviewWorkArea != null;
+            note.Visible = scope.uiPreview && scope.window.PreviewWorkArea == null;
+            FitLayout();
         }
-        internal void RefitWindow(object a, EventArgs e)
+        internal void RefitWindow(object sender, EventArgs e)
         {
-            rr();
+            FitLayout();
         }
-        internal void RefitWindowOnChange(object a, EventArgs e)
+        internal void RefitWindowOnChange(object sender, EventArgs e)
         {
-            rr();
+            FitLayout();
         }
-        internal void OnDpiChanged(object a, DpiChangedEventArgs e)
+        internal void OnDpiChanged(object sender, DpiChangedEventArgs e)
         {
-            ra.qf.BeginInvoke(rb ??= ResetScale);
+            scope.window.BeginInvoke(resetScaleHandler ??= ResetScale);
         }
         internal void ResetScale()
         {
             appliedScale = 0f;
             initialFit = true;
-            rr();
+            FitLayout();
         }
-        internal void RefreshStatusOnChange(object a, EventArgs e)
+        internal void RefreshStatusOnChange(object sender, EventArgs e)
         {
             RefreshStatus();
         }
-        internal void RefreshStatusOnTextChange(object a, EventArgs e)
+        internal void RefreshStatusOnTextChange(object sender, EventArgs e)
         {
             RefreshStatus();
         }
-        internal void RefreshStatusOnEnabledChange(object a, EventArgs e)
+        internal void RefreshStatusOnEnabledChange(object sender, EventArgs e)
         {
             RefreshStatus();
         }
-        internal void RefreshStatusOnCheckChange(object a, EventArgs e)
+        internal void RefreshStatusOnCheckChange(object sender, EventArgs e)
         {
             RefreshStatus();
         }
-        internal void OnMonitorTick(object a, EventArgs e)
+        internal void OnMonitorTick(object sender, EventArgs e)
         {
-            BlockedSites.RefreshIfDue(ra.qf.active ? ra.qf.port : 0);
-            if (ra.qf.active && ra.qf.worker is { HasExited: true } && !ra.qf.busy)
+            BlockedSites.RefreshIfDue(scope.window.active ? scope.window.port : 0);
+            if (scope.window.active && scope.window.worker is { HasExited: true } && !scope.window.busy)
             {
                 VpnLog.Write(VpnEvent.TunnelAbsent, VpnReason.WorkerExited);
-                ra.qf.RecoverAccountTunnel(VpnReason.WorkerExited);
+                scope.window.RecoverAccountTunnel(VpnReason.WorkerExited);
                 return;
             }
-            ra.qf.RefreshConnectedDuration(elapsed);
+            scope.window.RefreshConnectedDuration(elapsed);
         }
     }
 
@@ -131,11 +131,11 @@ sealed partial class MainWindow : Form
     {
         public object operation;
 
-        public at owner;
+        public PageScope owner;
         internal void Report(string message)
         {
-            if (owner.ra.qf.IsDisposed || !((Control)owner.ra.qf).IsHandleCreated) return;
-            owner.ra.qf.BeginInvoke(new Action(() =>
+            if (owner.scope.window.IsDisposed || !((Control)owner.scope.window).IsHandleCreated) return;
+            owner.scope.window.BeginInvoke(new Action(() =>
             {
                 if (owner.updateOperation != operation || owner.updateCancellation?.IsCancellationRequested == true) return;
                 owner.updateNote.Text = message;
@@ -151,10 +151,10 @@ sealed partial class MainWindow : Form
 
         public CancellationTokenSource cancellation;
 
-        public at owner;
+        public PageScope owner;
         internal Task<string> RunCheck()
         {
-            return automaticPass ? AutoUpdate.Check(owner.updateRoot, owner.ra.uiPreview, progress, cancellation.Token) : VpnUpdater.Upgrade(owner.updateRoot, owner.ra.uiPreview, progress, null, false, false, null, cancellation.Token);
+            return automaticPass ? AutoUpdate.Check(owner.updateRoot, owner.scope.uiPreview, progress, cancellation.Token) : VpnUpdater.Upgrade(owner.updateRoot, owner.scope.uiPreview, progress, null, false, false, null, cancellation.Token);
         }
     }
 
@@ -170,36 +170,36 @@ sealed partial class MainWindow : Form
 
         public object operation;
 
-        public at owner;
+        public PageScope owner;
         internal Task<bool> ReleaseForRestart()
         {
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            owner.ra.qf.BeginInvoke(new Action(() =>
+            owner.scope.window.BeginInvoke(new Action(() =>
             {
                 try
                 {
-                    if (owner.ra.qf.busy) throw new InvalidOperationException("vpn_busy");
-                    if (owner.ra.qf.AppInstance != null)
+                    if (owner.scope.window.busy) throw new InvalidOperationException("vpn_busy");
+                    if (owner.scope.window.AppInstance != null)
                         handoff = AppWindow.ReserveLaunch()
                             ?? throw new IOException("launch_in_progress");
                     switching = true;
-                    owner.ra.qf.busy = true;
-                    var transition = owner.ra.qf.active || owner.ra.qf.accountWanted || owner.ra.qf.resumePending;
-                    if (transition || owner.ra.qf.worker != null)
+                    owner.scope.window.busy = true;
+                    var transition = owner.scope.window.active || owner.scope.window.accountWanted || owner.scope.window.resumePending;
+                    if (transition || owner.scope.window.worker != null)
                     {
-                        owner.ra.qf.Disconnect(true, VpnReason.Update, true);
-                        if (owner.ra.qf.workerStopUnconfirmed || owner.ra.qf.worker is { HasExited: false })
+                        owner.scope.window.Disconnect(true, VpnReason.Update, true);
+                        if (owner.scope.window.workerStopUnconfirmed || owner.scope.window.worker is { HasExited: false })
                             throw new InvalidOperationException("vpn_stop_unconfirmed");
                         reconnect = transition;
                     }
-                    owner.ra.qf.connect.Enabled = false;
-                    owner.ra.qf.servers.Enabled = false;
-                    owner.ra.qf.wholePc.Enabled = false;
-                    if (owner.ra.qf.AppInstance != null)
+                    owner.scope.window.connect.Enabled = false;
+                    owner.scope.window.servers.Enabled = false;
+                    owner.scope.window.wholePc.Enabled = false;
+                    if (owner.scope.window.AppInstance != null)
                     {
-                        if (owner.ra.qf.tray != null) owner.ra.qf.tray.Visible = false;
-                        owner.ra.qf.Hide();
-                        owner.ra.qf.AppInstance.Dispose();
+                        if (owner.scope.window.tray != null) owner.scope.window.tray.Visible = false;
+                        owner.scope.window.Hide();
+                        owner.scope.window.AppInstance.Dispose();
                         yieldedInstance = true;
                     }
                     done.SetResult(transition);
@@ -211,7 +211,7 @@ sealed partial class MainWindow : Form
 
         internal Task<bool> RunRestart()
         {
-            return VpnUpdater.RestartPrepared(owner.updateRoot, owner.ra.uiPreview, owner.re(operation),
+            return VpnUpdater.RestartPrepared(owner.updateRoot, owner.scope.uiPreview, owner.UpdateReporter(operation),
             (Func<Task<bool>>)ReleaseForRestart);
         }
     }
@@ -220,17 +220,17 @@ sealed partial class MainWindow : Form
     {
         public VpnPreferences settings;
 
-        public at owner;
+        public PageScope owner;
 
-        internal void OnFirstShown(object a, EventArgs e)
+        internal void OnFirstShown(object sender, EventArgs e)
         {
-            owner.ra.qf.LoadCatalog();
-            if (owner.ra.startMinimized) owner.ra.qf.Hide();
-            if (owner.ra.deferConnectOnStart) return;
-            bool shouldConnect = owner.ra.connectOnStart ?? settings.AutoConnect;
-            if (shouldConnect) owner.ra.qf.BeginInvoke(owner.ra.qh ??= owner.ra.qz);
+            owner.scope.window.LoadCatalog();
+            if (owner.scope.startMinimized) owner.scope.window.Hide();
+            if (owner.scope.deferConnectOnStart) return;
+            bool shouldConnect = owner.scope.connectOnStart ?? settings.AutoConnect;
+            if (shouldConnect) owner.scope.window.BeginInvoke(owner.scope.connectOnShown ??= owner.scope.ConnectOnShown);
             else
-                owner.ra.qf.ClearOrphanGuard();
+                owner.scope.window.ClearOrphanGuard();
         }
     }
 
@@ -256,47 +256,47 @@ sealed partial class MainWindow : Form
 
         public TextBox input;
 
-        public Form d;
+        public Form dialog;
         internal int Scaled(int v) => (int)Math.Round(v * scale);
         internal void LayoutButtons()
         {
             int gap = Scaled(10);
-            int w = (row.ClientSize.Width - gap) / 2;
-            paste.SetBounds(0, Scaled(10), w, Scaled(44));
-            save.SetBounds(w + gap, Scaled(10), row.ClientSize.Width - w - gap, Scaled(44));
+            int half = (row.ClientSize.Width - gap) / 2;
+            paste.SetBounds(0, Scaled(10), half, Scaled(44));
+            save.SetBounds(half + gap, Scaled(10), row.ClientSize.Width - half - gap, Scaled(44));
         }
-        internal void OnRowResize(object a, EventArgs e)
+        internal void OnRowResize(object sender, EventArgs e)
         {
             LayoutButtons();
         }
-        internal void PasteKeys(object a, EventArgs e)
+        internal void PasteKeys(object sender, EventArgs e)
         {
             if (window.presentationPreview) return;
             try
             {
                 string text = Clipboard.GetText();
                 if (string.IsNullOrWhiteSpace(text)) { feedback.Text = "В буфере нет текста."; return; }
-                input.Text = string.Join(Environment.NewLine, KeyText.Parse(text).Item1 is { Length: > 0 } values ? values : new[] { text.Trim() });
+                input.Text = string.Join(Environment.NewLine, KeyText.Parse(text).Keys is { Length: > 0 } values ? values : new[] { text.Trim() });
                 feedback.Text = "";
             }
             catch { feedback.Text = "Буфер обмена недоступен."; }
         }
-        internal void SaveKeys(object a, EventArgs e)
+        internal void SaveKeys(object sender, EventArgs e)
         {
             if (window.presentationPreview) return;
             try
             {
                 var (values, rejected) = KeyText.Parse(input.Text);
                 if (values.Length == 0) { feedback.Text = "Нужны ключи VLESS / Reality / XHTTP из бота NORRORIO VPN."; return; }
-                var (links, added, skipped) = KeyText.Merge(window.links, values);
+                var (links, added, firstAdded) = KeyText.Merge(window.links, values);
                 if (added == 0) { feedback.Text = "Эти ключи уже добавлены."; return; }
                 SecretStore.Save(links);
                 window.links = links;
-                window.RefreshServers(window.active || window.busy ? window.selectedServerIndex : skipped);
+                window.RefreshServers(window.active || window.busy ? window.selectedServerIndex : firstAdded);
                 (VpnPreferences.Read() with { SelectedServer = window.selectedServerIndex }).Save();
                 if (rejected > 0)
-                    MessageBox.Show(d, "Добавлено ключей: " + added + ". Не подошло: " + rejected + ".", window.Text);
-                d.DialogResult = DialogResult.OK;
+                    MessageBox.Show(dialog, "Добавлено ключей: " + added + ". Не подошло: " + rejected + ".", window.Text);
+                dialog.DialogResult = DialogResult.OK;
             }
             catch (ArgumentException ex) { feedback.Text = ex.Message; }
             catch { feedback.Text = "Не удалось сохранить ключи на этом компьютере."; }

@@ -11,7 +11,7 @@ namespace NORRORIO.VPN;
 
 internal sealed partial class MainWindow : Form
 {
-    private sealed partial class at
+    private sealed partial class PageScope
     {
         public VpnButton update = null!;
         /// <summary>
@@ -84,10 +84,10 @@ internal sealed partial class MainWindow : Form
         public RoutingEditor exceptionsPage = null!;
         public SettingsWindow settingsPage = null!;
         public LinkLabel licenses = null!;
-        public ar scope = null!;
-        public Action callback = null!;
+        public ConstructorScope scope = null!;
+        public Action resetScaleHandler = null!;
 
-        public at()
+        public PageScope()
         {
         }
 
@@ -322,7 +322,7 @@ internal sealed partial class MainWindow : Form
             }
         }
 
-        internal void AutoUpdateChanged(object? a, EventArgs b)
+        internal void AutoUpdateChanged(object? sender, EventArgs e)
         {
             // Exceptions from saving the preference are ignored, so the checkbox still changes for
             // this session.
@@ -343,11 +343,11 @@ internal sealed partial class MainWindow : Form
             nextAutoCheck = DateTime.UtcNow.AddSeconds(2);
         }
 
-        internal async void AutoUpdateTick(object? a, EventArgs b)
+        internal async void AutoUpdateTick(object? sender, EventArgs e)
         {
-            // Skips while a run is active, a release is staged, scope.qf.busy is set, or the
+            // Skips while a run is active, a release is staged, scope.window.busy is set, or the
             // scheduled time has not come.
-            if (updateOperation != null || stagedUpdate != null || scope.qf.busy || DateTime.UtcNow < nextAutoCheck)
+            if (updateOperation != null || stagedUpdate != null || scope.window.busy || DateTime.UtcNow < nextAutoCheck)
             {
                 return;
             }
@@ -363,7 +363,7 @@ internal sealed partial class MainWindow : Form
             await RunUpdate(true);
         }
 
-        internal async void CancelUpdate(object? a, EventArgs b)
+        internal async void CancelUpdate(object? sender, EventArgs e)
         {
             // Signals the current token, then polls every 25 ms until RunUpdate has disposed and
             // cleared or replaced the source.
@@ -383,7 +383,7 @@ internal sealed partial class MainWindow : Form
             return (int)Math.Round(value * layoutScale);
         }
 
-        internal void DisposeFonts(object? a, EventArgs b)
+        internal void DisposeFonts(object? sender, EventArgs e)
         {
             // Disposes every font ApplyScale created that is still held in fittedFonts.
             foreach (Font font in fittedFonts)
@@ -419,9 +419,9 @@ internal sealed partial class MainWindow : Form
                 font.Dispose();
             }
             header.RenderScale = connection.RenderScale = serverCard.RenderScale = credentials.RenderScale = scale;
-            scope.qf.connect.RenderScale = scope.qf.speed.RenderScale = signIn.RenderScale = scope.qf.servers.RenderScale = scale;
-            scope.qf.servers.ItemHeight = Math.Max(1, Scaled(38));
-            scope.qf.navigation?.SetDisplayScale(scale);
+            scope.window.connect.RenderScale = scope.window.speed.RenderScale = signIn.RenderScale = scope.window.servers.RenderScale = scale;
+            scope.window.servers.ItemHeight = Math.Max(1, Scaled(38));
+            scope.window.navigation?.SetDisplayScale(scale);
         }
 
         /// <summary>
@@ -450,33 +450,33 @@ internal sealed partial class MainWindow : Form
             // The status text is measured so that the dot and text are centred together: inner
             // 388, dot 8, gap 8 and text 100 give statusX = 12 + (388 - 16 - 100) / 2 = 148, with
             // the text at 164.
-            int statusWidth = Math.Min(statusAvailable, TextRenderer.MeasureText(scope.qf.status.Text, scope.qf.status.Font, new Size(statusAvailable, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl).Width);
+            int statusWidth = Math.Min(statusAvailable, TextRenderer.MeasureText(scope.window.status.Text, scope.window.status.Font, new Size(statusAvailable, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl).Width);
             int statusX = pad + (inner - signalSize - signalGap - statusWidth) / 2;
             int statusTop = overline.Bottom + Scaled(3);
-            int statusHeight = Math.Max(Scaled(28), TextHeight(scope.qf.status, statusWidth));
-            scope.qf.status.SetBounds(statusX + signalSize + signalGap, statusTop, statusWidth, statusHeight);
+            int statusHeight = Math.Max(Scaled(28), TextHeight(scope.window.status, statusWidth));
+            scope.window.status.SetBounds(statusX + signalSize + signalGap, statusTop, statusWidth, statusHeight);
             // The dot is centred on the first 28-pixel line rather than on the whole label, so it
             // stays beside the first line when the text wraps.
             signal.SetBounds(statusX, statusTop + (Scaled(28) - signalSize) / 2, signalSize, signalSize);
 
-            int sectionTop = PlaceOptional(elapsed, scope.qf.status.Bottom, ref inner, ref pad);
+            int sectionTop = PlaceOptional(elapsed, scope.window.status.Bottom, ref inner, ref pad);
             sectionTop = PlaceOptional(explanation, sectionTop, ref inner, ref pad);
-            PlaceButton(scope.qf.connect, sectionTop + Scaled(8), 48, ref inner, ref pad);
+            PlaceButton(scope.window.connect, sectionTop + Scaled(8), 48, ref inner, ref pad);
             int connectionHeight;
             // For guests the mode hint is left out and the account note and sign-in button move into
             // the connection card; otherwise those two controls are placed in the credentials card
             // below.
-            if (scope.qf.guestAccess)
+            if (scope.window.guestAccess)
             {
-                connectionHeight = scope.qf.connect.Bottom;
+                connectionHeight = scope.window.connect.Bottom;
             }
             else
             {
-                connectionHeight = PlaceOptional(modeHint, scope.qf.connect.Bottom, ref inner, ref pad);
+                connectionHeight = PlaceOptional(modeHint, scope.window.connect.Bottom, ref inner, ref pad);
             }
-            modeHint.Visible = !scope.qf.guestAccess && modeHint.Text.Length > 0;
+            modeHint.Visible = !scope.window.guestAccess && modeHint.Text.Length > 0;
 
-            if (scope.qf.guestAccess)
+            if (scope.window.guestAccess)
             {
                 PlaceLabel(accountNote, connectionHeight + Scaled(8), 0, ref inner, ref pad);
                 PlaceButton(signIn, accountNote.Bottom + Scaled(8), 44, ref inner, ref pad);
@@ -487,25 +487,25 @@ internal sealed partial class MainWindow : Form
             connection.SetBounds(x, header.Bottom + gap, width, connectionHeight + pad);
 
             PlaceLabel(serverLabel, pad, 23, ref inner, ref pad);
-            // The country list appears only when it has items and scope.qf.links is not empty.
-            bool hasChoice = scope.qf.servers.Items.Count > 0 && scope.qf.links.Length != 0;
+            // The country list appears only when it has items and scope.window.links is not empty.
+            bool hasChoice = scope.window.servers.Items.Count > 0 && scope.window.links.Length != 0;
             int serverTop = serverLabel.Bottom;
-            scope.qf.servers.Visible = hasChoice;
+            scope.window.servers.Visible = hasChoice;
             // The note appears when there is no choice, or for a signed-in user when the catalogue
             // is cached or HasCountryChoice returns false; the chain below picks its text in that
             // priority.
-            serverNote.Visible = !hasChoice || (!scope.qf.guestAccess && (scope.qf.catalogueCached || !scope.qf.HasCountryChoice()));
+            serverNote.Visible = !hasChoice || (!scope.window.guestAccess && (scope.window.catalogueCached || !scope.window.HasCountryChoice()));
             if (serverNote.Visible)
             {
-                serverNote.Text = scope.qf.guestAccess
+                serverNote.Text = scope.window.guestAccess
                     ? "Войдите в аккаунт NORRORIO для выбора страны. Гостевой сервер выбирается автоматически."
-                    : scope.qf.catalogueCached
+                    : scope.window.catalogueCached
                         ? "Сохранённый список. Доступность проверим при подключении."
                         : hasChoice
                             ? "Выберите страну перед подключением."
-                            : scope.qf.catalogueLoading
+                            : scope.window.catalogueLoading
                                 ? "Получаем список стран…"
-                                : scope.qf.catalogueFailed
+                                : scope.window.catalogueFailed
                                     ? "Список стран недоступен. Нажмите «Подключить» для повтора."
                                     : "Сейчас нет доступных стран.";
                 PlaceLabel(serverNote, serverTop + Scaled(8), 0, ref inner, ref pad);
@@ -513,17 +513,17 @@ internal sealed partial class MainWindow : Form
             }
             if (hasChoice)
             {
-                scope.qf.servers.SetBounds(pad, serverTop + Scaled(8), inner, Scaled(36));
-                serverTop = scope.qf.servers.Bottom;
+                scope.window.servers.SetBounds(pad, serverTop + Scaled(8), inner, Scaled(36));
+                serverTop = scope.window.servers.Bottom;
             }
-            PlaceButton(scope.qf.speed, serverTop + Scaled(6), 34, ref inner, ref pad);
-            serverCard.SetBounds(x, connection.Bottom + gap, width, scope.qf.speed.Bottom + pad);
+            PlaceButton(scope.window.speed, serverTop + Scaled(6), 34, ref inner, ref pad);
+            serverCard.SetBounds(x, connection.Bottom + gap, width, scope.window.speed.Bottom + pad);
 
             int credentialsBottom = serverCard.Bottom;
             // The credentials card only exists for signed-in users; guests end the page at the
             // server card.
             int credentialsInner = width - pad * 2;
-            if (!scope.qf.guestAccess)
+            if (!scope.window.guestAccess)
             {
                 PlaceLabel(accountName, pad, 20, ref credentialsInner, ref pad);
                 PlaceLabel(accountNote, accountName.Bottom + Scaled(3), 0, ref credentialsInner, ref pad);
@@ -535,7 +535,7 @@ internal sealed partial class MainWindow : Form
                 credentials.SetBounds(x, credentialsBottom + gap, width, cabinet.Bottom + pad / 2);
                 credentialsBottom = credentials.Bottom;
             }
-            if (scope.uiPreview && scope.qf.PreviewWorkArea == null)
+            if (scope.uiPreview && scope.window.PreviewWorkArea == null)
             {
                 note.SetBounds(x, credentialsBottom + gap, width, Scaled(20));
             }
@@ -585,7 +585,7 @@ internal sealed partial class MainWindow : Form
         internal void FitLayout()
         {
             // Does nothing while the server menu is open or closing.
-            if (layingOut || scope.qf.serverMenuOpen || scope.qf.serverMenuClosing)
+            if (layingOut || scope.window.serverMenuOpen || scope.window.serverMenuClosing)
             {
                 return;
             }
@@ -600,18 +600,18 @@ internal sealed partial class MainWindow : Form
                     return;
                 }
 
-                Rectangle area = Screen.FromControl(scope.qf).WorkingArea;
-                Size work = scope.qf.PreviewWorkArea ?? area.Size;
+                Rectangle area = Screen.FromControl(scope.window).WorkingArea;
+                Size work = scope.window.PreviewWorkArea ?? area.Size;
                 // Window chrome, the outer size minus the client size, is subtracted so the whole
                 // window fits the working area.
-                int maximumWidth = Math.Max(1, work.Width - (scope.qf.Width - scope.qf.ClientSize.Width));
-                int maximumHeight = Math.Max(1, work.Height - (scope.qf.Height - scope.qf.ClientSize.Height));
+                int maximumWidth = Math.Max(1, work.Width - (scope.window.Width - scope.window.ClientSize.Width));
+                int maximumHeight = Math.Max(1, work.Height - (scope.window.Height - scope.window.ClientSize.Height));
                 // The start scale is DeviceDpi / 96 (144 dpi gives 1.5), capped so a 440 × 666
                 // design page fits; a 1366 × 728 area with 16 × 39 chrome allows 689 / 666 ≈ 1.03,
                 // so at 96 dpi the fit stays 1.0.
-                float fit = Math.Min(scope.uiPreview ? scope.qf.renderScale : scope.qf.DeviceDpi / 96f,
+                float fit = Math.Min(scope.uiPreview ? scope.window.renderScale : scope.window.DeviceDpi / 96f,
                     Math.Min(maximumWidth / 440f, maximumHeight / 666f));
-                int width = scope.qf.ClientSize.Width;
+                int width = scope.window.ClientSize.Width;
                 int contentHeight = 0;
                 // Up to four tries, each shrinking by the overshoot ratio: content 720 against a
                 // limit of 689 multiplies the fit by 685 / 720 ≈ 0.951.
@@ -619,7 +619,7 @@ internal sealed partial class MainWindow : Form
                 {
                     ApplyScale(fit);
                     width = Math.Max(1, Math.Min(maximumWidth, Scaled(440)));
-                    contentHeight = LayoutPage(width) + (scope.qf.navigation?.Height ?? Scaled(78));
+                    contentHeight = LayoutPage(width) + (scope.window.navigation?.Height ?? Scaled(78));
                     if (contentHeight <= maximumHeight)
                     {
                         break;
@@ -629,22 +629,22 @@ internal sealed partial class MainWindow : Form
                 // The height is at least 560 scaled pixels for guests or 650 otherwise, does not
                 // drop below the current height except on the initial fit, and is capped at the
                 // maximum even when content still overflows.
-                int minimum = Scaled(scope.qf.guestAccess ? 560 : 650);
-                int current = initialFit ? 0 : scope.qf.ClientSize.Height;
+                int minimum = Scaled(scope.window.guestAccess ? 560 : 650);
+                int current = initialFit ? 0 : scope.window.ClientSize.Height;
                 int height = Math.Min(maximumHeight, Math.Max(minimum, Math.Max(contentHeight, current)));
                 initialFit = false;
                 Size client = new(width, height);
-                if (scope.qf.ClientSize != client)
+                if (scope.window.ClientSize != client)
                 {
-                    scope.qf.ClientSize = client;
+                    scope.window.ClientSize = client;
                 }
                 if (!scope.uiPreview)
                 {
                     // Keeps the window inside the working area; Math.Max stops the range from
                     // inverting when the window is larger than the area, since Math.Clamp throws
                     // when min exceeds max.
-                    scope.qf.Left = Math.Clamp(scope.qf.Left, area.Left, Math.Max(area.Left, area.Right - scope.qf.Width));
-                    scope.qf.Top = Math.Clamp(scope.qf.Top, area.Top, Math.Max(area.Top, area.Bottom - scope.qf.Height));
+                    scope.window.Left = Math.Clamp(scope.window.Left, area.Left, Math.Max(area.Left, area.Right - scope.window.Width));
+                    scope.window.Top = Math.Clamp(scope.window.Top, area.Top, Math.Max(area.Top, area.Bottom - scope.window.Height));
                 }
             }
             finally

@@ -288,14 +288,14 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    }
    catch{MessageBox.Show(this,"Не удалось прочитать правила. Сохранённый файл routing-settings.json требует восстановления.",Text);}
   };
-  var keyLabel=Ph("",14,true);keyLabel.ForeColor=ink;keyLabel.TextAlign=ContentAlignment.MiddleCenter;credentials.Controls.Add(keyLabel);
-  var keyNote=Ph("",12);keyNote.TextAlign=ContentAlignment.MiddleCenter;connection.Controls.Add(keyNote);
-  var import=new VpnButton{Text="Войти через кабинет NORRORIO",DrawArrow=true};Style(import);
-  import.Click+=async(_,_)=>{if(!uiPreview)await LoginAccount();};
-  connection.Controls.Add(import);
-  accountLabel=keyLabel;accountPolicy=keyNote;accountLogout=forget;accountButton=import;
-  var bot=new LinkLabel{Text="Кабинет NORRORIO",AutoSize=false,LinkColor=ink,ActiveLinkColor=coral,VisitedLinkColor=ink,LinkBehavior=LinkBehavior.HoverUnderline,Font=VpnTheme.Font(S(12),false),BackColor=VpnTheme.Surface,TextAlign=ContentAlignment.MiddleCenter,AccessibleName="Открыть кабинет NORRORIO"};
-  credentials.Controls.Add(bot);bot.LinkClicked+=(_,_)=>{if(!uiPreview)Process.Start(new ProcessStartInfo("https://cabinet.example"){UseShellExecute=true});};
+  var accountName=Ph("",14,true);accountName.ForeColor=ink;accountName.TextAlign=ContentAlignment.MiddleCenter;credentials.Controls.Add(accountName);
+  var accountNote=Ph("",12);accountNote.TextAlign=ContentAlignment.MiddleCenter;connection.Controls.Add(accountNote);
+  var signIn=new VpnButton{Text="Войти через кабинет NORRORIO",DrawArrow=true};Style(signIn);
+  signIn.Click+=async(_,_)=>{if(!uiPreview)await LoginAccount();};
+  connection.Controls.Add(signIn);
+  accountLabel=accountName;accountPolicy=accountNote;accountLogout=forget;accountButton=signIn;
+  var cabinet=new LinkLabel{Text="Кабинет NORRORIO",AutoSize=false,LinkColor=ink,ActiveLinkColor=coral,VisitedLinkColor=ink,LinkBehavior=LinkBehavior.HoverUnderline,Font=VpnTheme.Font(S(12),false),BackColor=VpnTheme.Surface,TextAlign=ContentAlignment.MiddleCenter,AccessibleName="Открыть кабинет NORRORIO"};
+  credentials.Controls.Add(cabinet);cabinet.LinkClicked+=(_,_)=>{if(!uiPreview)Process.Start(new ProcessStartInfo("https://cabinet.example"){UseShellExecute=true});};
   var update=new VpnButton{Text="ПРОВЕРИТЬ",AccessibleName="Проверить обновления",Quiet=true};Style(update);canvas.Controls.Add(update);
   var updateNote=Ph("",11);canvas.Controls.Add(updateNote);
   var autoUpdate=new VpnCheckBox{Text="Автообновление",Font=VpnTheme.Font(S(14),false),RenderScale=uiPreview?renderScale:0,BackColor=VpnTheme.Bg,AccessibleName="Автообновление"};canvas.Controls.Add(autoUpdate);
@@ -361,7 +361,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
   canvas.Controls.Add(licenses);licenses.LinkClicked+=(_,_)=>{if(!uiPreview)Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory,"THIRD-PARTY.txt")){UseShellExecute=true});};
   var note=Ph(uiPreview?"ПРЕДПРОСМОТР · БЕЗ КЛЮЧЕЙ И СЕТЕВОГО ПОДКЛЮЧЕНИЯ":"",10,true);note.Visible=uiPreview;canvas.Controls.Add(note);
   bool layingOut=false,fitWindow=false,initialFit=true;float layoutScale=renderScale,appliedScale=renderScale;
-  var scalableFonts=new (Control Control,int Size,bool Bold)[]{(overline,11,true),(status,21,true),(elapsed,12,false),(explanation,13,false),(connect,13,true),(modeHint,11,false),(serverLabel,16,true),(serverNote,13,false),(servers,14,false),(speed,12,false),(keyLabel,14,true),(keyNote,12,false),(import,13,true),(bot,12,false),(forget,11,false)};
+  var scalableFonts=new (Control Control,int Size,bool Bold)[]{(overline,11,true),(status,21,true),(elapsed,12,false),(explanation,13,false),(connect,13,true),(modeHint,11,false),(serverLabel,16,true),(serverNote,13,false),(servers,14,false),(speed,12,false),(accountName,14,true),(accountNote,12,false),(signIn,13,true),(cabinet,12,false),(forget,11,false)};
   var fittedFonts=new List<Font>();
   Disposed+=(_,_)=>{foreach(var font in fittedFonts)font.Dispose();};
   int Scaled(int value)=>(int)Math.Round(value*layoutScale);
@@ -373,11 +373,11 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    var previous=fittedFonts.ToArray();fittedFonts.Clear();
    foreach(var item in scalableFonts)
    {
-    var control=item.Item1;var size=item.Item2;var bold=item.Item3;
+    var control=item.Control;var size=item.Size;var bold=item.Bold;
     var font=VpnTheme.Font(Math.Max(1,Scaled(size)),bold);control.Font=font;fittedFonts.Add(font);
    }
    foreach(var font in previous)font.Dispose();
-   header.RenderScale=connection.RenderScale=serverCard.RenderScale=credentials.RenderScale=scale;((VpnButton)connect).RenderScale=speed.RenderScale=import.RenderScale=((VpnComboBox)servers).RenderScale=scale;servers.ItemHeight=Math.Max(1,Scaled(rowHeight));
+   header.RenderScale=connection.RenderScale=serverCard.RenderScale=credentials.RenderScale=scale;((VpnButton)connect).RenderScale=speed.RenderScale=signIn.RenderScale=((VpnComboBox)servers).RenderScale=scale;servers.ItemHeight=Math.Max(1,Scaled(rowHeight));
    navigation?.SetDisplayScale(scale);
   }
   const TextFormatFlags measureFlags=TextFormatFlags.TextBoxControl|TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak;
@@ -390,24 +390,24 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    int StackLabel(Label label,int top){label.Visible=label.Text.Length!=0;if(label.Text.Length==0){label.SetBounds(pad,top,inner,0);return top;}PlaceLabel(label,top+Scaled(4));return label.Bottom;}
    void PlaceAction(VpnButton b,int top,int minimum){b.SetBounds(pad,top,inner,Math.Max(Scaled(minimum),b.ActionHeight(inner)));}
    PlaceLabel(overline,pad,18);
-   int gripSize=Scaled(8),gripGap=Scaled(8),statusInner=Math.Max(1,inner-gripSize-gripGap);
+   int signalSize=Scaled(8),signalGap=Scaled(8),statusInner=Math.Max(1,inner-signalSize-signalGap);
    int textWidth=Math.Min(statusInner,TextRenderer.MeasureText(status.Text,status.Font,new(statusInner,int.MaxValue),measureFlags).Width);
-   int groupLeft=pad+(inner-gripSize-gripGap-textWidth)/2;int statusTop=overline.Bottom+Scaled(3);int statusHeight=Math.Max(Scaled(28),TextHeight(status,textWidth));
-   status.SetBounds(groupLeft+gripSize+gripGap,statusTop,textWidth,statusHeight);signal.SetBounds(groupLeft,statusTop+(Scaled(28)-gripSize)/2,gripSize,gripSize);
+   int groupLeft=pad+(inner-signalSize-signalGap-textWidth)/2;int statusTop=overline.Bottom+Scaled(3);int statusHeight=Math.Max(Scaled(28),TextHeight(status,textWidth));
+   status.SetBounds(groupLeft+signalSize+signalGap,statusTop,textWidth,statusHeight);signal.SetBounds(groupLeft,statusTop+(Scaled(28)-signalSize)/2,signalSize,signalSize);
    int bottom=StackLabel(elapsed,status.Bottom);bottom=StackLabel(explanation,bottom);
    PlaceAction((VpnButton)connect,bottom+Scaled(8),48);bottom=guestAccess?connect.Bottom:StackLabel(modeHint,connect.Bottom);modeHint.Visible=!guestAccess&&modeHint.Text.Length>0;
-   if(guestAccess){PlaceLabel(keyNote,bottom+Scaled(8));PlaceAction(import,keyNote.Bottom+Scaled(8),44);bottom=import.Bottom;}
+   if(guestAccess){PlaceLabel(accountNote,bottom+Scaled(8));PlaceAction(signIn,accountNote.Bottom+Scaled(8),44);bottom=signIn.Bottom;}
    connection.SetBounds(x,header.Bottom+gap,width,bottom+pad);
-   PlaceLabel(serverLabel,pad,23);bool oneServer=servers.Items.Count>0&&(!guestAccess||links.Length>0);servers.Visible=oneServer;serverNote.Visible=!oneServer;
-   if(oneServer)servers.SetBounds(pad,serverLabel.Bottom+Scaled(8),inner,Scaled(rowHeight-2));else PlaceLabel(serverNote,serverLabel.Bottom+Scaled(8));
-   PlaceAction(speed,(oneServer?servers.Bottom:serverNote.Bottom)+Scaled(6),34);
+   PlaceLabel(serverLabel,pad,23);bool hasChoice=servers.Items.Count>0&&(!guestAccess||links.Length>0);servers.Visible=hasChoice;serverNote.Visible=!hasChoice;
+   if(hasChoice)servers.SetBounds(pad,serverLabel.Bottom+Scaled(8),inner,Scaled(rowHeight-2));else PlaceLabel(serverNote,serverLabel.Bottom+Scaled(8));
+   PlaceAction(speed,(hasChoice?servers.Bottom:serverNote.Bottom)+Scaled(6),34);
    serverCard.SetBounds(x,connection.Bottom+gap,width,speed.Bottom+pad);
    int end=serverCard.Bottom;
    if(!guestAccess)
    {
-    PlaceLabel(keyLabel,pad,20);PlaceLabel(keyNote,keyLabel.Bottom+Scaled(3));PlaceAction(import,keyNote.Bottom+Scaled(8),44);
-    int actionGap=(inner-gap)/2;bot.SetBounds(pad,import.Bottom+Scaled(4),actionGap,Scaled(34));forget.SetBounds(pad+actionGap+gap,bot.Top,inner-actionGap-gap,bot.Height);
-    credentials.SetBounds(x,end+gap,width,bot.Bottom+pad/2);end=credentials.Bottom;
+    PlaceLabel(accountName,pad,20);PlaceLabel(accountNote,accountName.Bottom+Scaled(3));PlaceAction(signIn,accountNote.Bottom+Scaled(8),44);
+    int linkWidth=(inner-gap)/2;cabinet.SetBounds(pad,signIn.Bottom+Scaled(4),linkWidth,Scaled(34));forget.SetBounds(pad+linkWidth+gap,cabinet.Top,inner-linkWidth-gap,cabinet.Height);
+    credentials.SetBounds(x,end+gap,width,cabinet.Bottom+pad/2);end=credentials.Bottom;
    }
    if(uiPreview&&PreviewWorkArea==null)note.SetBounds(x,end+gap,width,Scaled(20));
    return end+Scaled(10);
@@ -452,8 +452,8 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
    elapsed.Text=routeVerified?"В сети "+VpnFailure.Duration(DateTime.UtcNow-connectedAt):"";
    explanation.Text=text.StartsWith("ГОТОВИМ БЕСПЛАТНЫЙ")?"Получаем бесплатный доступ…":text.StartsWith("ГОТОВИМ")?"Кабинет готовит профиль VPN · "+VpnFailure.Duration(TimeSpan.FromMilliseconds(Math.Max(0,ProfileClock()-profileWaitStarted))):text is "ОТМЕНЯЕМ ПОДКЛЮЧЕНИЕ" or "ЗАВЕРШАЕМ ОТМЕНУ"?"Завершаем запрос в кабинете…":text=="ПРОВЕРЯЕМ СВЯЗЬ"?"Проверяем выход в интернет.":text=="ВЫХОД НЕ ПРОВЕРЕН"?"Повторяем проверку интернета через VPN.":text.StartsWith("ПОДКЛЮЧЕНИЕ")?"Устанавливаем соединение с сервером…":text=="ОТКЛЮЧЁН"||routeVerified?"":hint;
    var credentialPage=guestAccess?connection:credentials;
-   if(keyNote.Parent!=credentialPage)credentialPage.Controls.Add(keyNote);
-   if(import.Parent!=credentialPage)credentialPage.Controls.Add(import);
+   if(accountNote.Parent!=credentialPage)credentialPage.Controls.Add(accountNote);
+   if(signIn.Parent!=credentialPage)credentialPage.Controls.Add(signIn);
    credentials.Visible=!guestAccess;
    LayoutAll();
   }
@@ -501,7 +501,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
   wholePc.CheckedChanged+=(_,_)=>VpnPreferences.Save(automatic.Checked,wholePc.Checked);
   VpnLog.Write(VpnEvent.Started,VpnReason.None);
   VpnTelemetry.Start();
-  links=Array.Empty<string>();RefreshServers(0);accountLabel=keyLabel;accountPolicy=keyNote;accountLogout=forget;accountButton=import;RefreshAccountLabel();
+  links=Array.Empty<string>();RefreshServers(0);accountLabel=accountName;accountPolicy=accountNote;accountLogout=forget;accountButton=signIn;RefreshAccountLabel();
   EnableTray();
   monitor.Tick+=(_,_)=>
   {
@@ -521,7 +521,7 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
  }
  internal Form KeyDialog(float scale){
   int Px(int value)=>(int)Math.Round(value*scale);
-  var d=new Form{Text="NORRORIO VPN · персональные ключи",ClientSize=new(Px(440),Px(330)),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,StartPosition=FormStartPosition.CenterParent,BackColor=background,ForeColor=ink,Font=VpnTheme.Font(Px(13),false),Padding=new(Px(16))};
+  var dialog=new Form{Text="NORRORIO VPN · персональные ключи",ClientSize=new(Px(440),Px(330)),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,StartPosition=FormStartPosition.CenterParent,BackColor=background,ForeColor=ink,Font=VpnTheme.Font(Px(13),false),Padding=new(Px(16))};
   var heading=new Label{Text="Добавить ключи",Dock=DockStyle.Top,Height=Px(34),Font=VpnTheme.Font(Px(18),true),ForeColor=ink};
   var text=new Label{Text="Ключи из бота NORRORIO VPN, по одному в строке.",Dock=DockStyle.Top,Height=Px(46),ForeColor=VpnTheme.Muted};
   var input=new TextBox{Multiline=true,AcceptsReturn=true,WordWrap=true,ScrollBars=ScrollBars.None,Dock=DockStyle.Fill,BackColor=VpnTheme.Surface,ForeColor=ink,BorderStyle=BorderStyle.FixedSingle,Font=new Font("Consolas",Px(11),GraphicsUnit.Pixel),AccessibleName="Ключи VLESS, по одному в строке"};
@@ -552,16 +552,16 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
     var (merged,added,selectedIndex)=KeyText.Merge(links,parsed);
     if(added==0){feedback.Text="Эти ключи уже добавлены.";return;}
     SecretStore.Save(merged);links=merged;RefreshServers(active||busy?selectedServerIndex:selectedIndex);(VpnPreferences.Read() with{SelectedServer=selectedServerIndex}).Save();
-    if(skipped>0)MessageBox.Show(d,$"Добавлено ключей: {added}. Не подошло: {skipped}.",Text);
-    d.DialogResult=DialogResult.OK;
+    if(skipped>0)MessageBox.Show(dialog,$"Добавлено ключей: {added}. Не подошло: {skipped}.",Text);
+    dialog.DialogResult=DialogResult.OK;
    }
    catch(ArgumentException e)
    {feedback.Text=e.Message;}
    catch{feedback.Text="Не удалось сохранить ключи на этом компьютере.";}
   };
-  d.Controls.Add(input);d.Controls.Add(row);d.Controls.Add(feedback);d.Controls.Add(text);d.Controls.Add(heading);input.BringToFront();VpnTheme.Window(d);
+  dialog.Controls.Add(input);dialog.Controls.Add(row);dialog.Controls.Add(feedback);dialog.Controls.Add(text);dialog.Controls.Add(heading);input.BringToFront();VpnTheme.Window(dialog);
   // The dialog's fonts are its own, so they go with it.
-  d.Disposed+=(_,_)=>{foreach(var f in new[]{d.Font,heading.Font,input.Font,paste.Font,save.Font})f.Dispose();};return d;
+  dialog.Disposed+=(_,_)=>{foreach(var f in new[]{dialog.Font,heading.Font,input.Font,paste.Font,save.Font})f.Dispose();};return dialog;
  }
  async Task ConnectWhenNetworkReady()
  {
@@ -585,9 +585,9 @@ namespace NORRORIO.VPN; sealed partial class MainWindow:Form{
   var config=Core.Make(links[selectedServerIndex],automatic.Checked,port,wholePc.Checked,routes,welcome:guestAccess,proxyPort:healthPort,dns:selectedDns,dnsPort:dnsRelay?.Port??0);
   if(wholePc.Checked)await StartAccountWorker(config);else await Task.Run(()=>Core.Start(config));
   lastReadiness=RouteReadiness.Unverified;active=true;connect.Text="ОТКЛЮЧИТЬ";status.Text="ПРОВЕРЯЕМ СВЯЗЬ";automatic.Enabled=false;wholePc.Enabled=false;
-  activeRoutes=routes;var httpUp=await CheckActiveRoute(healthPort);
-  if(httpUp.State==RouteReadiness.Failed)throw new IOException("exit_unavailable");
-  connectedAt=DateTime.UtcNow;ShowRouteEvidence(httpUp);nextDnsCheck=0;
+  activeRoutes=routes;var initialRoute=await CheckActiveRoute(healthPort);
+  if(initialRoute.State==RouteReadiness.Failed)throw new IOException("exit_unavailable");
+  connectedAt=DateTime.UtcNow;ShowRouteEvidence(initialRoute);nextDnsCheck=0;
   var idle=wholePc.Checked;_=Task.Run(()=>MemoryTrim.Run(idle));UpdateTray();
  }
  void Disconnect(bool releaseAccount=true,VpnReason reason=VpnReason.None)

@@ -28,8 +28,8 @@ static class Program
                     // Exit code 4 means no account is saved, and autostart settings are left
                     // unchanged.
                     if (VpnAccount.Read() == null) return 4;
-                    var files = VpnPreferences.Read() with { StartWithWindows = true, AutoConnect = true, WholePc = true };
-                    files.Save(); StartupRegistration.Configure(true); return 0;
+                    var preferences = VpnPreferences.Read() with { StartWithWindows = true, AutoConnect = true, WholePc = true };
+                    preferences.Save(); StartupRegistration.Configure(true); return 0;
                 }
                 if (args[0] == "--account-status" && args.Length == 2)
                 {
@@ -111,9 +111,9 @@ static class Program
                             foreach (Control c in form.Controls.Cast<Control>().Reverse())
                                 if (c.Visible && c.Width > 0 && c.Height > 0)
                                 {
-                                    using var control = new Bitmap(c.Width, c.Height);
-                                    c.DrawToBitmap(control, new(Point.Empty, c.Size));
-                                    using var graphics = Graphics.FromImage(bitmap); graphics.DrawImageUnscaled(control, c.Location);
+                                    using var part = new Bitmap(c.Width, c.Height);
+                                    c.DrawToBitmap(part, new(Point.Empty, c.Size));
+                                    using var graphics = Graphics.FromImage(bitmap); graphics.DrawImageUnscaled(part, c.Location);
                                 }
                             bitmap.Save(args[1] + "-" + name + ".png");
                             File.WriteAllText(args[1] + "-" + name + ".json", JsonSerializer.Serialize(new
@@ -140,9 +140,9 @@ static class Program
                     foreach (Control c in form.Controls.Cast<Control>().Reverse())
                         if (c.Visible && c.Width > 0 && c.Height > 0)
                         {
-                            using var control = new Bitmap(c.Width, c.Height);
-                            c.DrawToBitmap(control, new(Point.Empty, c.Size));
-                            using var graphics = Graphics.FromImage(bitmap); graphics.DrawImageUnscaled(control, c.Location);
+                            using var part = new Bitmap(c.Width, c.Height);
+                            c.DrawToBitmap(part, new(Point.Empty, c.Size));
+                            using var graphics = Graphics.FromImage(bitmap); graphics.DrawImageUnscaled(part, c.Location);
                         }
                     bitmap.Save(args[1]); return 0;
                 }
@@ -198,9 +198,9 @@ static class Program
                         foreach (Control c in main.Controls.Cast<Control>().Reverse())
                             if (c.Visible && c.Width > 0 && c.Height > 0)
                             {
-                                using var control = new Bitmap(c.Width, c.Height);
-                                c.DrawToBitmap(control, new(Point.Empty, c.Size));
-                                using var graphics = Graphics.FromImage(bitmap); graphics.DrawImageUnscaled(control, c.Location);
+                                using var part = new Bitmap(c.Width, c.Height);
+                                c.DrawToBitmap(part, new(Point.Empty, c.Size));
+                                using var graphics = Graphics.FromImage(bitmap); graphics.DrawImageUnscaled(part, c.Location);
                             }
                         bitmap.Save(args[1]);
                     }
@@ -246,13 +246,13 @@ static class Program
                 }
                 if (args[0] == "--memory-probe" && args.Length == 2)
                 {
-                    var sw = Stopwatch.StartNew();
-                    var udp = Core.Make("vless://00000000-0000-4000-8000-000000000001@192.0.2.1:443?security=reality&type=xhttp&pbk=AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA&sni=example.com#MEMORY", true, FreePort(), false, new RoutingSettings("norrorio", null));
-                    long firstConfig = sw.ElapsedMilliseconds; sw.Restart();
+                    var stopwatch = Stopwatch.StartNew();
+                    var config = Core.Make("vless://00000000-0000-4000-8000-000000000001@192.0.2.1:443?security=reality&type=xhttp&pbk=AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA&sni=example.com#MEMORY", true, FreePort(), false, new RoutingSettings("norrorio", null));
+                    long firstConfig = stopwatch.ElapsedMilliseconds; stopwatch.Restart();
                     _ = Core.Make("vless://00000000-0000-4000-8000-000000000001@192.0.2.1:443?security=reality&type=xhttp&pbk=AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA&sni=example.com#MEMORY", true, FreePort(), false, new RoutingSettings("norrorio", null));
                     // The reference to the config is dropped so it does not count toward the
                     // memory readings.
-                    long secondConfig = sw.ElapsedMilliseconds; sw.Restart(); Core.Start(udp); long startElapsed = sw.ElapsedMilliseconds; udp = null!;
+                    long secondConfig = stopwatch.ElapsedMilliseconds; stopwatch.Restart(); Core.Start(config); long startElapsed = stopwatch.ElapsedMilliseconds; config = null!;
                     try
                     {
                         // The 1.5 s wait lets the started core settle before the first reading.
@@ -322,8 +322,8 @@ static class Program
     {
         // Port 0 lets the OS pick a free loopback port. The listener is stopped straight away so
         // the caller can bind that port.
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port;
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port;
     }
     public static async Task<string> Trace(int port)
     {

@@ -189,7 +189,7 @@ internal static class VpnUpdater
         File.Move(tmp, path, true);
     }
 
-    private static string DirectoryFor(string root, VpnRelease m) => Path.Combine(root, "versions", m.Code + "-" + m.Sha);
+    private static string DirectoryFor(string root, VpnRelease release) => Path.Combine(root, "versions", release.Code + "-" + release.Sha);
 
     private static Process Spawn(string exe, IEnumerable<string> args)
     {
@@ -198,16 +198,16 @@ internal static class VpnUpdater
         return Process.Start(info) ?? throw new IOException("child_start");
     }
 
-    private static async Task Probe(string folder, VpnRelease m)
+    private static async Task Probe(string folder, VpnRelease release)
     {
-        using var child = Spawn(Path.Combine(folder, "payload", "NORRORIO.VPN.exe"), ["--update-probe", m.Code.ToString(), m.Version]);
+        using var child = Spawn(Path.Combine(folder, "payload", "NORRORIO.VPN.exe"), ["--update-probe", release.Code.ToString(), release.Version]);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25));
         try { await child.WaitForExitAsync(timeout.Token); }
         catch { try { child.Kill(); } catch { } throw; }
         if (child.ExitCode != 0) throw new InvalidDataException("candidate_probe");
     }
 
-    private static async Task<Process> Ready(string folder, string root, VpnRelease m, bool smoke, string mode = "normal")
+    private static async Task<Process> Ready(string folder, string root, VpnRelease release, bool smoke, string mode = "normal")
     {
         var nonce = Guid.NewGuid().ToString("N");
         var receipt = Path.Combine(root, "ready-" + nonce + ".json");
@@ -224,7 +224,7 @@ internal static class VpnUpdater
                     var json = doc.RootElement;
                     // The random nonce ties the receipt to this one launch, so an old or foreign
                     // ready file cannot satisfy the wait.
-                    if (json.GetProperty("nonce").GetString() != nonce || json.GetProperty("code").GetInt32() != m.Code || json.GetProperty("version").GetString() != m.Version)
+                    if (json.GetProperty("nonce").GetString() != nonce || json.GetProperty("code").GetInt32() != release.Code || json.GetProperty("version").GetString() != release.Version)
                         throw new InvalidDataException("readiness_mismatch");
                     // After the receipt, the child must stay alive for one more second, which
                     // catches a crash right after it reports ready.
@@ -260,11 +260,11 @@ internal static class VpnUpdater
         // here instead of racing on active.json; the lock lasts until the method returns.
         using var guard = new FileStream(Path.Combine(root, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         status("Проверяем подписанную версию…");
-        var m = await Latest();
+        var release = await Latest();
         // Anything below the running build's code, 73, is treated as a downgrade and rejected
         // before any download.
-        if (m.Code < 73) return "Сервер предлагает старую версию. Понижение отклонено.";
-        if (m.Code == 73) return "Установлена последняя версия (0.3.42).";
+        if (release.Code < 73) return "Сервер предлагает старую версию. Понижение отклонено.";
+        if (release.Code == 73) return "Установлена последняя версия (0.3.42).";
         var active = Path.Combine(root, "active.json");
         var before = File.Exists(active) ? File.ReadAllText(active) : null;
         if (before is not null)
@@ -273,24 +273,24 @@ internal static class VpnUpdater
             // The installed version is re-verified first. A tampered current install throws here
             // instead of being silently replaced.
             VerifyFolder(DirectoryFor(root, previous), previous);
-            if (previous.Code >= m.Code) return "Более новая или текущая версия уже установлена (" + previous.Version + ").";
+            if (previous.Code >= release.Code) return "Более новая или текущая версия уже установлена (" + previous.Version + ").";
         }
         var stage = Path.Combine(root, "stage-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(stage);
         try
         {
-            status("Скачиваем " + m.Version + "…");
-            await Download(m.Url, Path.Combine(stage, "release.zip"), m.Size);
+            status("Скачиваем " + release.Version + "…");
+            await Download(release.Url, Path.Combine(stage, "release.zip"), release.Size);
             // With a lock-guarded check, disabling auto-update during the download cancels the
             // prepare step before the archive is even verified.
             if (!launch && prepareAllowed is not null)
                 lock (AutoUpdate.StateLock) { if (!prepareAllowed()) { Directory.Delete(stage, true); return "Автообновление выключено; загрузка отменена."; } }
-            m.CheckFile(Path.Combine(stage, "release.zip"));
-            File.WriteAllText(Path.Combine(stage, "release.json"), m.Text);
+            release.CheckFile(Path.Combine(stage, "release.zip"));
+            File.WriteAllText(Path.Combine(stage, "release.json"), release.Text);
             Extract(Path.Combine(stage, "release.zip"), Path.Combine(stage, "payload"));
-            VerifyFolder(stage, m);
-            await Probe(stage, m);
-            var target = DirectoryFor(root, m);
+            VerifyFolder(stage, release);
+            await Probe(stage, release);
+            var target = DirectoryFor(root, release);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Checked right before the move so that a junction swapped in for root, versions or
             // stage is not followed by Directory.Move.
@@ -298,7 +298,7 @@ internal static class VpnUpdater
                 if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("update_reparse");
             // The same code and hash may already be installed, for example after an earlier run.
             // It is verified in place and the fresh stage is discarded in the finally block.
-            if (Directory.Exists(target)) VerifyFolder(target, m);
+            if (Directory.Exists(target)) VerifyFolder(target, release);
             else Directory.Move(stage, target);
 
             if (!launch)
@@ -313,9 +313,9 @@ internal static class VpnUpdater
                     // previous.json must be written before active.json changes, so a crash between
                     // the two writes still leaves a fallback that Redirect can restore.
                     if (before is not null) Atomic(Path.Combine(root, "previous.json"), before);
-                    var message = "Найдена " + m.Version + " — установится при следующем запуске";
-                    AutoUpdate.Write(root, "pending", m.Code, message);
-                    Atomic(active, m.Text);
+                    var message = "Найдена " + release.Version + " — установится при следующем запуске";
+                    AutoUpdate.Write(root, "pending", release.Code, message);
+                    Atomic(active, release.Text);
                     return message;
                 }
             }
@@ -323,15 +323,15 @@ internal static class VpnUpdater
             // holds.
             if (beforeSwitch is not null) await beforeSwitch();
             status("Запускаем проверенную версию…");
-            using var ready = await Ready(target, root, m, smoke, resume ? "resume" : "updated");
+            using var ready = await Ready(target, root, release, smoke, resume ? "resume" : "updated");
             try
             {
                 // Checked again after the candidate reports ready, because Ready can take up to
                 // about 21 seconds.
                 if ((File.Exists(active) ? File.ReadAllText(active) : null) != before) throw new IOException("active_changed_during_update");
                 if (before is not null) Atomic(Path.Combine(root, "previous.json"), before);
-                Atomic(active, m.Text);
-                Atomic(Path.Combine(root, "last-receipt.json"), System.Text.Json.JsonSerializer.Serialize(new { m.Version, m.Code, m.Sha, ready.Id, state = "ready", smoke }));
+                Atomic(active, release.Text);
+                Atomic(Path.Combine(root, "last-receipt.json"), System.Text.Json.JsonSerializer.Serialize(new { release.Version, release.Code, release.Sha, ready.Id, state = "ready", smoke }));
             }
             catch
             {
@@ -340,7 +340,7 @@ internal static class VpnUpdater
                 try { if (!ready.HasExited) ready.Kill(); } catch { }
                 throw;
             }
-            return "Обновление установлено: " + m.Version;
+            return "Обновление установлено: " + release.Version;
         }
         finally { try { if (Directory.Exists(stage)) Directory.Delete(stage, true); } catch { } }
     }
@@ -352,14 +352,14 @@ internal static class VpnUpdater
         var text = File.ReadAllText(active);
         try
         {
-            var m = VpnRelease.Parse(text);
+            var release = VpnRelease.Parse(text);
             // Codes at or below 73 are served by this build itself, so there is nothing to
             // redirect to.
-            if (m.Code <= 73) return false;
-            var folder = DirectoryFor(Root, m);
-            VerifyFolder(folder, m);
-            Probe(folder, m).GetAwaiter().GetResult();
-            using var ready = Ready(folder, Root, m, smoke, autostart ? "startup" : "normal").GetAwaiter().GetResult();
+            if (release.Code <= 73) return false;
+            var folder = DirectoryFor(Root, release);
+            VerifyFolder(folder, release);
+            Probe(folder, release).GetAwaiter().GetResult();
+            using var ready = Ready(folder, Root, release, smoke, autostart ? "startup" : "normal").GetAwaiter().GetResult();
             return true;
         }
         catch
