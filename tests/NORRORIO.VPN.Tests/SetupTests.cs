@@ -2,12 +2,12 @@ using System.Diagnostics;
 
 namespace NORRORIO.VPN.Tests;
 
-// 002_part's Setup.exe under Mono. Its COM shortcut step always fails here (exit 1) after the version
+// The installer, Setup.exe, under Mono. Its COM shortcut step always fails here (exit 1) after the version
 // folder is installed, verified and probed; it first makes the shortcut folder "NORRORIO" in the working
 // directory (Programs is "" under Mono), so that folder shows that the install got past the probe.
 public class SetupTests
 {
-    static readonly string Setup = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NORRORIO.VPN.Tests"), "002_part"), "Setup.exe");
+    static readonly string Setup = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NORRORIO.VPN.Tests"), "Setup"), "Setup.exe");
 
     static Process Start(string home, string exe, params string[] args) => Data.Mono(exe, args, home);
 

@@ -105,8 +105,8 @@ internal static class Program
                 // Each file found removes its entry, so a file on disk with no entry fails here
                 // and any entry left over fails after the walk.
                 if(!expected.Remove(key,out var entry))throw new InvalidDataException("Unexpected installed file.");
-                using var left=entry.Open();using var file=File.OpenRead(item);
-                if(file.Length!=entry.Length||!SHA256.HashData(left).AsSpan().SequenceEqual(SHA256.HashData(file)))throw new InvalidDataException("Installed file checksum mismatch.");
+                using var packed=entry.Open();using var file=File.OpenRead(item);
+                if(file.Length!=entry.Length||!SHA256.HashData(packed).AsSpan().SequenceEqual(SHA256.HashData(file)))throw new InvalidDataException("Installed file checksum mismatch.");
             }
         }
         if(expected.Count>0)throw new InvalidDataException("Installed files are missing.");
